@@ -1,0 +1,4 @@
+namespace Notch.Core;
+
+/// <summary>One chat bubble — a user question or Notch's answer.</summary>
+public sealed record ChatMessage(bool FromUser, string Text, DateTime At, List<string>? Images = null);

@@ -1,0 +1,6 @@
+using System.Collections.Concurrent;
+using Windows.Media.Control;
+
+namespace Notch.Media;
+
+internal enum MediaKind { Unknown, Music, Video }

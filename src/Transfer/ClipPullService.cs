@@ -1,0 +1,3 @@
+namespace Notch.Transfer;
+
+public sealed record ClipPullRequest(string Id);
