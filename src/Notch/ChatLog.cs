@@ -10,10 +10,6 @@ using Windows.Storage.Streams;
 
 namespace Notch.Core;
 
-// Ein Beitrag im Gesprächsverlauf; Images sind Ids der getrennt abgelegten Bilder, At der Zeitpunkt.
-public sealed record ChatMessage(bool FromUser, string Text, DateTime At,
-                                 List<string>? Images = null);
-
 // Gesprächsverlauf. Optional auf der Platte, per Vault geschützt; Bilder liegen einzeln
 // im Unterordner chat-images.
 internal sealed class ChatLog

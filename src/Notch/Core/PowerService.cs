@@ -39,7 +39,7 @@ internal sealed class PowerService
                 Charging: hasBattery && (status == BatteryStatus.Charging || (plugged && status != BatteryStatus.Discharging)),
                 PluggedIn: plugged,
                 Percent: hasBattery ? Math.Clamp(PowerManager.RemainingChargePercent, 0, 100) : 100,
-                Full: hasBattery && plugged && status == BatteryStatus.Idle,
+                Held: hasBattery && plugged && status == BatteryStatus.Idle,
                 Saver: PowerManager.EnergySaverStatus == EnergySaverStatus.On);
         }
         catch

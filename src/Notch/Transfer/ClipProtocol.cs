@@ -2,20 +2,20 @@ using System.Text.Json.Serialization;
 
 namespace Notch.Transfer;
 
-/// <summary>Request body used when pairing with another device.</summary>
-public record ClipPairRequest(string Fingerprint, string Alias, string Code);
+/// <summary>Pairing-Anfrage eines Geräts: Fingerabdruck, Anzeigename und Code.</summary>
+public sealed record ClipPairRequest(string Fingerprint, string Alias, string Code);
 
-/// <summary>Reply to a pairing request, carrying the session secret.</summary>
-public record ClipPairResponse(string Secret);
+/// <summary>Antwort auf eine Pairing-Anfrage mit dem gemeinsamen Geheimnis.</summary>
+public sealed record ClipPairResponse(string Secret);
 
-/// <summary>Request body asking for the files of an offer.</summary>
-public record ClipPullRequest(string Id);
+/// <summary>Anfrage nach den Dateien eines Angebots.</summary>
+public sealed record ClipPullRequest(string Id);
 
-/// <summary>Clipboard offer — contains the list of files available.</summary>
-public record ClipOffer(string Id, List<ClipOfferFile> Files);
+/// <summary>Zwischenablage-Angebot mit Kennung und den angebotenen Dateien.</summary>
+public sealed record ClipOffer(string Id, List<ClipOfferFile> Files);
 
-/// <summary>A single file entry of a <see cref="ClipOffer"/>.</summary>
-public record ClipOfferFile(string Name, long Size);
+/// <summary>Eine Datei in einem Zwischenablage-Angebot (Name und Grösse in Bytes).</summary>
+public sealed record ClipOfferFile(string Name, long Size);
 
 /// <summary>
 /// System.Text.Json source-generated context for all clipboard-transfer types.

@@ -1,3 +1,0 @@
-namespace Notch.Transfer;
-
-public sealed record ClipPullRequest(string Id);
