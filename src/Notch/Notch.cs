@@ -27,6 +27,9 @@ using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace Notch.Core;
 
+/// <summary>Ein gemerktes Bild der Zwischenablage: die PNG-Datei, ihre Größe und wann es kam.</summary>
+internal sealed record ClipImage(string Path, int Width, int Height, DateTime Created);
+
 /// <summary>Der Zwischenablage-Verlauf für Bilder.
 ///
 /// Jedes gemerkte Bild liegt als Datei unter %TEMP%/NotchClips (oder im
