@@ -9,4 +9,12 @@ public enum IntentKind
     VolumeUp, VolumeDown, VolumeSet, Mute, Time, Date, SendScreenshot, SendShelf, SendClipboard, CancelTimer,
     ShowList, OpenTwitch, SortFolder, UndoSort, ColorPicker, Question, Weather, OpenApp, WebSearch, Spotify, Calculate, Battery, LockScreen, ListAdd, ListRemove, ListRead, ListSend,
     NoteRead, OpenNotes,
+
+    // Zweitnamen, unter denen VoiceIntents.Resolve die Absichten liefert, die HandleVoice/TrySkillAsync bedienen
+    MusicPause = Pause, MusicContinue = Play, MusicNext = Next, MusicPrevious = Previous, MusicVolume = VolumeSet,
+    Screenshot = SendScreenshot, Send = SendShelf, Clipboard = SendClipboard, TimerControl = CancelTimer,
+    ColorPick = ColorPicker, Organize = SortFolder, UndoOrganize = UndoSort, OpenUrl = OpenTwitch, Recall = OpenNotes,
+    SpotifyPlay = Spotify, Calc = Calculate, SendList = ListSend, ReadNotes = NoteRead, AskAi = Question,
+    // ProcessTextAsync: die drei Windows-Aktionen für RunWindowsActionAsync; ab Weather führt ein Werkzeug die Absicht aus
+    LaunchApp = OpenTwitch, SystemAction = SortFolder, OpenSettings = UndoSort, FirstSkill = Weather,
 }
