@@ -42,7 +42,7 @@ internal sealed partial class Sender(LocalSendService svc)
             if (!await svc.ProbeAsync(dev.Ip, dev.Port, ct, dev.Protocol))
             {
                 job.Error = dev.Alias + " ist gerade nicht erreichbar";
-                job.Stage = SendStage.Failed;
+                job.Stage = SendStage.Error;
                 return;
             }
             dev = svc.Find(dev.Fingerprint) ?? dev;
@@ -85,7 +85,7 @@ internal sealed partial class Sender(LocalSendService svc)
                 case System.Net.HttpStatusCode.TooManyRequests: job.Stage = SendStage.Busy; return;
                 case System.Net.HttpStatusCode.Unauthorized:
                     job.Error = "Das Gerät verlangt eine PIN – bitte in LocalSend deaktivieren";
-                    job.Stage = SendStage.Failed; return;
+                    job.Stage = SendStage.Error; return;
             }
 
             prep.EnsureSuccessStatusCode();
@@ -149,7 +149,7 @@ internal sealed partial class Sender(LocalSendService svc)
         catch (OperationCanceledException)
         {
             job.Error = ct.IsCancellationRequested ? null : "Das Gerät hat nicht rechtzeitig geantwortet";
-            job.Stage = ct.IsCancellationRequested ? SendStage.Cancelled : SendStage.Failed;
+            job.Stage = ct.IsCancellationRequested ? SendStage.Cancelled : SendStage.Error;
             if (sessionId != null) await CancelRemoteAsync(dev, sessionId);
         }
         catch (Exception ex)
@@ -159,7 +159,7 @@ internal sealed partial class Sender(LocalSendService svc)
                 ? "Übertragung fehlgeschlagen" +
                     (h.StatusCode is { } s ? $" (HTTP {(int)s})" : ": Verbindung verloren")
                 : ex.Message;
-            job.Stage = SendStage.Failed;
+            job.Stage = SendStage.Error;
             if (sessionId != null) await CancelRemoteAsync(dev, sessionId);
         }
     }
@@ -168,6 +168,41 @@ internal sealed partial class Sender(LocalSendService svc)
     {
         try { using var r = await svc.Probe.PostAsync(dev.BaseUrl + "/api/localsend/v2/cancel?sessionId=" + session, null); }
         catch { }
+    }
+
+    /// <summary>
+    /// Lädt eine angenommene Datei hoch und zählt die Bytes in <see cref="SendJob.Sent"/>.
+    /// Reißt die Verbindung ab, bevor das Gerät geantwortet hat, wird es bis zu dreimal versucht.
+    /// </summary>
+    private async Task UploadWithRetryAsync(SendJob job, Device dev, string sessionId, string fileId, string token,
+                                            ShelfFile file, CancellationToken ct)
+    {
+        var url = $"{dev.BaseUrl}/api/localsend/v2/upload?sessionId={Uri.EscapeDataString(sessionId)}" +
+                  $"&fileId={Uri.EscapeDataString(fileId)}&token={Uri.EscapeDataString(token)}";
+        for (var attempt = 1; ; attempt++)
+        {
+            long sent = 0;
+            try
+            {
+                await using var fs = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.Read,
+                    bufferSize: 1 << 20, FileOptions.Asynchronous | FileOptions.SequentialScan);
+                using var content = new StreamContent(new ProgressStream(fs, n =>
+                {
+                    sent += n;
+                    Interlocked.Add(ref job.Sent, n);
+                }), 1 << 20);
+                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(Mime.Of(file.Name));
+                using var r = await svc.Http.PostAsync(url, content, ct);
+                r.EnsureSuccessStatusCode();
+                return;
+            }
+            catch (HttpRequestException ex) when (ex.StatusCode == null && attempt < 3 && !ct.IsCancellationRequested)
+            {
+                Interlocked.Add(ref job.Sent, -sent);   // der Versuch zählt nicht
+                Log.Warn($"Upload {file.Name}, Versuch {attempt}: {ex.Message}");
+                await Task.Delay(500 * attempt, ct);
+            }
+        }
     }
 }
 

@@ -6,4 +6,4 @@ using System.Text.Json;
 namespace Notch.Transfer;
 
 /// <summary>Stand eines Versands über das LAN.</summary>
-public enum SendStage { Connecting, WaitingForAccept, Sending, Done, Declined, Busy, Failed, Cancelled }
+public enum SendStage { Connecting, WaitingForAccept, Sending, Done, Declined, Busy, Error, Cancelled }
