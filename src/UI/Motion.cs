@@ -21,7 +21,7 @@ internal static class Motion
     // period stays the same.
     public static readonly (float, TimeSpan) Expand = (0.9f, TimeSpan.FromMilliseconds(58));
     public static readonly (float, TimeSpan) Collapse = (0.92f, TimeSpan.FromMilliseconds(55));
-    public static (float, TimeSpan) Bouncy => Calm ? (0.92f, TimeSpan.FromMilliseconds(48)) : (0.55f, TimeSpan.FromMilliseconds(48));
+    public static (float Stiffness, TimeSpan) Bouncy => Calm ? (0.92f, TimeSpan.FromMilliseconds(48)) : (0.55f, TimeSpan.FromMilliseconds(48));
     public static readonly (float, TimeSpan) Soft = (1f, TimeSpan.FromMilliseconds(50));
     // Very fast follow spring, barely any overshoot.
     public static readonly (float, TimeSpan) Snappy = (0.92f, TimeSpan.FromMilliseconds(32));
@@ -68,6 +68,9 @@ internal static class Motion
         target.StartAnimation(prop, sp);
     }
 
+    /// <summary>Ohne Angabe der Feder: die schnelle Folgefeder (Snappy).</summary>
+    public static void SpringV3(CompositionObject target, string prop, Vector3 to) => SpringV3(target, prop, to, Snappy);
+
     public static void SpringScalar(CompositionObject target, string prop, float to, (float d, TimeSpan p) s, int delayMs = 0)
     {
         var c = target.Compositor;
@@ -96,7 +99,8 @@ internal static class Motion
 
     // Keyframe-based explicit value (e.g. Visual.Opacity, which doesn't really
     // "spring").
-    public static void Scalar(CompositionObject target, string prop, float to, int ms,
+    // Ohne Dauer so kurz wie die Ersatzanimationen für reduzierte Bewegung (160 ms).
+    public static void Scalar(CompositionObject target, string prop, float to, int ms = 160,
         CompositionEasingFunction ease = null, int delayMs = 0)
     {
         var c = target.Compositor;
@@ -164,7 +168,7 @@ internal static class Motion
     }
 
     /// <summary>Non-animated show/hide (or first paint without animation).</summary>
-    public static void ShowImmediately(UIElement element, bool visible)
+    public static void ShowImmediately(UIElement element, bool visible = true)
     {
         ResetElement(element);
         element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -174,14 +178,14 @@ internal static class Motion
         element.Translation = Vector3.Zero;
     }
 
-    public static void Appear(UIElement e, int delayMs = 40, float fromScale = 0.94f, float fromY = -6f)
+    public static void Appear(UIElement e, int delayMs = 40, float fromScale = 0.94f, float y = -6f)
     {
         ResetElement(e);
         e.Visibility = Visibility.Visible;
         e.IsHitTestVisible = true;
         e.CenterPoint = new Vector3((float)Math.Max(e.ActualSize.X, (e as FrameworkElement)?.Width is double w && !double.IsNaN(w) ? w : 0)/2f, 0, 0);
         if (Reduced) { e.Scale = Vector3.One; e.Translation = Vector3.Zero; e.Opacity = 0; ElOpacity(e, 1, 160, delayMs); return; }
-        e.Opacity = 0; e.Scale = new Vector3(fromScale, fromScale, 1); e.Translation = new Vector3(0, fromY, 0);
+        e.Opacity = 0; e.Scale = new Vector3(fromScale, fromScale, 1); e.Translation = new Vector3(0, y, 0);
         ElOpacity(e, 1, 220, delayMs);
         ElSpring(e, "Scale", Vector3.One, (0.86f, TimeSpan.FromMilliseconds(45)), delayMs);
         ElSpring(e, "Translation", Vector3.Zero, (0.9f, TimeSpan.FromMilliseconds(45)), delayMs);

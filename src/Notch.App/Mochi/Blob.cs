@@ -161,6 +161,14 @@ internal sealed partial class Blob
         CompositionSpriteShape s = _c.CreateSpriteShape(g); s.FillBrush = _c.CreateColorBrush(fill); return s;
     }
 
+    // Ein Rechteck ohne Rundung; alpha deckt die Füllfarbe zusätzlich ab (255 = wie sie ist).
+    CompositionSpriteShape Rect(Vector2 pos, Vector2 size, Color fill, byte alpha = 255)
+    {
+        var g = _c.CreateRectangleGeometry(); g.Offset = pos; g.Size = size;
+        fill.A = (byte)(fill.A * alpha / 255);
+        CompositionSpriteShape s = _c.CreateSpriteShape(g); s.FillBrush = _c.CreateColorBrush(fill); return s;
+    }
+
     CompositionSpriteShape Ring(Vector2 center, Vector2 radius, Color stroke, float thickness)
     {
         var g = _c.CreateEllipseGeometry(); g.Center = center; g.Radius = radius;
@@ -260,7 +268,7 @@ internal sealed partial class Blob
     internal bool Blushing { get; private set; }
     internal bool HoldingSomething { get => _holdingPopcorn || _swatch is not null; }
 
-    void HandTo(ShapeVisual hand, Vector3? to, float scale = 1)
+    void HandTo(ShapeVisual hand, Vector3? to = null, float scale = 1)
     {
         if (hand == _handL)
         {

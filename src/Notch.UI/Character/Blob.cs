@@ -25,8 +25,9 @@ namespace Notch.UI;
 
 internal sealed partial class Blob
 {
-    // The three forms the eyes can take.
-    enum EyeForm { Open, Happy, Closed }
+    // The three forms the eyes can take. Zweitnamen derselben Augenpaare: Arc = die Bögen der frohen Augen,
+    // Shut (Schlaf) und Lucky (Streicheln) = die geschlossenen Augen, wie ResetPose sie für Schlaf und Streicheln zeigt.
+    enum EyeForm { Open, Happy, Closed, Arc = Happy, Shut = Closed, Lucky = Closed }
 
     /// <summary>Hand fill and outline colours.</summary>
     static readonly Color HandFill = Color.FromArgb(0xFF, 0xDE, 0xE1, 0xEC), HandEdge = Color.FromArgb(0xFF, 0x78, 0x7D,0x91);

@@ -351,6 +351,9 @@ internal sealed partial class Blob
 
     private CompositionPathGeometry Path(CanvasGeometry geometry) => _c.CreatePathGeometry(new CompositionPath(geometry));
 
+    // Ein geschlossenes Vieleck durch die Punkte.
+    private CompositionPathGeometry Path(params Vector2[] points) => Path(Polygon(points));
+
     private static CanvasGeometry BoltPath()
     {
         using var pb = new CanvasPathBuilder(null);
@@ -388,9 +391,10 @@ internal sealed partial class Blob
         return s;
     }
 
-    private static void Later(int ms, Action a)
+    // Gibt zurück, ob der Aufruf in die Warteschlange kam.
+    private static bool Later(int ms, Action a)
     {
-        DispatcherQueue.GetForCurrentThread().TryEnqueue(DispatcherQueuePriority.Low, async () =>
+        return DispatcherQueue.GetForCurrentThread().TryEnqueue(DispatcherQueuePriority.Low, async () =>
         {
             await Task.Delay(ms);
             try { a(); }

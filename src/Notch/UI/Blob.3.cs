@@ -70,9 +70,13 @@ sealed partial class Blob
     void Fade(Visual v, bool on) =>
         Motion.Scalar(v, "Opacity", on ? 1 : 0, on ? 140 : 90);
 
-    // Which pair of eyes is showing, held as a value and shown as plain opacity.
-    enum EyeForm { Open, Happy, Shut }
-
+    // Which pair of eyes is showing, held as a value and shown as plain opacity (EyeForm: Notch.UI/Character/Blob.cs).
+    ShapeVisual[] Eyes(EyeForm form) => form switch
+    {
+        EyeForm.Happy => [_happyL, _happyR],
+        EyeForm.Closed => [_closedL, _closedR],
+        _ => [_eyeL, _eyeR],
+    };
     void SetEyes(EyeForm form)
     {
         if (form == _eyeForm) return;
@@ -88,20 +92,20 @@ sealed partial class Blob
             Later(70, () =>
             {
                 if (_eyeSwap != swap) return;
-                foreach (var e in Eyes(EyeForm.Open)) SetOpacity(e, 0);
-                foreach (var e in Eyes(form)) SetOpacity(e, 1);
+                foreach (var e in Eyes(EyeForm.Open)) SetOpacityNow(e, 0);
+                foreach (var e in Eyes(form)) SetOpacityNow(e, 1);
             });
             return;
         }
         if (form == EyeForm.Open)
         {
             // Coming back: the open eyes start flat from the squash and spring open.
-            foreach (var e in Eyes(from)) SetOpacity(e, 0);
+            foreach (var e in Eyes(from)) SetOpacityNow(e, 0);
             foreach (var e in Eyes(EyeForm.Open))
             {
                 e.StopAnimation("Scale");
                 e.Scale = unsquash;
-                SetOpacity(e, 1);
+                SetOpacityNow(e, 1);
                 Motion.SpringV3(e, "Scale", Vector3.One, Motion.Snappy);
             }
             return;
@@ -312,7 +316,7 @@ sealed partial class Blob
     }
 
     // A coloured wash over Notch; without a colour it fades away.
-    public void SetTint(Windows.UI.Color? top, Windows.UI.Color? bottom = null)
+    public void SetTint(Windows.UI.Color? top = null, Windows.UI.Color? bottom = null)
     {
         if (top is { } c)
         {

@@ -143,7 +143,7 @@ sealed partial class Blob
         Look(0.6f, -0.9f);
         // Bars die one by one, top to bottom, then the slash appears last.
         for (int b = 3; b >= 1; b--)
-            Motion.Scalar(bars[b], "Opacity", 0.25f, 160, startMs: 420 + (3 - b) * 170);
+            Motion.Scalar(bars[b], "Opacity", 0.25f, 160, delayMs: 420 + (3 - b) * 170);
         Later(1000, () =>
         {
             if (generation != _reactionGeneration) return;
@@ -163,7 +163,7 @@ sealed partial class Blob
         Look(0.6f, -0.9f);
         // Bottom bar first, then upward: signal climbing back to full.
         for (int b = 0; b < 4; b++)
-            Motion.Scalar(bars[b], "Opacity", 1f, 140, startMs: 250 + b * 150);
+            Motion.Scalar(bars[b], "Opacity", 1f, 140, delayMs: 250 + b * 150);
         Later(900, () =>
         {
             if (generation != _reactionGeneration) return;
@@ -358,7 +358,7 @@ sealed partial class Blob
                 _root.Children.InsertAtTop(bubble);
                 Look(0.5f, -0.9f);
                 Float(bubble, new Vector3(36, 4, 0), new Vector3(10, -28, 0), 1900,
-                    onDone: () =>
+                    done: () =>
                     {
                         if (generation == _reactionGeneration)
                         {

@@ -257,7 +257,7 @@ internal sealed partial class Blob
         return (root, fillV);
     }
 
-    private void Content(bool on)
+    private void Content(bool on = false)
     {
         bool happy = _mood == Mood.Happy, sleep = on || _mood == Mood.Sleepy;
         SetEyes(sleep ? EyeForm.Closed : happy ? EyeForm.Happy : EyeForm.Open);

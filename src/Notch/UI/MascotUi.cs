@@ -25,8 +25,14 @@ internal enum DeviceShape
     Generic,
 }
 
-public enum Mood { Idle, Curious, Happy, Hungry, Busy, Ask, Sleepy, Sad }
+// Zweitnamen: Zuhören und Folgen sind die aufmerksame Miene (Curious, wie bei „Ich höre …“),
+// Mad und Confused die betrübte (Sad, wie bei „Kein Text gefunden“ an anderer Stelle).
+public enum Mood { Idle, Curious, Happy, Hungry, Busy, Ask, Sleepy, Sad, Listen = Curious, Following = Curious, Mad = Sad, Confused = Sad }
 
-internal enum NotchState { Compact, Expanded, Activity, Drop }
+// Zweitnamen: Ruhe, Slim, Folded, Collapsed sind die eingeklappte Kapsel (Compact); ShelfPeek ist die offene Notch
+// mit der Ablage (Expanded, wie nach einem Drop mit Dateien in der Ablage).
+internal enum NotchState { Compact, Expanded, Activity, Drop, Ruhe = Compact, Slim = Compact, Folded = Compact, Collapsed = Compact, ShelfPeek = Expanded }
 
-internal enum Page { Music, Files, Mochi, Notes, Clips, Stash, Chat, Dashboard, Start }
+// Zweitnamen: Media ist die Musikseite; der Mochi-Schalter wechselt zwischen Notizen und Chat
+// (auf Notizen „Zurück zum Chat“: NotesMenu = Chat, sonst „Zu den Notizen“: Menu = Notes).
+internal enum Page { Music, Files, Mochi, Notes, Clips, Stash, Chat, Dashboard, Start, Media = Music, Menu = Notes, NotesMenu = Chat }

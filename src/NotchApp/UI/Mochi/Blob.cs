@@ -170,7 +170,7 @@ internal sealed partial class Blob
         Hop();
     }
 
-    public void SetMusicListening(bool listening, bool pauseReaction)
+    public void SetMusicListening(bool listening, bool pauseReaction = false)
     {
         if (_musicListening == listening)
             return;

@@ -29,7 +29,7 @@ internal sealed class NotesWindow : Window
     readonly ListView _list = new() { SelectionMode = ListViewSelectionMode.Single, Padding = new Thickness(0, 4, 0, 12) };
     readonly TextBox _search = new() { PlaceholderText = "Notizen durchsuchen" };
     readonly Border _pane = new() { Style = Res.Style("NotesPane") };
-    readonly DispatcherQueueTimer _saveTimer;
+    readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _saveTimer;
 
     MemoryItem _note;                        // die aktuell gezeigte Notiz
     string _listName;                        // oder die aktuell gezeigte Liste – genau eines der beiden
@@ -47,7 +47,7 @@ internal sealed class NotesWindow : Window
         SystemBackdrop = new MicaBackdrop();
         ExtendsContentIntoTitleBar = true;
 
-        _saveTimer = DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _saveTimer = DispatcherQueue.CreateTimer();
         _saveTimer.Interval = TimeSpan.FromMilliseconds(500);
         _saveTimer.IsRepeating = false;
         _saveTimer.Tick += (_, _) => Persist();
@@ -449,6 +449,10 @@ internal sealed class NotesWindow : Window
     // MARK: Bausteine
 
     static void Place(Grid g, FrameworkElement e, int column) { Grid.SetColumn(e, column); g.Children.Add(e); }
+
+    /// <summary>Setzt Zeile und Spalte auf <paramref name="index"/> und gibt das Element zurück (für Initialisierer).
+    /// Die Grids hier haben nur Zeilen oder nur Spalten; den anderen Wert begrenzt das Grid auf seine einzige.</summary>
+    static FrameworkElement Place(FrameworkElement e, int index) { Grid.SetRow(e, index); Grid.SetColumn(e, index); return e; }
 
     static StackPanel Labeled(string glyph, string label) => new()
     {
