@@ -59,7 +59,7 @@ internal static class BudsInfo
         StreamSocket? socket = null;
         try
         {
-            var device = await BluetoothDevice.FromIdAsync(deviceId);
+            var device = await Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId);
             using (device)
             {
                 if (device is null) return null;

@@ -57,7 +57,7 @@ public class CoreTests
         var m = CustomPlugins.Read(file, out var error);
         Assert.Null(error);
         CustomPlugins.Install(m!);
-        var (id, plugin) = Assert.Single(CustomPlugins.Installed(), p => p.Plugin.Name == "Hallo Welt");
+        var (id, plugin) = Assert.Single(CustomPlugins.Installed(), p => p.Manifest.Name == "Hallo Welt");
         Assert.Equal("custom:hallo-welt", id);
         Assert.Equal("https://example.org", plugin.Action.Target);
 

@@ -24,6 +24,9 @@ public sealed record RgbMode(
     public bool Has(uint flag) => (Flags & flag) != 0;
 }
 
+/// <summary>Ein Gerät wie <c>RGBController</c> beim Server: Nummer, Typ, Name, Beschreibung, aktiver Modus, Modi und LED-Zahl.</summary>
+public sealed record RgbDevice(int Index, int Type, string Name, string Description, int ActiveMode, List<RgbMode> Modes, int LedCount);
+
 /// <summary>Minimaler OpenRGB-Client: alle Geräte samt Modi lesen und eine einheitliche Farbe setzen.</summary>
 public sealed class OpenRgb : IDisposable
 {
@@ -119,7 +122,7 @@ public sealed class OpenRgb : IDisposable
             return RgbSaved.OnDevice;
         }
 
-        return mode.Has(RgbMode.AutomaticSave) ? RgbSaved.OnDevice : RgbSaved.ByMacro;
+        return mode.Has(RgbMode.AutomaticSave) ? RgbSaved.OnDevice : RgbSaved.OnlyWhileRunning;
     }
 
     /// <summary>Statische Farbe wählen; Modi mit Speicher-Flag haben bei gleichem Namen Vorrang.</summary>

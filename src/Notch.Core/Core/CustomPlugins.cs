@@ -18,10 +18,10 @@ internal static class CustomPlugins
     private static readonly HttpClient s_http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private static readonly string[] s_types = ["open", "powershell", "http"];
 
-    /// <summary>Installierte Plugins als (id, Manifest) — id ist "custom:&lt;Dateiname&gt;".</summary>
-    public static List<(string Id, PluginManifest Plugin)> Installed()
+    /// <summary>Installierte Plugins als (File = id, Manifest) — id ist "custom:&lt;Dateiname&gt;".</summary>
+    public static List<(string File, PluginManifest Manifest)> Installed()
     {
-        var list = new List<(string Id, PluginManifest Plugin)>();
+        var list = new List<(string File, PluginManifest Manifest)>();
         if (!Directory.Exists(s_dir)) return list;
         foreach (var f in Directory.EnumerateFiles(s_dir, "*.json").Order())
         {

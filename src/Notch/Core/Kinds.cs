@@ -13,4 +13,5 @@ public enum Sfx
     Open, Close, Tap, Toggle, Tick, Drop, Send, Success, Receive, Ask, Error, Hello,
     Charge, Unplug, Poke, Shot, Tab, Disconnect, Boop, Stretch, Giggle, Shy, Bonk, Land,
     Hup, Sigh, Click, Whirr, Dizzy, Hic, Listen, Yawn,
+    Ambient, Warning, Copy,
 }

@@ -3,4 +3,4 @@ using Windows.Media.Control;
 
 namespace Notch.Media;
 
-internal enum MediaKind { Unknown, Music, Video }
+internal enum MediaKind { Unknown, Other = Unknown, Music, Video }

@@ -241,9 +241,9 @@ internal sealed class MediaService
 
                 var item = new NowPlaying(
                     Title: title, Artist: artist, Album: album, AppId: app, IsPlaying: playing,
-                    Position: position, Length: length, PositionTakenAt: positionAt, Thumbnail: thumb,
-                    CanGoPrevious: playback?.Controls?.IsPreviousEnabled ?? true,
-                    CanGoNext: playback?.Controls?.IsNextEnabled ?? true,
+                    Position: position, Duration: length, PositionTakenAt: positionAt, Thumbnail: thumb,
+                    CanPrev: playback?.Controls?.IsPreviousEnabled ?? true,
+                    CanNext: playback?.Controls?.IsNextEnabled ?? true,
                     SourceCount: sessions.Count,
                     IsVideo: props.PlaybackType == Windows.Media.MediaPlaybackType.Video);
 

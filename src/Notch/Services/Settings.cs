@@ -81,7 +81,7 @@ public sealed class Settings
     // ni teclas, ni botones).
 
     /// <summary>Las aplicaciones que se ven, en orden. Vacío = las instaladas.</summary>
-    public List<string>? FavoriteTiles { get; set; }
+    public List<string> FavoriteTiles { get; set; } = new();
 
     /// <summary>Interruptor del panel entero.</summary>
     public bool SideBar { get; set; } = true;
@@ -96,13 +96,13 @@ public sealed class Settings
     public string? RgbColor { get; set; }
 
     /// <summary>Los widgets del panel lateral, en orden. Vacío/null = los de serie.</summary>
-    public List<string>? SideBarWidgets { get; set; }
+    public List<string> SideBarWidgets { get; set; } = new();
 
     /// <summary>Perfiles de ratón guardados: nombre → [dpi, rate, speed, scrollLines].</summary>
-    public Dictionary<string, int[]>? MouseProfiles { get; set; }
+    public Dictionary<string, int[]> MouseProfiles { get; set; } = new();
 
     /// <summary>Consejos ya enseñados (los enseña una sola vez cada uno).</summary>
-    public List<string>? TipsShown { get; set; }
+    public List<string> TipsShown { get; set; } = new();
 
     /// <summary>Sincronización del portapapeles entre dispositivos de confianza.
     /// OPTIN: nunca en marcha sola, el gesto es pulsar. Del mismo modo que el Clipper,
@@ -112,7 +112,7 @@ public sealed class Settings
     public Dictionary<string, string>? ClipPeers { get; set; }
 
     /// <summary>Propuestas que se cerraron sin aceptar, con cuántas veces.</summary>
-    public Dictionary<string, int>? SuggestionIgnores { get; set; }
+    public Dictionary<string, int> SuggestionIgnores { get; set; } = new();
 
     /// <summary>Aperturas del panel.</summary>
     public int Opens { get; set; }

@@ -38,6 +38,9 @@ static partial class Sounds
     [DllImport("winmm.dll")] private static extern int waveOutClose(nint h);
     private const uint WHDR_DONE = 0x1;
 
+    /// <summary>Meldet, ob waveOut den Puffer fertig gespielt hat (Done-Flag im Header).</summary>
+    private static unsafe bool IsDone(nint header) => (Volatile.Read(ref ((WAVEHDR*)header)->dwFlags) & WHDR_DONE) != 0;
+
     sealed record Clip(nint Pcm, uint Bytes, WAVEFORMATEX Format, int DurationMs) { public Clip? Soft { get; init; } }
     private static readonly Dictionary<Sfx, Clip> s_clips = [];
     private static readonly Dictionary<Sfx, Clip> s_pro = [];
