@@ -194,7 +194,7 @@ internal static class BudsInfo
 
     // Aus dem Strom die erste ganze Nachricht schneiden;
     // ein angebrochener Rest bleibt zum nächsten Einlesen stehen.
-    private static bool TryTakeFrame(List<byte> buffer, out byte id, out byte[] payload)
+    internal static bool TryTakeFrame(List<byte> buffer, out byte id, out byte[] payload)
     {
         id = 0; payload = [];
         var start = buffer.IndexOf(Som);
@@ -214,7 +214,7 @@ internal static class BudsInfo
 
     // Erweiterte Statusnachricht (0x61): Akkustände L·R in Byte 2–3, Case in Byte 7,
     // Platzcode in Byte 6, Farbcode links und rechts in Byte 14–17.
-    private static BudsDetails? Parse(byte[] p)
+    internal static BudsDetails? Parse(byte[] p)
     {
         int? Level(int i) => p[i] is > 0 and <= 100 ? p[i] : null;
         if (p.Length < 18) return null;
