@@ -27,6 +27,9 @@ public sealed class Settings
     public bool ExplorerMenu { get; set; } = true;
     public bool HideInScreenshots { get; set; } = true;
 
+    /// <summary>Ein angepinntes Fenster ist gerade per Mausrad durchsichtig (Zustand von WindowPins, nicht gespeichert).</summary>
+    [JsonIgnore] public bool TintPinned => Notch.Shell.WindowPins.Tinted;
+
     // Weather. Location is remembered after the first fix so the pill does not
     // ask the OS (and Windows does not re-prompt) on every expand.
     public double? WeatherLat { get; set; }
