@@ -102,14 +102,13 @@ internal static class Win32
     public const long WS_EX_TOPMOST = 0x8, WS_EX_TRANSPARENT = 0x20, WS_EX_TOOLWINDOW = 0x80,
                       WS_EX_LAYERED = 0x80000, WS_EX_NOACTIVATE = 0x8000000;
     public static readonly nint HWND_TOPMOST = -1, HWND_NOTOPMOST = -2;
-    public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10,
-                      SWP_FRAMECHANGED = 0x20, SWP_SHOWWINDOW = 0x40;
+    public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOACTIVATE = 0x10, SWP_FRAMECHANGED = 0x20;
     public const int SW_HIDE = 0, SW_SHOWNOACTIVATE = 4, SW_RESTORE = 9;
     public const uint LWA_ALPHA = 0x2;
     public const uint GA_ROOT = 2;
 
     public const int WH_MOUSE_LL = 14;
-    public const int WM_QUIT = 0x12, WM_MOUSEMOVE = 0x200, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202,
+    public const int WM_MOUSEMOVE = 0x200, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202,
                      WM_RBUTTONDOWN = 0x204, WM_RBUTTONUP = 0x205, WM_MOUSEWHEEL = 0x20A;
     public const int VK_LBUTTON = 0x01, VK_TAB = 0x09, VK_CONTROL = 0x11, VK_MENU = 0x12;
 
@@ -168,9 +167,7 @@ internal static class Win32
     [DllImport(User, EntryPoint = "SetWindowLongPtrW")] public static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
     [DllImport(User, SetLastError = true)] public static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport(User)] public static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
-    [DllImport(User)] public static extern bool GetLayeredWindowAttributes(nint hwnd, out uint key, out byte alpha, out uint flags);
     [DllImport(User, SetLastError = true)] public static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
-    [DllImport(User)] public static extern uint GetDpiForWindow(nint hwnd);
 
     /// <summary>Holt ein Fenster wirklich nach vorn – auch wenn Windows das fremden Prozessen sonst verwehrt
     /// (Eingabe kurz an den Thread des aktuellen Vordergrunds koppeln).</summary>
@@ -211,7 +208,6 @@ internal static class Win32
     [DllImport(User)] public static extern short GetAsyncKeyState(int key);
     [DllImport(User)] public static extern bool GetCursorPos(out POINT p);
     [DllImport(User, SetLastError = true)] public static extern uint SendInput(uint count, INPUT[] inputs, int size);
-    [DllImport(User, CharSet = CharSet.Unicode)] public static extern short VkKeyScan(char c);
 
     [DllImport(User, SetLastError = true)] public static extern nint SetWindowsHookEx(int id, HookProc proc, nint module, uint thread);
     [DllImport(User)] public static extern bool UnhookWindowsHookEx(nint hook);

@@ -22,6 +22,9 @@ internal sealed class DownloadMonitor
     const int WindowMs = 3000;                       // Tempo über die letzten drei Sekunden
     static readonly TimeSpan s_stale = TimeSpan.FromMinutes(10);   // so lange unverändert: abgebrochen
 
+    /// <summary>Ist das die Teildatei eines laufenden Browser-Downloads?</summary>
+    internal static bool IsPartial(string path) => s_partial.ContainsKey(Path.GetExtension(path));
+
     /// <summary>Die laufenden Downloads, nach jeder Messung.</summary>
     public event Action<IReadOnlyList<DownloadInfo>>? Changed;
 
@@ -61,7 +64,7 @@ internal sealed class DownloadMonitor
 
     void Wake(string path)
     {
-        if (_running || !s_partial.ContainsKey(Path.GetExtension(path))) return;
+        if (_running || !IsPartial(path)) return;
         _ui.TryEnqueue(() => { if (!_running) { _running = true; _timer.Start(); } });
     }
 
