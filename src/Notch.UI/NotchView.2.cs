@@ -21,7 +21,6 @@ using Notch.Graph;
 using Notch.OS;
 using Notch.Shell;
 using Notch.Plugins;
-using Notch.Voice.Assistant;
 using Notch.Voice.Input;
 using Notch.Transfer;
 using Notch.Contracts;

@@ -19,7 +19,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.System;
 using Windows.UI;
 using System.Diagnostics;
 using System.Linq;
@@ -246,7 +245,7 @@ public sealed partial class NotchView : UserControl
     // Meldungen / Ruhe
     // ──────────────────────────────────────────────────────────────
 
-    private void Quiet(int ms) { _quietUntil = Math.Max(_quietUntil, Environment.TickCount64 + ms); }
+    private void Quiet(int ms = 10000) { _quietUntil = Math.Max(_quietUntil, Environment.TickCount64 + ms); }
 
     private bool IsQuiet => Environment.TickCount64 < _quietUntil;
 
@@ -277,7 +276,7 @@ public sealed partial class NotchView : UserControl
         });
     }
 
-    private void Toast(string title, string sub, Mood mood, int ms)
+    private void Toast(string title, string sub, Mood mood = Mood.Idle, int ms = 2400)
     {
         if (ModalOpen && !_chatTurn) { Log.Info("Meldung zurückgehalten (offene Frage): " + title); return; }
         // Im Chat hat jede Meldung ihr Ziel: die Freunde-Blase. Kein Aufploppen.
@@ -288,8 +287,8 @@ public sealed partial class NotchView : UserControl
         _dismissTimer.Start();
     }
 
-    private void ShowActivity(string title, string sub, float height, Mood mood,
-        (string, Action)? primary, (string, Action)? secondary,
+    private void ShowActivity(string title, string sub, float height = 72, Mood mood = Mood.Idle,
+        (string, Action)? primary = null, (string, Action)? secondary = null,
         bool progress = false, bool enrollment = false, bool speech = false,
         double lead = 0, bool hideMochi = false, IReadOnlyList<(string, Action)>? extra = null)
     {

@@ -20,6 +20,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Path = System.IO.Path;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace Notch.UI;
 

@@ -20,7 +20,7 @@ namespace Notch.UI
                 return;                                 // einrichtung bleibt offen
             if (s != NotchState.Expanded && _quickEditing) EndQuickEdit(false);
             if (s != NotchState.Expanded && _chatEditing)  EndChatEdit(false);
-            if (s != NotchState.Drop && _ringKind != ConvertRing.None) HideConvertRing();
+            if (s != NotchState.Drop && _ringKind != ConvertKind.None) HideConvertRing();
             var oldState = _state;
             // Die kurzen Statusmimiken nach dem Verlassen der Aktivität nicht
             // festhängen lassen: hier geht die Mimik zu Idle.
@@ -288,7 +288,7 @@ namespace Notch.UI
         }
 
         /// <summary>Prüft gegen die aktuelle Form, also auch beim Kompakt-Hover über dem Notch.</summary>
-        private bool IsPointerInside(float margin)
+        private bool IsPointerInside(float margin = 6f)
         {
             var (sx, sy) = _mouse.Position;
             var (x, y) = _win.ScreenToLocal(sx, sy);
@@ -481,7 +481,7 @@ namespace Notch.UI
             UpdateMeterTimer();
         }
 
-        private void ShowPage(Page p, bool animate)
+        private void ShowPage(Page p, bool animate = true)
         {
             UIElement on = p switch
             {

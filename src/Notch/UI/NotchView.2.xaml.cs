@@ -312,7 +312,7 @@ public sealed partial class NotchView
                 var r = ActivityText.TransformToVisual(Activity)
                     .TransformBounds(new Windows.Foundation.Rect(0, 0,
                         ActivityText.ActualWidth, ActivityText.ActualHeight));
-                float mochiLeft = _blobCenter.X - (Cx - _target.w / 2f) + 64 * _blobScale / 2f;
+                float mochiLeft = _blobCenter.X - (Cx - _target.W / 2f) + 64 * _blobScale / 2f;
                 bool clear = r.Left >= mochiLeft + 6 && r.Right <= Activity.ActualWidth - 12
                           && r.Top >= 4 && r.Bottom <= Activity.ActualHeight - 4;
                 Notch.Core.Log.Info($"Tipp {tip.Item1}: Text {r.Left:0}–{r.Right:0} × {r.Top:0}–{r.Bottom:0}, Mochi bis {mochiLeft:0}, Fläche {Activity.ActualWidth:0}×{Activity.ActualHeight:0} → {(clear ? "frei" : "VERDECKT")}");

@@ -423,7 +423,7 @@ chrome.tabs.query({ active: true, currentWindow: true }, (tabs) => {
         Log.Info("Mikro: " + (!muted ? "stumm" : "an"));
         Sounds.Play(Sfx.Toggle);
         RenderToggles();
-        if (_state == Mood.Idle) Toast(!muted ? "Mikro stumm" : "Mikro an", !muted ? "Niemand hört dich – Strg+Alt+K schaltet zurück." : "Du bist wieder zu hören.", !muted ? Mood.Idle : Mood.Curious, 1800);
+        if (_state == NotchState.Compact) Toast(!muted ? "Mikro stumm" : "Mikro an", !muted ? "Niemand hört dich – Strg+Alt+K schaltet zurück." : "Du bist wieder zu hören.", !muted ? Mood.Idle : Mood.Curious, 1800);
     }
 
     void TogglePin()

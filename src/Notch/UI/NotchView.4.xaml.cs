@@ -71,7 +71,7 @@ public sealed partial class NotchView : UserControl
                                                    : new SolidColorBrush(Windows.UI.Color.FromArgb(255, 245, 245, 247));
         CompactBatteryPercent.Visibility = Visibility.Visible;
         RenderBattery();
-        Go(NotchState.Compact, animate: false);
+        Go(NotchState.Compact, immediate: true);
         if (plugged) _ui.TryEnqueue(DispatcherQueuePriority.Low, async () => { await Task.Delay(260); if (gen == _chargePulseGen && !_fullscreen) _blob.PlugIn(); });
         _ui.TryEnqueue(DispatcherQueuePriority.Low, async () =>
         {
@@ -86,7 +86,7 @@ public sealed partial class NotchView : UserControl
         _chargePulse = false;
         CompactBatteryPercent.Visibility = Visibility.Collapsed;
         RenderBattery();
-        if (_state == NotchState.Compact) Go(NotchState.Compact, animate: false); // neu messen
+        if (_state == NotchState.Compact) Go(NotchState.Compact, immediate: true); // neu messen
     }
 
     private void RenderBattery()
@@ -131,9 +131,9 @@ public sealed partial class NotchView : UserControl
         _lastScreenshot = path;
         ShotFlash();
         if (target != null)
-            ShowActivity("Screenshot", "An " + target.Alias + " senden?", Mood.Ask, ("Senden", () => { EndActivity(); SendTo(target.Fingerprint, [file]); }), ("Ablage", () => { AddToShelf(file.Path, file.Name); EndActivity(); }), height: 54);
+            ShowActivity("Screenshot", "An " + target.Alias + " senden?", 54, Mood.Ask, ("Senden", () => { EndActivity(); SendTo(target.Fingerprint, [file]); }), ("Ablage", () => { AddToShelf(file.Path, file.Name); EndActivity(); }));
         else
-            ShowActivity("Screenshot", "In die Ablage legen?", Mood.Ask, ("Ablegen", () => { AddToShelf(file.Path, file.Name); _blob.Gulp(); Sounds.Play(Sfx.Drop); EndActivity(); }), ("Nein", EndActivity), height: 54);
+            ShowActivity("Screenshot", "In die Ablage legen?", 54, Mood.Ask, ("Ablegen", () => { AddToShelf(file.Path, file.Name); _blob.Gulp(); Sounds.Play(Sfx.Drop); EndActivity(); }), ("Nein", EndActivity));
         ShowThumb(path);
         _dismissTimer.Interval = TimeSpan.FromSeconds(7);
         _dismissTimer.Start();
@@ -162,7 +162,7 @@ public sealed partial class NotchView : UserControl
         if (firstRun)
         {
             Sounds.Play(Sfx.Hello);
-            ShowActivity("Hallo, ich bin Mochi!", "Ich wohne jetzt hier oben – zieh Dateien auf mich.", Mood.Happy);
+            ShowActivity("Hallo, ich bin Mochi!", "Ich wohne jetzt hier oben – zieh Dateien auf mich.", mood: Mood.Happy);
             _blob.Wave();
             _dismissTimer.Interval = TimeSpan.FromSeconds(5);
             _dismissTimer.Start();

@@ -22,8 +22,8 @@ public sealed partial class NotchView
 
     static string ToolsDir => Path.Combine(Notch.Core.Log.Dir, "tools");
 
-    void LinkActivity(string title, string sub, float height, Mood mood, (string, Action)? primary,
-        (string, Action)? secondary, bool progress = false, IReadOnlyList<(string, Action)>? extra = null)
+    void LinkActivity(string title, string sub, float height, Mood mood, (string, Action)? primary = null,
+        (string, Action)? secondary = null, bool progress = false, IReadOnlyList<(string, Action)>? extra = null)
     {
         ShowActivity(title, sub, height, mood, primary, secondary, progress, false, false, 0d, false, extra);
         _linkHoldMs = (progress || (primary == null && secondary == null && extra == null)) ? -1 : 9000;

@@ -379,23 +379,6 @@ namespace Notch.UI
             _ => now.Hour < 11 ? "Schön, dass du da bist." : "Ich hab auf dich gewartet.",
         };
 
-        // MARK: First name (locally)
-
-        async Task LoadFirstNameAsync()
-        {
-            try
-            {
-                var users = await Windows.System.User.FindAllAsync();
-                if (users.Count == 0) return;
-                var name = await users[0].GetPropertyAsync(Windows.System.KnownUserProperties.FirstName) as string;
-                name = (name ?? "").Trim();
-                if (name.Length == 0) return;
-                _mem.FirstName = name.Split(',')[0].Split(' ')[0].Trim();
-                _mem.Save();
-            }
-            catch { }
-        }
-
         // MARK: 2FA
 
         bool OfferOtp(LoginContext ctx)
@@ -490,15 +473,16 @@ namespace Notch.UI
             if (soft.BitmapPixelFormat != Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8)
                 soft = Windows.Graphics.Imaging.SoftwareBitmap.Convert(soft, Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8);
             // Upscale small images. ZXing struggles with code modules narrower than about two pixels.
+            // Große Kamerafotos auf höchstens 1600 px verkleinern.
             var max = Math.Max(soft.PixelWidth, soft.PixelHeight);
-            if (max < 800)
+            if (max < 800 || max > 1600)
             {
-                var scale = Math.Ceiling(800.0 / max);
+                var scale = max < 800 ? Math.Ceiling(800.0 / max) : 1600.0 / max;
                 var t = new Windows.Graphics.Imaging.BitmapTransform
                 {
                     ScaledWidth = (uint)(soft.PixelWidth * scale),
                     ScaledHeight = (uint)(soft.PixelHeight * scale),
-                    InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode.NearestNeighbor,
+                    InterpolationMode = max < 800 ? Windows.Graphics.Imaging.BitmapInterpolationMode.NearestNeighbor : Windows.Graphics.Imaging.BitmapInterpolationMode.Fant,
                 };
                 soft = await decoder.GetSoftwareBitmapAsync(
                     Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,

@@ -103,7 +103,7 @@ public sealed partial class NotchView
         {
             foreach (var user in await Windows.System.User.FindAllAsync())
             {
-                var first = await user.GetPropertyAsync(Windows.System.KnownUserProperties.FirstName) as string;
+                var first = (await user.GetPropertyAsync(Windows.System.KnownUserProperties.FirstName) as string)?.Trim();
                 if (!string.IsNullOrEmpty(first))
                 {
                     _mem.FirstName = first;

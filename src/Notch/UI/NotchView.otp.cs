@@ -56,27 +56,4 @@ public sealed partial class NotchView
             ReportOtpImport(null, status, "Einlesen hat nicht geklappt.");
         }
     }
-
-    // QR-Code aus einem Bildstream lesen (auf höchstens 1600 px verkleinert, ZXing im Prozess).
-    static async Task<string?> DecodeQrAsync(IRandomAccessStream stream)
-    {
-        var decoder = await BitmapDecoder.CreateAsync(stream);
-        var scale = Math.Min(1d, 1600d / Math.Max(decoder.OrientedPixelWidth, decoder.OrientedPixelHeight));
-        var transform = new BitmapTransform
-        {
-            ScaledWidth = (uint)(decoder.OrientedPixelWidth * scale),
-            ScaledHeight = (uint)(decoder.OrientedPixelHeight * scale),
-            InterpolationMode = BitmapInterpolationMode.Fant
-        };
-        var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, transform,
-            ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
-        var reader = new BarcodeReaderGeneric
-        {
-            AutoRotate = true,
-            Options = { TryHarder = true, PossibleFormats = new List<BarcodeFormat> { BarcodeFormat.QR_CODE } }
-        };
-        var source = new RGBLuminanceSource(pixels.DetachPixelData(), (int)transform.ScaledWidth, (int)transform.ScaledHeight,
-            RGBLuminanceSource.BitmapFormat.BGRA32);
-        return await Task.Run(() => reader.Decode(source)?.Text);
-    }
 }

@@ -284,7 +284,7 @@ public sealed partial class NotchView : UserControl
     [GeneratedRegex(@"^\s*(?:merk\s+dir|notier\w*|notiz|schreib\s+(?:dir\s+)?auf)\s*:?\s*", RegexOptions.IgnoreCase)]
     private static partial Regex ExplicitNoteRx();
 
-    private Task ProcessTextAsync(string text, bool chat)
+    private Task ProcessTextAsync(string text, bool chat = false)
     {
         var intent = IsWeatherFollowUp(text)
             ? new Intent(IntentKind.Weather, text, null, null, 0, null)

@@ -35,8 +35,8 @@ public sealed partial class NotchView : UserControl
     private readonly List<byte[]> _chatPending = new();
     private readonly ClipHistory _clips = new();
     private int _clipsShown = 60;
-    private readonly List<(INotchPlugin, Button)> _tiles = new();
-    private readonly Dictionary<string, (string, int?, DeviceShape)> _btConnected = new();
+    private readonly List<(INotchPlugin Plugin, Button)> _tiles = new();
+    private readonly Dictionary<string, (string Name, int? Battery, DeviceShape Shape)> _btConnected = new();
     private readonly DeviceIcons _icons = new();
     private readonly Dictionary<string, BudsDetails> _budsDetails = new();
     private IReadOnlyList<DownloadInfo> _dl = Array.Empty<DownloadInfo>();
@@ -62,7 +62,7 @@ public sealed partial class NotchView : UserControl
     private readonly float[] _bars = new float[4];
     private readonly float[] _shown = new float[4];
     private readonly List<ShelfFile> _shelf = new();
-    private readonly Dictionary<string, (Button, Rectangle, TextBlock)> _targetViews = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (Button root, Rectangle bar, TextBlock right)> _targetViews = new(StringComparer.OrdinalIgnoreCase);
     private System.Numerics.Vector3 _shapeSize = new(186, 30, 11);
     private double _downY = 999;
     private float _peak = 0.1f;

@@ -39,9 +39,9 @@ public sealed partial class NotchView : UserControl
             foreach (Page p in new[] { Page.Start, Page.Stash, Page.Chat, Page.Notes, Page.Dashboard, Page.Music })
             {
                 _page = p;
-                if (_state != NotchState.Expanded) Go(NotchState.Expanded, animated: false);
+                if (_state != NotchState.Expanded) Go(NotchState.Expanded, immediate: true);
                 else ShowPage(p, animate: false);
-                PlaceBlobForState(animate: false);
+                PlaceBlobForState(immediate: true);
                 Log.Info($"Ansicht: Seite {p}");
                 await Task.Delay(2500);
             }
@@ -345,7 +345,7 @@ public sealed partial class NotchView : UserControl
         if (_sleeping) Wake();
         _page = Page.Notes;
         if (_state != NotchState.Expanded) Go(NotchState.Expanded); else ShowPage(Page.Notes, animate: true);
-        PlaceBlobForState(animate: false);
+        PlaceBlobForState(immediate: true);
         SelectQuick(null);
         BeginQuickEdit();
         Sounds.Play(Sfx.Open);

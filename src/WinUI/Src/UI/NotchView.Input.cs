@@ -251,6 +251,23 @@ public sealed partial class NotchView
         public Slider Slider = null!;
         public bool Muted;
         public Button Mute = null!;
+
+        public void OnSliderChanged(object sender, RangeBaseValueChangedEventArgs e) =>
+            AudioMixer.SetAppVolume(App.Pid, (float)(e.NewValue / 100));
+
+        public void OnMuteClicked(object sender, RoutedEventArgs e)
+        {
+            Muted = !Muted;
+            AudioMixer.SetAppMute(App.Pid, Muted);
+            Sounds.Play(Sfx.Tick);
+            UpdateMuteGlyph();
+        }
+
+        public void UpdateMuteGlyph()
+        {
+            Mute.Content = Muted ? "\uE74F" : "\uE767";
+            AutomationProperties.SetName(Mute, (Muted ? "Ton an: " : "Stumm: ") + App.Name);
+        }
     }
 
     // ─────────────────────────────────────────────────────────

@@ -7,6 +7,7 @@ using Microsoft.UI.Dispatching;
 using Windows.UI;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = System.IO.Path;
 using Windows.Foundation;
 
 namespace Notch.UI;
@@ -234,7 +235,7 @@ public sealed partial class NotchView
                 return open.Count == 0 ? $"Auf der {list} steht gerade nichts." : $"Auf der {list}: {Join(open)}.";
             case "liste_senden":
                 if (_mem.ListItems(list).Count == 0) return $"Die {list} ist leer.";
-                var named = SendNoteToPhone(_mem.ListText(list, raw: false));
+                var named = SendNoteToPhone(_mem.ListText(list, withChecks: false));
                 return named is null ? "Ich finde gerade kein Handy im WLAN." : $"Ich schicke die {list} an {named}.";
             case "notiz_speichern":
                 var t = arg("text");
