@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Downloads = Notch.Core.Downloads;
 using Notch.Contracts;
 using Notch.Core;
 using Notch.Native;

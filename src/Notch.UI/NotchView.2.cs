@@ -11,17 +11,9 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
-using ZXing.Windows.Compatibility;
-using Notch.Runtime;
 using Notch.Native;
 using Notch.Media;
-using Notch.Net;
-using Notch.Gpu;
-using Notch.Graph;
-using Notch.OS;
 using Notch.Shell;
-using Notch.Plugins;
-using Notch.Voice.Input;
 using Notch.Transfer;
 using Notch.Contracts;
 

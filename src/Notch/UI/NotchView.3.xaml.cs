@@ -13,7 +13,6 @@ using Notch.Shell;
 using WinRT.Interop;
 using Application = Microsoft.UI.Xaml.Application;
 using WinKeyboard = Notch.Shell.Keyboard;
-using Cfg = Notch.Core.Config;
 using Point = Windows.Foundation.Point;
 using IoFile = System.IO.File;
 

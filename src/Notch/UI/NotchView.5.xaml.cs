@@ -11,7 +11,6 @@ using Notch.Core;
 using Notch.Media;
 using Notch.Shell;
 using Notch.Transfer;
-using Notch.Voice.Instruments.Browser;
 using System.Collections.Generic;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;

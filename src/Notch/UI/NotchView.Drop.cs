@@ -10,7 +10,6 @@ using Notch.Shell;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Cfg = Notch.Core.Config;
 using Point = Windows.Foundation.Point;
 using IoFile = System.IO.File;
 

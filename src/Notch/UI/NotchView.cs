@@ -21,7 +21,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
-using Notch.Agent;
 using Notch.Core;
 using Notch.Native;
 using Notch.Shell;

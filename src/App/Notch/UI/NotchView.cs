@@ -14,7 +14,6 @@ using Notch.Shell;
 using Notch.Transfer;
 using System.Text.Json.Nodes;
 using Path = System.IO.Path;
-using Web = Notch.Web;
 
 namespace Notch.UI;
 

@@ -9,7 +9,6 @@ using Notch.Contracts;
 using Notch.Core;
 using Notch.Media;
 using Notch.Shell;
-using Notch.UI.Controls;
 
 namespace Notch.UI;
 
