@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Notch.Core;
 using Microsoft.UI.Xaml;
@@ -108,7 +109,7 @@ public sealed partial class NotchView : UserControl
 
     private struct FILETIME64
     {
-        public long Value;
+        public uint Lo, Hi;
     }
 
     private struct LASTINPUTINFO
@@ -120,7 +121,7 @@ public sealed partial class NotchView : UserControl
     private struct MEMORYSTATUSEX
     {
         public uint dwLength;
-        public uint dwMemoryLoad;
+        public uint Mem;   // belegter Arbeitsspeicher in Prozent
         public ulong total;
         public ulong avail;
         public ulong totalPage;
@@ -129,4 +130,35 @@ public sealed partial class NotchView : UserControl
         public ulong availVirtual;
         public ulong availExtended;
     }
+
+    // Win32-Aufrufe, die die Ansicht direkt benutzt (Seitenleiste, Wachbleiben, Farbpipette, Tests).
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetSystemTimes(out FILETIME64 idle, out FILETIME64 kernel, out FILETIME64 user);
+
+    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "GlobalMemoryStatusEx")]
+    private static extern bool GlobalMemoryStatusExNative(ref MEMORYSTATUSEX status);
+
+    private static bool GlobalMemoryStatusEx(out MEMORYSTATUSEX status)
+    {
+        status = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
+        return GlobalMemoryStatusExNative(ref status);
+    }
+
+    [DllImport("user32.dll")]
+    private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
+
+    [DllImport("kernel32.dll")]
+    private static extern uint SetThreadExecutionState(uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern nint GetDC(nint hwnd);
+
+    [DllImport("gdi32.dll")]
+    private static extern uint GetPixel(nint hdc, int x, int y);
+
+    [DllImport("user32.dll")]
+    private static extern int ReleaseDC(nint hwnd, nint hdc);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint FindWindow(string? className, string windowName);
 }

@@ -464,9 +464,7 @@ public sealed partial class NotchView
                     return;
                 }
 
-                Windows.Storage.Streams.IRandomAccessStream thumb = await Notch.Ext.ThumbPreview.GetAsync(
-                    path, show => { try { target.DispatcherQueue.TryEnqueue(() => target.Source = show); } catch { } });
-                target.Source = await Notch.Ext.ThumbPreview.ToSourceAsync(thumb);
+                await LoadThumbnailAsync(false, path, target);
                 return;
             }
 
@@ -484,7 +482,7 @@ public sealed partial class NotchView
                         if (dateien + ordner > 20000) { break; }
                     }
                     return $"{dateien + ordner}{(dateien + ordner >= 20000 ? "+" : "")} Elemente\n"
-                        + ShelfDrop.FormatSize(bytes) + (dateien > 0 && ordner > 0 ? $"\n{dateien} Dateien · {ordner} Ordner" : "");
+                        + ShelfFile.Format(bytes) + (dateien > 0 && ordner > 0 ? $"\n{dateien} Dateien · {ordner} Ordner" : "");
                 }
                 catch { return null; }
             });
@@ -506,11 +504,7 @@ public sealed partial class NotchView
                 });
             }
 
-            Windows.Storage.Streams.IRandomAccessStream thumb_ = await Notch.Ext.ThumbPreview.GetAsync(path);
-            if (thumb_ is not null)
-            {
-                target.Source = await Notch.Ext.ThumbPreview.ToSourceAsync(thumb_);
-            }
+            await LoadThumbnailAsync(true, path, target);
         }
         catch { }
     }

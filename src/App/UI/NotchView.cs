@@ -572,7 +572,7 @@ namespace Notch.UI
             _np = np;
             RenderMusic(); RenderBattery(); RenderCompact();
             if (np?.Thumbnail == null) return;
-            var accent = await ArtColors.AccentAsync(np.Thumbnail);
+            var accent = await MediaService.AccentFromThumbnailAsync(np.Thumbnail);
             if (_np != np) return;                         // inzwischen weitergeschaltet
             if (accent.HasValue) SetAccent(accent.Value);
         }

@@ -55,7 +55,8 @@ public sealed partial class NotchView
         if (_clips.Items.FirstOrDefault() is not { } clip) { Toast("Kein Bild", "Mach zuerst einen Ausschnitt mit Win+Umschalt+S oder kopiere ein Bild.", Mood.Idle); return; }
         try
         {
-            var path = await ImageConvert.CopyAsPngAsync(clip.Path);
+            var path = await FileConvert.ConvertAsync(clip.Path, "png", null);
+            if (!await ClipboardWatcher.SetImageAsync(path)) throw new IOException("Zwischenablage belegt");
             Log.Info($"PNG in Zwischenablage: {path}");
             Sounds.Play(Sfx.Copy);
             Toast("Als PNG kopiert", Truncate(Path.GetFileName(path), 40));

@@ -361,7 +361,7 @@ public sealed partial class NotchView
             {
                 var power = _power.Current;
                 int pct = (int)power.Percent;
-                string sub = power.Charging ? t["battery.charging"] : t["battery.time", $"{power.Percent:0}%", power.RemainingMinutes ?? 0];
+                string sub = power.Charging ? "lädt" : "Akkubetrieb";
                 bat.text.Text = $"{pct}% · {sub}";
                 bat.bar!.Value = pct;
             }

@@ -231,6 +231,9 @@ public sealed partial class NotchView : UserControl
         return button;
     }
 
+    // Eine Animation der Vorführliste: Gruppe, Name, Auslöser, Dauer, was sie abspielt, ob sie in der kleinen Notch läuft.
+    private sealed record AnimationDemo(string Group, string Name, string Trigger, int Ms, Action Play, bool Compact);
+
     private AnimationDemo[] AnimationCatalog() => new AnimationDemo[]
     {
         new("Lautstärke", "Ohren zuhalten", "Lautstärke ganz aufgedreht", 1700, _blob.CoverEars, false),
