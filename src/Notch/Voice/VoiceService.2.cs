@@ -15,6 +15,6 @@ public enum IntentKind
     Screenshot = SendScreenshot, Send = SendShelf, Clipboard = SendClipboard, TimerControl = CancelTimer,
     ColorPick = ColorPicker, Organize = SortFolder, UndoOrganize = UndoSort, OpenUrl = OpenTwitch, Recall = OpenNotes,
     SpotifyPlay = Spotify, Calc = Calculate, SendList = ListSend, ReadNotes = NoteRead, AskAi = Question,
-    // ProcessTextAsync: die drei Windows-Aktionen für RunWindowsActionAsync; ab Weather führt ein Werkzeug die Absicht aus
-    LaunchApp = OpenTwitch, SystemAction = SortFolder, OpenSettings = UndoSort, FirstSkill = Weather,
+    // ab Weather führt ein Werkzeug die Absicht aus
+    FirstSkill = Weather,
 }

@@ -294,7 +294,7 @@ public sealed partial class NotchView : UserControl
             StartColorPicker();
             return Task.CompletedTask;
         }
-        if (intent.Kind is IntentKind.OpenSettings or IntentKind.LaunchApp or IntentKind.SystemAction)
+        if (intent.Kind is IntentKind.OpenTwitch or IntentKind.SortFolder or IntentKind.UndoSort)
         {
             if (chat) ChatSay("Mach ich – schau kurz oben in die Notch.");
             RunWindowsActionAsync(intent);
