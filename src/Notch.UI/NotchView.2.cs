@@ -157,7 +157,7 @@ public sealed partial class NotchView : UserControl
             EndActivity(); await Task.Delay(600);
             foreach (var gone in _vault.Otp.ToList()) _vault.RemoveOtp(gone.Id);   // Einmalcodes wieder aus dem Tresor nehmen
             // QR-Code erzeugen (ZXing) und ihn mit der eingebauten Erkennung zurücklesen
-            var qrm = new ZXing.QrCode.QRCodeWriter().encode("otpauth://totp/Notch%20Testseite:test%40notch.local?secret=JBFHX9CSUMMI2IFV", ZXing.BarcodeFormat.QR_CODE, 300, 300);
+            var qrm = new ZXing.QrCode.QRCodeWriter().encode("otpauth://totp/Notch%20Testseite:test%40notch.local?secret=JBSWY3DPEHPK3PXP", ZXing.BarcodeFormat.QR_CODE, 300, 300);
             var qrpx = new byte[qrm.Width * qrm.Height * 4];
             for (int yy = 0; yy < qrm.Height; yy++) for (int xx = 0; xx < qrm.Width; xx++)
             {
@@ -170,7 +170,7 @@ public sealed partial class NotchView : UserControl
                 qrEnc.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Ignore, (uint)qrm.Width, (uint)qrm.Height, 96, 96, qrpx);
                 await qrEnc.FlushAsync(); qrImg.Seek(0);
                 var qrGot = await DecodeQrAsync(qrImg);
-                Check(qrGot == "otpauth://totp/Notch%20Testseite:test%40notch.local?secret=JBFHX9CSUMMI2IFV" &&
+                Check(qrGot == "otpauth://totp/Notch%20Testseite:test%40notch.local?secret=JBSWY3DPEHPK3PXP" &&
                       Totp.Parse(qrGot!, "") is [{ Issuer: "Notch Testseite" }], "Authenticator: QR-Code wird gelesen", qrGot ?? "nichts erkannt");
             }
 

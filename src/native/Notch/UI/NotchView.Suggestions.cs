@@ -57,7 +57,7 @@ public sealed partial class NotchView
     private void OnClipboard(ClipKind kind, string[] data)
     {
         var phone = Phone;
-        if (kind == ClipKind.Url)
+        if (kind == ClipKind.Link)
         {
             var url = data[0];
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return;
