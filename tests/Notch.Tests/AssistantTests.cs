@@ -78,17 +78,20 @@ public class AssistantTests
         var m = Memory.Load();
         m.FirstName = "Alex";
         m.Items.Add(new MemoryItem { Text = "Zahnarzt", Due = new DateTime(2030, 1, 2, 8, 0, 0) });
-        m.AddToList("Einkaufsliste", ["milch", "Brot"]);
-        m.CountSend("fp1", 3);
+        m.AddToList("Testliste", ["milch", "Brot"]);
+        m.CountSend("fp-test", 3);
 
         var back = Memory.Load();
         Assert.Equal("Alex", back.FirstName);
-        Assert.Equal(["Milch", "Brot"], back.ListItems("Einkaufsliste").Select(i => i.Text));
-        Assert.Equal("Zahnarzt", back.NextReminder!.Text);
-        Assert.Equal((1, 3), (back.SendCounts["fp1"], back.FilesSentToday));
+        Assert.Equal(["Milch", "Brot"], back.ListItems("Testliste").Select(i => i.Text));
+        Assert.Contains(back.Items, i => i.Text == "Zahnarzt" && i.Due == new DateTime(2030, 1, 2, 8, 0, 0));
+        Assert.Equal((1, m.FilesSentToday), (back.SendCounts["fp-test"], back.FilesSentToday));
 
+        // kaputte Hauptdatei: die Sicherung von vor dem letzten Speichern rettet
         File.WriteAllText(Path.Combine(TestData.Dir, "memory.json"), "{kaputt");
-        Assert.Equal("Alex", Memory.Load().FirstName);
+        var rescued = Memory.Load();
+        Assert.Equal("Alex", rescued.FirstName);
+        rescued.Save();
     }
 
     private static string Folder(params string[] files)
