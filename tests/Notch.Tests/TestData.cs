@@ -1,4 +1,8 @@
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// Die Tests teilen Datenordner, Ports und HOME: nacheinander laufen lassen.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Notch.Tests;
 
