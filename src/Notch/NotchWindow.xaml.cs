@@ -100,7 +100,7 @@ public sealed partial class NotchView : UserControl
                 Toast("Gesendet an " + name,
                     (job.Files.Count == 1 ? Path.GetFileName(job.Files[0].Name) : $"{job.Files.Count} Dateien") + " · " + ShelfFile.Format(job.TotalBytes),
                     Mood.Happy, 2600);
-                _ = Later(320, _blob.Helped);
+                Later(320, _blob.Helped);
                 break;
             case SendStage.Declined:
                 Sounds.Play(Sfx.Error);

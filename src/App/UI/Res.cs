@@ -141,7 +141,7 @@ internal sealed class SettingsWindow : Window
         Margin = new Thickness(1, 24, 0, 6),
     };
 
-    public static Border Card(string glyph, string title, string? description, FrameworkElement? control)
+    public static Border Card(string glyph, string title, string? description, FrameworkElement? control = null)
     {
         Grid grid = new() { ColumnSpacing = 16, MinHeight = 44 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -139,7 +139,7 @@ public sealed partial class NotchView
                 "Du sprichst ein paar kurze Sätze. Danach reagiert Mochi nur auf dich. Alles bleibt auf diesem Gerät.",
                 SettingsWindow.Action(enrolled ? "Neu einlernen" : "Starten",
                     () => { StartEnroll(); _settingsWindow?.Refresh(); },
-                    enabled: _voice != null && !_enrolling, prominent: !enrolled)),
+                    enabled: _voice != null && !_enrolling, accent: !enrolled)),
             SettingsWindow.Card("\uE720", "Auf „Mochi“ hören",
                 enrolled ? "Das Mikrofon wartet auf „Mochi“ und erkennt nur deine Stimme." : "Bring Mochi zuerst deine Stimme bei.",
                 SettingsWindow.Toggle(_voice?.Profile.Enabled ?? false, on => {

@@ -162,7 +162,7 @@ public sealed partial class NotchView : UserControl
         _askTcs = completion;
         _actionQuestion = completion;
         _showingActionQuestion = true;
-        try { ShowActivity(text, sub, density: 238, mood: Mood.Ask, action: (yes, () => completion.TrySetResult(true)), cancel: ("Abbrechen", () => completion.TrySetResult(false)), keyboard: true); }
+        try { ShowActivity(text, sub, 238, Mood.Ask, (yes, () => completion.TrySetResult(true)), ("Abbrechen", () => completion.TrySetResult(false)), speech: true); }
         finally { _showingActionQuestion = false; }
         _dismissTimer.Stop();
         try { return await completion.Task; }

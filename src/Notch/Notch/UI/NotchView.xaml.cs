@@ -194,7 +194,7 @@ public sealed partial class NotchView
             await Task.Delay(3000);
             // Rausholen: an die Stelle kopieren, und die Kopie in der Ablage bleibt (Sicherheitsnetz).
             var file = _stash[0];
-            TakeOutOfStash(new Ptr<string>(file), keep: true);
+            TakeOutOfStash([file]);
             var folder = System.IO.Path.GetDirectoryName(file)!;
             Log.Info($"Ablage-Test nach Rausholen: {_stash.Count} übrig, Kopie noch da (Sicherheitsnetz)={File.Exists(file) || Directory.Exists(file)}, Markierung={File.Exists(System.IO.Path.Combine(folder, TakenMarker))}");
             _pinned = false;
@@ -289,7 +289,7 @@ public sealed partial class NotchView
                 ShowDeviceCard(new BluetoothDevice("demo", name, true, name.Contains("Buds") ? 72 : 47, false, 0, 0));
                 Log.Info($"Szene: {name} verbunden");
                 await Task.Delay(3200);
-                ShowDisconnectCard(new BluetoothDevice("demo", name, false));
+                ShowDisconnectCard(new BluetoothDevice("demo", name, false, null));
                 Log.Info($"Szene: {name} getrennt");
                 await Task.Delay(3000);
             }
