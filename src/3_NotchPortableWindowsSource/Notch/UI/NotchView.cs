@@ -13,6 +13,26 @@ namespace Notch.UI;
 
 public sealed partial class NotchView : UserControl
 {
+    /// <summary>Eingabe eines Einrichtungs-Schlüssels (Base32) mit dem Namen des Dienstes.</summary>
+    private Flyout KeyFlyout(TextBlock status)
+    {
+        var issuer = new TextBox { PlaceholderText = "Dienst, z. B. GitHub", Width = 260 };
+        var secret = new TextBox { PlaceholderText = "Schlüssel", Width = 260 };
+        var flyout = new Flyout();
+        var add = SettingsWindow.Action("Übernehmen", () =>
+        {
+            ReportOtpImport(Totp.Parse(secret.Text, issuer.Text), status, "Das ist kein gültiger Schlüssel.");
+            secret.Text = "";
+            flyout.Hide();
+        }, true, true);
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(issuer);
+        panel.Children.Add(secret);
+        panel.Children.Add(add);
+        flyout.Content = panel;
+        return flyout;
+    }
+
     private UIElement[] AuthenticatorCards()
     {
         var settingsWindow = _settingsWindow;
