@@ -87,13 +87,10 @@ public sealed partial class NotchView
     void RunShapeDiagnostics()
     {
         _shapeDiagnostics = true;
-        var step = 0;
-        var checks = 0;
-        var waits = 0;
-        var timer = _ui.CreateTimer();
-        timer.Interval = TimeSpan.FromMilliseconds(700);
-        timer.Tick += (_, _) => { };
-        timer.Start();
+        var test = new ShapeTest { view = this, timer = _ui.CreateTimer() };
+        test.timer.Interval = TimeSpan.FromMilliseconds(700);
+        test.timer.Tick += test.OnTick;
+        test.timer.Start();
     }
 
     async void RunMochiDiagnostics()

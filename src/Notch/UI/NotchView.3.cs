@@ -492,7 +492,7 @@ chrome.tabs.query({ active: true, currentWindow: true }, (tabs) => {
         _voice = new VoiceService(_ui);
         _voice.Woke += () => Safe(OnWoke, nameof(OnWoke));
         _voice.Level += l => { if (_listening || _enrolling) ActivityBarFill.Width = Math.Max(4, ActivityBar.ActualWidth * l); };
-        _voice.Command += c => Safe(() => OnVoiceCommand(c), "() => OnVoiceCommand(c)");
+        _voice.Command += c => Safe(() => HandleVoice(c), "() => HandleVoice(c)");
         _voice.ListenTimeout += () => Safe(() => { if (_listening) { _listening = false; _blob.SetMood(Mood.Idle); EndActivity(); } }, "() => { if (_listening) { _listening = false; _blob.SetMood(Mood.Idle); EndActivity(); } }");
         _voice.Faulted += reason => Safe(() =>
         {

@@ -66,7 +66,7 @@ public sealed partial class NotchView : UserControl
             else if (e.Key == Windows.System.VirtualKey.Enter) { e.Handled = true; _ = SendChatAsync(); }
         });
         _win.Activated += (_, e) => Safe(() => { if (e.WindowActivationState == WindowActivationState.Deactivated) EndChatEdit(collapse: false); });
-        ChatBox.Paste += OnChatPaste;
+        ChatBox.Paste += ChatBox_Paste;
     }
 
     private async Task AttachPathsAsync(IEnumerable<string> paths)
@@ -105,7 +105,7 @@ public sealed partial class NotchView : UserControl
         foreach (var img in _chatPending.ToList())
         {
             var thumb = new Image { Width = 52, Height = 52, Stretch = Stretch.UniformToFill };
-            _ = LoadChatImageAsync(thumb, img, 104);
+            _ = ShowChatImageAsync(img, thumb, 104);
             var remove = new Button
             {
                 Style = Res.Style("IconButton"),
@@ -373,7 +373,7 @@ public sealed partial class NotchView : UserControl
             var img = _chat.Image(id);
             if (img != null)
             {
-                _ = LoadChatImageAsync(image, img, 192);
+                _ = ShowChatImageAsync(img, image, 192);
                 button.Click += (_, _) => OpenChatImage(id, img);
             }
             else
