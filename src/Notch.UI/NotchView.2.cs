@@ -208,7 +208,7 @@ public sealed partial class NotchView : UserControl
             // Anhang: Bild an Mochi, Vorschau erscheint, Versand mit dem Bild
             await AttachPathsAsync(new List<string> { ocrPng });
             Check(_chatPending.Count == 1 && ChatAttachments.Visibility == Visibility.Visible, "Chat: Bild angehängt, Vorschau sichtbar");
-            var visionProviders = Assistant.Providers();
+            var visionProviders = Providers();
             var hasVision = visionProviders.Any(p => p.VisionModel != null);
             var visionReply = await ChatAsync("Was steht auf dem Bild?");
             var asked = _chat.Items.LastOrDefault(m => m.FromUser)?.Images;

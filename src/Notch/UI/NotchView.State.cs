@@ -346,9 +346,6 @@ public sealed partial class NotchView
     private static readonly bool s_noMeter = Environment.GetEnvironmentVariable("NOTCH_DIAG")?.Contains("nometer") == true;
     private static readonly bool s_fakeCharging = Environment.GetEnvironmentVariable("NOTCH_DIAG")?.Contains("fakecharging") == true;
 
-    // Läuft gerade ein Timer oder eine Fokuszeit? Der Countdown setzt _timerEnd am Ende zurück.
-    private bool TimerRunning => _timerEnd is not null;
-
     // Liegt der Desktop vorn (Win+D, alle Fenster minimiert)?
     private static bool DesktopInFront()
     {
