@@ -45,8 +45,8 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
         if (!media.Video)
         {
             LinkActivity("Audio", shown, 72, Mood.Ask, remembered ?? AudioChoice(),
-                remembered.HasValue ? AudioChoice() : ("Text", () => MediaText(tools, uri, title)),
-                false, remembered.HasValue ? [("Text", () => MediaText(tools, uri, title))] : null);
+                remembered.HasValue ? AudioChoice() : ("Text", () => VideoTextAsync(tools, uri, title)),
+                false, remembered.HasValue ? [("Text", () => VideoTextAsync(tools, uri, title))] : null);
             return;
         }
 
@@ -56,7 +56,7 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
             remembered ?? VideoChoice(),
             remembered.HasValue ? VideoChoice() : AudioChoice(),
             false,
-            remembered.HasValue ? [AudioChoice(), ("Text", () => MediaText(tools, uri, title))] : [("Text", () => MediaText(tools, uri, title))]);
+            remembered.HasValue ? [AudioChoice(), ("Text", () => VideoTextAsync(tools, uri, title))] : [("Text", () => VideoTextAsync(tools, uri, title))]);
     }
 
     void OnDownloadTab(object? s, RoutedEventArgs e)

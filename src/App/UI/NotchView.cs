@@ -20,7 +20,7 @@ namespace Notch.UI
                 return;                                 // einrichtung bleibt offen
             if (s != NotchState.Expanded && _quickEditing) EndQuickEdit(false);
             if (s != NotchState.Expanded && _chatEditing)  EndChatEdit(false);
-            if (s != NotchState.Drop && _ringKind != ConvertRing.None) HideConvertRing();
+            if (s != NotchState.Drop && _ringKind != ConvertKind.None) HideConvertRing();
             var oldState = _state;
             // Die kurzen Statusmimiken nach dem Verlassen der Aktivität nicht
             // festhängen lassen: hier geht die Mimik zu Idle.

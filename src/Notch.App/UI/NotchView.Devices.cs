@@ -23,7 +23,7 @@ public sealed partial class NotchView
             if (!IsQuiet && _state == NotchState.Compact) Toast(name, $"Dein Profil: Geschwindigkeit {p[0]}, Beschleunigung {(p[1] != 0 ? "an" : "aus")}", Mood.Idle, 2600);
         });
         _mice.Start();
-        _ = ReadBluetoothAsync();
+        _ = RefreshBluetoothAsync();
     }
 
     string MouseLabel()

@@ -327,9 +327,9 @@ public sealed partial class NotchView
     private UIElement SideSystem()
     {
         var panel = new StackPanel { Spacing = 10 };
-        var cpu = Row("Prozessor");
-        var ram = Row("Arbeitsspeicher");
-        var bat = _power.Current.HasBattery ? Row("Akku") : (null, null);
+        var cpu = Row(panel, "Prozessor");
+        var ram = Row(panel, "Arbeitsspeicher");
+        var bat = _power.Current.HasBattery ? Row(panel, "Akku") : (null, null);
         GetSystemTimes(out var i0, out var k0, out var u0);
         CpuMemoryRead();
         cpu.text.Text = "…";

@@ -373,7 +373,7 @@ chrome.tabs.query({ active: true, currentWindow: true }, (tabs) => {
         {
             content.Add(SettingsWindow.Card("\uE74C", "Keine eigenen Plugins installiert",
                 "Eigene .notchplugin- oder manifest.json-Erweiterungen kannst du direkt auf die Notch ziehen oder hier auswählen.",
-                SettingsWindow.Action("Plugin installieren …", () => PickPluginAsync())));
+                SettingsWindow.Action("Plugin installieren …", () => BrowsePlugin())));
         }
         else
         {
@@ -392,7 +392,7 @@ chrome.tabs.query({ active: true, currentWindow: true }, (tabs) => {
             }
             content.Add(SettingsWindow.Card("\uE74C", "Weiteres Plugin hinzufügen",
                 "Installiert eine .notchplugin- oder manifest.json-Datei.",
-                SettingsWindow.Action("Auswählen …", () => PickPluginAsync())));
+                SettingsWindow.Action("Auswählen …", () => BrowsePlugin())));
         }
 
         return SettingsWindow.Page("Erweiterungen", content.ToArray());

@@ -235,7 +235,7 @@ namespace Notch.UI
 
         // ---------------- File conversion (drop) ----------------
 
-        private async void OnDragOver(object sender, DragEventArgs e)
+        private async void PrepareConvertRing(DragEventArgs e)
         {
             if (e.DataView.Contains(StandardDataFormats.StorageItems))
             {

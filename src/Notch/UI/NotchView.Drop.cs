@@ -22,8 +22,8 @@ public sealed partial class NotchView
 
     static string ToolsDir => Path.Combine(Notch.Core.Log.Dir, "tools");
 
-    void LinkActivity(string title, string sub, float height, Mood mood, (string, Action)? primary,
-        (string, Action)? secondary, bool progress = false, IReadOnlyList<(string, Action)>? extra = null)
+    void LinkActivity(string title, string sub, float height, Mood mood, (string, Action)? primary = null,
+        (string, Action)? secondary = null, bool progress = false, IReadOnlyList<(string, Action)>? extra = null)
     {
         ShowActivity(title, sub, height, mood, primary, secondary, progress, false, false, 0d, false, extra);
         _linkHoldMs = (progress || (primary == null && secondary == null && extra == null)) ? -1 : 9000;
@@ -221,7 +221,7 @@ public sealed partial class NotchView
             {
                 case { } tools:
                     LinkActivity("Suche nach Video oder Audio …", title, 72, Mood.Curious, null, null);
-                    var mi = await InspectAsync(tools, uri);
+                    var mi = await ProbeMediaAsync(tools, uri);
                     if (mi.Found) OfferMedia(tools, uri, mi, title);
                     else OfferPage(uri, title, page.Image, mi.Drm ? "Video ist kopiergeschützt – nur Text oder Link" : null);
                     break;

@@ -227,8 +227,9 @@ public sealed partial class NotchView : UserControl
     {
         var icon = new FontIcon { FontSize = 15 };
         var button = new ToggleButton { Content = icon, Padding = new Thickness(10, 7, 10, 7) };
-        ShowToneState(button, icon, ToneEnabled(name));
-        button.Click += (_, _) => OnToneToggled(name, tones, button, icon);
+        var toggle = new SoundToggle { view = this, name = name, tones = tones, button = button, icon = icon };
+        toggle.Show(toggle.IsOn());
+        button.Click += toggle.OnClick;
         return button;
     }
 

@@ -166,5 +166,5 @@ public sealed partial class NotchView
         OnMicrophone(mic);
     }
 
-    private readonly record struct DroppedLink(Uri Uri, string? Origin);
+    private readonly record struct DroppedLink(Uri Uri, string? Title);
 }
