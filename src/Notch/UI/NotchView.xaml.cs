@@ -155,7 +155,7 @@ public sealed partial class NotchView
         _ = LoadThumbAsync(thumb, item.Path);
 
         tile.Click += (_, __) => _ = ClipboardWatcher.SetImageAsync(item.Path);
-        tile.DragStarting += (_, e) => { var def = e.GetDeferral(); _ = ClipDragAsync(e, def, item); };
+        tile.DragStarting += (s, e) => { var def = e.GetDeferral(); _ = ClipDragAsync(e, def, item); };
 
         var menu = new MenuFlyout();
         var rm = new MenuFlyoutItem { Text = "Entfernen", Icon = new FontIcon { Glyph = "\uE74D" } };
