@@ -220,7 +220,7 @@ public sealed partial class NotchView
             {
                 case { } tools:
                     LinkActivity("Suche nach Video oder Audio …", title, 72, Mood.Curious, null, null);
-                    var mi = await InspectAsync(tools, uri);
+                    var mi = await ProbeMediaAsync(tools, uri);
                     if (mi.Found) OfferMedia(tools, uri, mi, title);
                     else OfferPage(uri, title, page.Image, mi.Drm ? "Video ist kopiergeschützt – nur Text oder Link" : null);
                     break;
