@@ -345,12 +345,4 @@ public sealed partial class NotchView
     // Diagnoseschalter (NOTCH_DIAG): ohne Pegelmesser, Laden vortäuschen.
     private static readonly bool s_noMeter = Environment.GetEnvironmentVariable("NOTCH_DIAG")?.Contains("nometer") == true;
     private static readonly bool s_fakeCharging = Environment.GetEnvironmentVariable("NOTCH_DIAG")?.Contains("fakecharging") == true;
-
-    // Liegt der Desktop vorn (Win+D, alle Fenster minimiert)?
-    private static bool DesktopInFront()
-    {
-        var buf = new char[32];
-        var cls = new string(buf, 0, Native.Win32.GetClassName(Native.Win32.GetForegroundWindow(), buf, buf.Length));
-        return cls is "Progman" or "WorkerW";
-    }
 }
