@@ -42,7 +42,7 @@ public sealed partial class NotchView : UserControl
         SelfName.Text = settings.DeviceName;
         SetupBars();
 
-        _media.Changed += np => Safe(() => OnMedia(np), "() => OnMedia(np)");
+        _media.Changed += np => Safe(() => ApplyNowPlaying(np), "() => ApplyNowPlaying(np)");
         _mouse.Moved += (x, y, left) => _ui!.TryEnqueue(() => Safe(() => OnMouse(x, y, left), "() => OnMouse(x, y, left)"));
         _mouse.LeftButton += down =>
         {

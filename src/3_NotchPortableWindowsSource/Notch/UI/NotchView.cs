@@ -87,6 +87,7 @@ public sealed partial class NotchView : UserControl
         });
         _win.Activated += (_, e) => Safe(() => { if (e.WindowActivationState == WindowActivationState.Deactivated) EndChatEdit(collapse: false); });
         ChatBox.Paste += ChatBox_Paste;
+        ChatAttach.Click += (_, _) => PickImages();
     }
 
     private async Task AttachPathsAsync(IEnumerable<string> paths)
