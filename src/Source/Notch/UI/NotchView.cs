@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.System;
 using Microsoft.UI.Input;
 using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
 using Windows.Storage.Streams;
 using Windows.UI.Input.Preview.Injection;
 using Notch.Core;
