@@ -99,7 +99,7 @@ public sealed class Settings
     public string? RgbColor { get; set; }
 
     /// <summary>Los widgets del panel lateral, en orden. Vacío/null = los de serie.</summary>
-    public List<string> SideBarWidgets { get; set; } = new();
+    public List<string> SideBarWidgets { get; set; } = ["system", "weather", "tools", "notes", "clips"];
 
     /// <summary>Perfiles de ratón guardados: nombre → [dpi, rate, speed, scrollLines].</summary>
     public Dictionary<string, int[]> MouseProfiles { get; set; } = new();
