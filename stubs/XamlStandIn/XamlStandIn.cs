@@ -12,7 +12,6 @@ internal sealed class XamlStandIn
 {
     private bool _failed;
 
-    private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
     private const string XNs = "http://schemas.microsoft.com/winfx/2006/xaml";
 
     // Typname → (Namespace, Basistyp, Events) aus den referenzierten Assemblys.
