@@ -6,7 +6,7 @@ namespace Notch.Core;
 
 public sealed class Settings
 {
-    public string DeviceName { get; set; } = "";
+    public string DeviceName { get; set; } = Environment.MachineName;
     public bool Sounds { get; set; } = true;
     public double ScaleCompact { get; set; } = 1.0;
     public double ScaleExpanded { get; set; } = 1.0;

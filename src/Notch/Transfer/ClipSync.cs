@@ -179,8 +179,8 @@ internal sealed class ClipSync(LocalSendService svc)
     public Task<bool> PullAsync(string fingerprint, string id) =>
         PostSignedAsync(fingerprint, "pull", JsonSerializer.SerializeToUtf8Bytes(new ClipPullRequest(id), ClipJson.Default.ClipPullRequest));
 
-    /// <summary>An alle gekoppelten PCs, die gerade im Netz sind.</summary>
-    private Task ToAllAsync(string kind, byte[] body) =>
+    /// <summary>An alle gekoppelten PCs, die gerade im Netz sind; nichts, solange der Abgleich aus ist.</summary>
+    private Task ToAllAsync(string kind, byte[] body) => !svc.Settings.ClipSync ? Task.CompletedTask :
         Task.WhenAll(Peers.Where(fp => svc.Find(fp) != null).Select(fp => PostSignedAsync(fp, kind, body)));
 
     /// <summary>Signierte Nachricht an einen gekoppelten PC; <paramref name="baseUrl"/> statt der bekannten Adresse.</summary>

@@ -177,7 +177,7 @@ namespace Notch.UI
                     catch { Answer("Ich komme gerade nicht an die Zwischenablage.", heard); }
                     break;
                 case IntentKind.ShowList:
-                    OpenNotesWindow();
+                    OpenNotesWindow(intent.List);
                     break;
 
                 case IntentKind.ColorPicker:
