@@ -314,6 +314,7 @@ public sealed partial class NotchView : UserControl
         ActivityBar.Visibility = progress ? Visibility.Visible : Visibility.Collapsed;
         ActivityBarFill.Width = 0;
         ActivityThumb.Visibility = Visibility.Collapsed;
+        Thumb.Visibility = Visibility.Collapsed;
         // Inhalt rückt bei Pure (kein Blob links) ein.
         ActivityContent.Margin = new Thickness((Pure ? 22 : 76) + lead, 0, 18, 0);
         _primaryAction = primary?.Item2; _secondaryAction = secondary?.Item2;

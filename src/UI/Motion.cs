@@ -178,14 +178,14 @@ internal static class Motion
         element.Translation = Vector3.Zero;
     }
 
-    public static void Appear(UIElement e, int delayMs = 40, float fromScale = 0.94f, float y = -6f)
+    public static void Appear(UIElement e, int delayMs = 40, float fromScale = 0.94f, float fromY = -6f)
     {
         ResetElement(e);
         e.Visibility = Visibility.Visible;
         e.IsHitTestVisible = true;
         e.CenterPoint = new Vector3((float)Math.Max(e.ActualSize.X, (e as FrameworkElement)?.Width is double w && !double.IsNaN(w) ? w : 0)/2f, 0, 0);
         if (Reduced) { e.Scale = Vector3.One; e.Translation = Vector3.Zero; e.Opacity = 0; ElOpacity(e, 1, 160, delayMs); return; }
-        e.Opacity = 0; e.Scale = new Vector3(fromScale, fromScale, 1); e.Translation = new Vector3(0, y, 0);
+        e.Opacity = 0; e.Scale = new Vector3(fromScale, fromScale, 1); e.Translation = new Vector3(0, fromY, 0);
         ElOpacity(e, 1, 220, delayMs);
         ElSpring(e, "Scale", Vector3.One, (0.86f, TimeSpan.FromMilliseconds(45)), delayMs);
         ElSpring(e, "Translation", Vector3.Zero, (0.9f, TimeSpan.FromMilliseconds(45)), delayMs);

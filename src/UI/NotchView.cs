@@ -300,7 +300,7 @@ public sealed partial class NotchView : UserControl
                 v = TargetButton(d);
                 _targetViews[d.Fingerprint] = v;
                 Targets.Children.Insert(Math.Min(i, Targets.Children.Count), v.Item1);
-                Motion.Appear(v.Item1, 30 + i * 40, y: 0.96f);
+                Motion.Appear(v.Item1, 30 + i * 40, 0.96f);
             }
             ((TextBlock)((Panel)((Panel)((ContentControl)v.Item1).Content).Children[1]).Children[1]).Text = d.Alias;
         }
