@@ -289,4 +289,18 @@ public class AssistantTests
         Assert.Equal("Am Wochenende: Samstag überwiegend sonnig, 13 bis 22 Grad; Sonntag Gewitter, 14 bis 23 Grad.",
             Weather.Describe(doc.RootElement, "Wie wird das Wochenende?", monday));
     }
+
+    [Fact]
+    public void ChatLogKeepsTheLast200MessagesAndDropsTheirImages()
+    {
+        var log = new ChatLog(persist: false);
+        var first = log.Add(true, "  Was ist das?  ", [[1, 2, 3]]);
+        Assert.Equal("Was ist das?", first.Text);
+        Assert.Equal(new byte[] { 1, 2, 3 }, log.Image(first.Images![0]));
+
+        for (int i = 0; i < 200; i++) log.Add(i % 2 == 1, "Nachricht " + i);
+        Assert.Equal(200, log.Items.Count);
+        Assert.Equal("Nachricht 0", log.Items[0].Text);
+        Assert.Null(log.Image(first.Images[0]));
+    }
 }
