@@ -198,14 +198,10 @@ public class AssistantTests
         s_bridge.Value.FolderRequested += f => got.TrySetResult(f);
         var path = Directory.CreateTempSubdirectory("notch-fwd").FullName;
 
-        // wie Program.ForwardFolder
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-        using var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:47812/notch/folder");
-        req.Content = new StringContent(new JsonObject { ["path"] = path }.ToJsonString(), Encoding.UTF8, "application/json");
-        req.Headers.Add("X-Notch-Folder", "1");
-        using var resp = http.Send(req);
+        // eine zweite Notch-Instanz reicht den Explorer-Ordner so weiter
+        typeof(Notch.Program).GetMethod("ForwardFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .Invoke(null, [path]);
 
-        Assert.True(resp.IsSuccessStatusCode);
         Assert.Equal(path, await got.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         using var unmarked = await Post("http://127.0.0.1:47812/notch/folder", "{\"path\":\"/x\"}", "X-Other");
         Assert.Equal(404, (int)unmarked.StatusCode);
