@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Notch.Shell;
 using Windows.Security.Credentials.UI;
 
 public sealed class VaultEntry
@@ -143,10 +144,10 @@ internal sealed class Vault
         }
     }
 
-    // Ein Muster passt, wenn der Fenstertitel es enthält oder der Prozess so heißt.
+    // Ein Muster passt, wenn der Fenstertitel es enthält oder der Prozess so heißt – der Name des Browsers entscheidet nie.
     private static bool Fits(List<string> match, string title, string process) =>
-        match.Any(m => m.Length > 0 && (title.Contains(m, StringComparison.OrdinalIgnoreCase)
-                                        || process.Equals(m, StringComparison.OrdinalIgnoreCase)));
+        match.Any(m => m.Length > 0 && (LoginWatcher.Page(title).Contains(m, StringComparison.OrdinalIgnoreCase)
+                                        || (!LoginWatcher.IsBrowser(process) && process.Equals(m, StringComparison.OrdinalIgnoreCase))));
 
     private void Save()
     {

@@ -1,5 +1,6 @@
 using System.Text;
 using Notch.Core;
+using Notch.Shell;
 using Xunit;
 
 namespace Notch.Tests;
@@ -68,6 +69,35 @@ public class VaultTests
         Assert.Equal(1, vault.AddOtp([new OtpSeed("", "", Encoding.ASCII.GetBytes("ohne-aussteller-123"))]));
         Assert.Null(vault.MatchOtp("Bestätigungscode eingeben", "chrome"));
         Assert.NotNull(vault.OtpCode(Assert.Single(vault.Otp, o => o.Issuer == ""), T59));
+    }
+
+    [Fact]
+    public void OfferedAccountIsThePagesNeverTheBrowsers()
+    {
+        var vault = new Vault();
+        foreach (var issuer in new[] { "Google", "Microsoft", "X", "GitHub" })
+            vault.AddOtp([new OtpSeed(issuer, "alice", Encoding.ASCII.GetBytes("schluessel-fuer-" + issuer))]);
+        OtpEntry? Otp(string title, string process) { var ctx = LoginWatcher.Read(title, process, false); return vault.MatchOtp(ctx.Title, ctx.Process); }
+        Assert.Equal("GitHub", Otp("Zwei-Faktor-Authentifizierung · GitHub – Google Chrome", "chrome")?.Issuer);
+        Assert.Equal("GitHub", Otp("Two-factor authentication · GitHub — Microsoft Edge", "msedge")?.Issuer);
+        Assert.Equal("GitHub", Otp("Bestätigungscode – GitHub — Mozilla Firefox", "firefox")?.Issuer);
+        Assert.Null(Otp("Sicherheitscode — Mozilla Firefox", "firefox"));
+        Assert.Equal("Microsoft", Otp("Microsoft Teams – Bestätigungscode", "ms-teams")?.Issuer);   // native App
+
+        // Logins so gemerkt wie von AddOrUpdate (Match = [App]); das Passwort braucht DPAPI und bleibt hier weg.
+        VaultEntry? Login(string title, string process)
+        {
+            var ctx = LoginWatcher.Read(title, process, true);
+            return vault.Match(ctx.Title, ctx.Process);
+        }
+        foreach (var (title, process) in new[] { ("Anmelden – Mozilla Firefox", "firefox"), ("Anmelden – Example Shop — Google Chrome", "chrome"), ("Anmelden", "Spotify") })
+        {
+            var app = LoginWatcher.Read(title, process, true).App;
+            ((List<VaultEntry>)vault.Entries).Add(new VaultEntry { App = app, Match = [app] });
+        }
+        Assert.Equal("Example Shop", Login("Log in – Example Shop", "firefox")?.App);
+        Assert.Null(Login("Sign in – Other Shop — Mozilla Firefox", "firefox"));
+        Assert.Equal("Spotify", Login("Passwort eingeben", "spotify")?.App);
     }
 
     static byte[] Otp(string secret, string name, string issuer, int algorithm, int type) =>

@@ -88,5 +88,12 @@ internal sealed class LoginWatcher
         return new LoginContext(app ?? process, title, process, passwordFocus, HasAny(title, s_codeWords));
     }
 
+    /// <summary>Der Titel ohne die Teile, die Browsernamen sind: was die Seite selbst zeigt.</summary>
+    internal static string Page(string title) =>
+        string.Join(" – ", title.Split(s_separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(p => !HasAny(p, s_browsers)));
+
+    /// <summary>Ob der Prozess ein Browser ist (dann sagt sein Name nichts über die Seite).</summary>
+    internal static bool IsBrowser(string process) => HasAny(process, s_browsers);
+
     static bool HasAny(string text, string[] words) => words.Any(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
 }

@@ -21,7 +21,10 @@ public sealed partial class NotchView : UserControl
         var flyout = new Flyout();
         var add = SettingsWindow.Action("Übernehmen", () =>
         {
-            ReportOtpImport(Totp.Parse(secret.Text, issuer.Text), status, "Das ist kein gültiger Schlüssel.");
+            List<OtpSeed>? seeds;
+            try { seeds = Totp.Parse(secret.Text, issuer.Text); }
+            catch (FormatException) { seeds = null; }   // beschädigter Export-Text
+            ReportOtpImport(seeds, status, "Das ist kein gültiger Schlüssel.");
             secret.Text = "";
             flyout.Hide();
         }, true, true);
