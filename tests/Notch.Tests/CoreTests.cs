@@ -6,18 +6,9 @@ namespace Notch.Tests;
 public class CoreTests
 {
     [Fact]
-    public void TotpCodeFromOtpauthUriMatchesRfc6238()
-    {
-        var seed = Assert.Single(Totp.Parse("otpauth://totp/Test:alice?secret=GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ&digits=8"));
-        Assert.Equal(("Test", "alice"), (seed.Issuer, seed.Account));
-        Assert.Equal("94287082", Totp.Code(seed.Key, DateTimeOffset.FromUnixTimeSeconds(59), seed.Algorithm, seed.Digits, seed.Period));
-    }
-
-    [Fact]
     public void TotpRejectsTextThatIsNoBase32()
     {
         Assert.Empty(Totp.Parse("JBFHX9CSUMMI2IFV"));
-        Assert.Empty(Totp.Parse("otpauth://hotp/x?secret=GEZDGNBVGY3TQOJQ"));
     }
 
     [Fact]

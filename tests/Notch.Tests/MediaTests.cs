@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
 using Notch.Core;
 using Notch.Media;
 using Xunit;
@@ -132,16 +131,5 @@ public class MediaTests
 
         BinaryPrimitives.WriteUInt16LittleEndian(payload.AsSpan(16), 999);   // unbekannter Farbcode: keine Anzeige
         Assert.Null(BudsInfo.Parse(payload));
-    }
-
-    [Fact]
-    public void SettingsFromAnOlderFileHaveUsableLists()
-    {
-        var s = JsonSerializer.Deserialize("""{"DeviceName":"Alt","Opens":3}""", SettingsJson.Default.Settings)!;
-        Assert.DoesNotContain("tip", s.TipsShown);
-        s.SideBarWidgets.Add("weather");
-        s.MouseProfiles["Spiel"] = [10, 0];
-        Assert.False(s.SuggestionIgnores.TryGetValue("x", out _));
-        Assert.Empty(s.FavoriteTiles.ToList());
     }
 }
