@@ -126,7 +126,7 @@ public sealed class Memory
     public static string NormalizeList(string spoken)
     {
         var key = spoken.Trim().ToLowerInvariant().Replace("-", "").Replace(" ", "");
-        if (key.StartsWith("einkauf") || key == "shoppingliste" || key == "shoppinglist") return "Einkaufsliste";
+        if (key.StartsWith("einkauf") || key == "shoppingliste" || key == "shoppinglist" || key == "liste") return "Einkaufsliste";   // „die Liste“ ist die Einkaufsliste, wie bei den Werkzeugen
         if (key.StartsWith("todo") || key.StartsWith("aufgabe")) return "To-do";
         var raw = spoken.Trim();
         return raw.Length == 0 ? "Liste" : char.ToUpper(raw[0]) + raw.Substring(1);

@@ -34,6 +34,8 @@ public class VoiceTests
         Assert.Equal("12 mal 7", VoiceIntents.Resolve("Was ist 12 mal 7?", s_now).Text);
         var remind = VoiceIntents.Resolve("Erinnere mich in 20 Minuten an die Wäsche", s_now);
         Assert.Equal((IntentKind.Reminder, "Die Wäsche", s_now.AddMinutes(20)), (remind.Kind, remind.Text, remind.Due));
+        // „die Liste“: gezeigt wird die Liste, auf die geschrieben wird
+        Assert.Equal(("Einkaufsliste", "Einkaufsliste"), (VoiceIntents.Resolve("Schreib Milch auf die Liste", s_now).List, VoiceIntents.Resolve("Zeig die Liste", s_now).List));
         var note = VoiceIntents.Resolve("Merk dir dass der Ersatzschlüssel beim Nachbarn liegt", s_now);
         Assert.Equal((IntentKind.Note, "Der Ersatzschlüssel beim Nachbarn liegt"), (note.Kind, note.Text));
         // Ab FirstSkill führt ProcessTextAsync die Absicht über ein Werkzeug aus, Fragen gehen an das Sprachmodell
@@ -80,6 +82,23 @@ public class VoiceTests
 
         var note = CommandParser.Parse("Milch kaufen", s_now);
         Assert.Equal((CommandKind.Note, "Milch kaufen", (DateTime?)null), (note.Kind, note.Text, note.Due));
+    }
+
+    [Fact]
+    public void TypedCommandsReadNumberWordsAndDatesAndLeaveQuestionsToTheModel()
+    {
+        var timer = CommandParser.Parse("Timer fünf Minuten", s_now);
+        Assert.Equal((CommandKind.Timer, TimeSpan.FromMinutes(5)), (timer.Kind, timer.Duration));
+        var tea = CommandParser.Parse("Erinnere mich in zehn Minuten an Tee", s_now);
+        Assert.Equal((CommandKind.Reminder, "Tee", s_now.AddMinutes(10)), (tea.Kind, tea.Text, tea.Due));
+
+        var gifts = CommandParser.Parse("Erinnere mich am 24.12. um 18 Uhr an die Geschenke", s_now);
+        Assert.Equal((CommandKind.Reminder, "Die Geschenke", new DateTime(2025, 12, 24, 18, 0, 0)), (gifts.Kind, gifts.Text, gifts.Due));
+        Assert.Equal(new DateTime(2026, 3, 1, 9, 0, 0), CommandParser.Parse("Erinnere mich am 1.3. an die Steuer", s_now).Due);   // schon vorbei: nächstes Jahr
+
+        // Eine Frage wird keine Erinnerung: ProcessTextAsync gibt sie dem Sprachmodell
+        Assert.Equal(IntentKind.Question, VoiceIntents.Resolve("Wer hat heute Geburtstag?", s_now).Kind);
+        Assert.Equal(CommandKind.Note, CommandParser.Parse("Wer hat heute Geburtstag?", s_now).Kind);
     }
 
     [Theory]

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Notch.Voice;
 
 namespace Notch.Core;
 
@@ -23,8 +24,13 @@ public static partial class CommandParser
     [GeneratedRegex(@"\b(fokus|focus|konzentr\w*|pomodoro)\b", RegexOptions.IgnoreCase)]
     private static partial Regex FocusRx();
 
-    [GeneratedRegex(@"\b(?:(übermorgen|morgen|heute)|am\s+(montag|dienstag|mittwoch|donnerstag|freitag|samstag|sonntag))\b", RegexOptions.IgnoreCase)]
+    // „heute“, „am Freitag“, „am 24.12.“
+    [GeneratedRegex(@"\b(?:(übermorgen|morgen|heute)\b|am\s+(montag|dienstag|mittwoch|donnerstag|freitag|samstag|sonntag)\b|am\s+(\d{1,2})\.(\d{1,2})\.?)", RegexOptions.IgnoreCase)]
     private static partial Regex DayRx();
+
+    // Fragen („Wer hat heute Geburtstag?“) gehen ans Sprachmodell, sie sind keine Erinnerung.
+    [GeneratedRegex(@"^(?:wer|wen|wem|was|wann|wo|woher|wohin|wie|warum|wieso|weshalb|welche\w*)\b|\?$", RegexOptions.IgnoreCase)]
+    private static partial Regex QuestionRx();
 
     [GeneratedRegex(@"\b(?:um\s+(\d{1,2})(?:[:.](\d{2}))?(?:\s*uhr)?|(\d{1,2})[:.](\d{2})(?:\s*uhr)?|(\d{1,2})\s*uhr)\b", RegexOptions.IgnoreCase)]
     private static partial Regex ClockRx();
@@ -35,7 +41,7 @@ public static partial class CommandParser
 
     public static Command Parse(string text, DateTime now)
     {
-        string t = text.Trim().TrimEnd('.', '!');
+        string t = VoiceIntents.Digits(text.Trim().TrimEnd('.', '!'));   // „fünf Minuten“ wie gesprochen
         var span = SpanRx().Match(t);
         TimeSpan? duration = span.Success ? Length(span) : null;
 
@@ -48,19 +54,29 @@ public static partial class CommandParser
         string rest = t;
         DateTime? due = null;
         var rel = Regex.Match(t, @"\bin\s+" + Regex.Escape(span.Value), RegexOptions.IgnoreCase);
-        if (duration != null && rel.Success)
+        bool question = QuestionRx().IsMatch(t);
+        if (duration != null && rel.Success && !question)
         {
             due = now + duration.Value;
             rest = t.Remove(rel.Index, rel.Length);
         }
-        else
+        else if (!question)
         {
             var day = DayRx().Match(t);
             var clock = ClockRx().Match(t);
+            if (clock.Success && day.Success && clock.Index < day.Index + day.Length && day.Index < clock.Index + clock.Length)
+                clock = clock.NextMatch();   // „24.12.“ ist der Tag, keine Uhrzeit
             if (day.Success || clock.Success)
             {
                 DateTime date = now.Date;
-                if (day.Success)
+                if (day.Groups[3].Success)
+                {
+                    // „am 24.12.“: dieses Jahr, ein schon vergangener Tag meint das nächste
+                    int dd = int.Parse(day.Groups[3].Value), mm = int.Parse(day.Groups[4].Value);
+                    if (mm is >= 1 and <= 12 && dd >= 1 && dd <= DateTime.DaysInMonth(now.Year, mm))
+                        date = new DateTime(now.Year, mm, dd) is var on && on < now.Date ? on.AddYears(1) : on;
+                }
+                else if (day.Success)
                 {
                     string d = day.Value.ToLowerInvariant();
                     date = d == "heute" ? date : d == "morgen" ? date.AddDays(1) : d == "übermorgen" ? date.AddDays(2)

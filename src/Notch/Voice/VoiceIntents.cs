@@ -16,7 +16,7 @@ public static partial class VoiceIntents
       ["acht"]=8, ["neun"]=9, ["zehn"]=10, ["elf"]=11, ["zwölf"]=12, ["fünfzehn"]=15, ["zwanzig"]=20, ["dreißig"]=30,
       ["vierzig"]=40, ["fünfzig"]=50, ["sechzig"]=60, ["neunzig"]=90, ["hundert"]=100 };
 
-    static string Digits(string t) => Regex.Replace(t, @"\b(\p{L}+)\b",
+    internal static string Digits(string t) => Regex.Replace(t, @"\b(\p{L}+)\b",
         m => s_words.TryGetValue(m.Value, out var v) && !m.Value.StartsWith("ein", StringComparison.OrdinalIgnoreCase) ? v.ToString() : m.Value);
 
     public static Intent Resolve(string spoken, DateTime now)

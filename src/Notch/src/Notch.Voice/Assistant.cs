@@ -67,6 +67,7 @@ public static class Assistant
         bool chat = false, IReadOnlyList<byte[]>? images = null)
     {
         var withImages = images is { Count: > 0 };
+        if (DateTime.Now - s_lastTurn > TimeSpan.FromMinutes(2)) s_history.Clear();   // nach 2 Minuten Stille ohne das alte Gespräch fragen
         var system = $"Du bist Mochi, eine Sprachassistentin auf dem PC. Du sprichst mit {name}. " +
             $"Heute ist {Day(DateTime.Now)}. Antworte kurz und auf Deutsch.";
         foreach (var p in Providers())
