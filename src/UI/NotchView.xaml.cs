@@ -534,6 +534,7 @@ public sealed partial class NotchView
                 e.Data.SetStorageItems(files.Concat<IStorageItem>(folders));
                 e.Data.RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
                 e.DragUI.SetContentFromDataPackage();
+                _stashDraggingOut = true;   // die Notch nimmt ihre eigenen Dateien nicht als Ablegen an
             }
             catch (Exception ex)
             {
@@ -543,6 +544,7 @@ public sealed partial class NotchView
         };
         element.DropCompleted += (_, e) =>
         {
+            _stashDraggingOut = false;
             if (e.DropResult == Windows.ApplicationModel.DataTransfer.DataPackageOperation.None)
             {
                 return;

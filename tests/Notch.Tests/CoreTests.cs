@@ -28,6 +28,20 @@ public class CoreTests
     }
 
     [Fact]
+    public void StreamDetectorGoesByTheEndOfTheUrl()
+    {
+        Assert.Null(StreamDetector.Classify(new Uri("https://example.org/export?datei=tabelle.tsv")));
+        Assert.Null(StreamDetector.Classify(new Uri("https://example.org/app?manifest=site.webmanifest")));
+        Assert.Equal("mp4", StreamDetector.Classify(new Uri("https://example.org/play?datei=film.mp4&start=0")));
+
+        var html = """<a href="https://example.org/export?datei=tabelle.tsv">Tabelle</a><video src="https://cdn.tsinghua-media.org/film.mp4"></video>""" +
+                   """{"hls":"https://www.mp4host.example/index.m3u8"} (https://media.example/vod/mp4:film.mp4/playlist.m3u8)""";
+        var found = StreamDetector.ScanHtml(new Uri("https://example.org/"), html, "Film");
+        Assert.Equal(["https://www.mp4host.example/index.m3u8", "https://media.example/vod/mp4:film.mp4/playlist.m3u8", "https://cdn.tsinghua-media.org/film.mp4"],
+            found.Select(s => s.Url));
+    }
+
+    [Fact]
     public void SettingsAreSavedAndLoadedUnderTheDataFolder()
     {
         var s = Settings.Load();

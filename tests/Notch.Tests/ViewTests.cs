@@ -70,4 +70,13 @@ public class ViewTests
         Assert.Equal("1:02:03", Call("Fmt", new TimeSpan(1, 2, 3)));
         Assert.Equal("Guten Abend", Call("Greeting", new DateTime(2026, 3, 4, 19, 0, 0)));
     }
+
+    [Fact]
+    public void SideBarBatteryShowsTheRemainingTime()
+    {
+        Assert.Equal("80% · noch 2:05 Std.", Call("BatteryText", new PowerInfo(true, false, false, 80, RemainingMinutes: 125)));
+        Assert.Equal("12% · noch 25 Min.", Call("BatteryText", new PowerInfo(true, false, false, 12, RemainingMinutes: 25)));
+        Assert.Equal("80% · Akkubetrieb", Call("BatteryText", new PowerInfo(true, false, false, 80)));           // Windows schätzt noch
+        Assert.Equal("80% · lädt", Call("BatteryText", new PowerInfo(true, true, true, 80)));
+    }
 }

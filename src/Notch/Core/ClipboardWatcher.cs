@@ -125,6 +125,12 @@ internal static class ClipboardWatcher
         try
         {
             DataPackageView content = Clipboard.GetContent();
+            // Passwort-Manager markieren ihre Inhalte: kein Abgleich, kein Verlauf, keine Link-Erkennung.
+            if (content.Contains("ExcludeClipboardContentFromMonitorProcessing")
+                || content.Contains("CanIncludeInClipboardHistory")
+                   && await content.GetDataAsync("CanIncludeInClipboardHistory") is IRandomAccessStream flag
+                   && flag.AsStreamForRead().ReadByte() == 0)   // DWORD 0: nicht in den Verlauf
+                return;
             if (content.Contains(StandardDataFormats.StorageItems))
             {
                 var items = await content.GetStorageItemsAsync();

@@ -40,7 +40,10 @@ internal sealed class PowerService
                 PluggedIn: plugged,
                 Percent: hasBattery ? Math.Clamp(PowerManager.RemainingChargePercent, 0, 100) : 100,
                 Held: hasBattery && plugged && status == BatteryStatus.Idle,
-                Saver: PowerManager.EnergySaverStatus == EnergySaverStatus.On);
+                Saver: PowerManager.EnergySaverStatus == EnergySaverStatus.On,
+                // Restlaufzeit nur beim Entladen; ohne Schätzung meldet Windows einen Riesenwert
+                RemainingMinutes: status == BatteryStatus.Discharging && PowerManager.RemainingDischargeTime is { TotalDays: < 2 } left
+                    ? (int)left.TotalMinutes : null);
         }
         catch
         {

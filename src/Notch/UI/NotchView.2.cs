@@ -323,6 +323,10 @@ public sealed partial class NotchView
             Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["InkSecondaryBrush"],
         };
 
+    /// <summary>Die Akku-Zeile: „80% · noch 2:15 Std.“, beim Laden „lädt“, ohne Schätzung „Akkubetrieb“.</summary>
+    private static string BatteryText(PowerInfo power) => $"{power.Percent}% · " + (power.Charging ? "lädt"
+        : power.RemainingMinutes is not int m ? "Akkubetrieb" : m < 60 ? $"noch {m} Min." : $"noch {m / 60}:{m % 60:00} Std.");
+
     /// <summary>Live CPU and memory.</summary>
     private UIElement SideSystem()
     {
@@ -361,8 +365,7 @@ public sealed partial class NotchView
             {
                 var power = _power.Current;
                 int pct = (int)power.Percent;
-                string sub = power.Charging ? "lädt" : "Akkubetrieb";
-                bat.text.Text = $"{pct}% · {sub}";
+                bat.text.Text = BatteryText(power);
                 bat.bar!.Value = pct;
             }
         }

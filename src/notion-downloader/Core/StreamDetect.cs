@@ -31,15 +31,18 @@ public static class StreamDetector
         // prüfen kann. Die Playlist bleibt der Empfehlungsweg.
         if (path.EndsWith(".m4s") || query.Contains(".m4s") || ct == "video/iso.segment")
             return "m4s";
-        if (path.EndsWith(".ts") || query.Contains(".ts") || ct == "video/mp2t")
+        if (path.EndsWith(".ts") || EndsIn(query, ".ts") || ct == "video/mp2t")
             return "ts";
-        if (path.EndsWith(".webm") || path.EndsWith(".webm0") || query.Contains(".webm") ||
+        if (path.EndsWith(".webm") || path.EndsWith(".webm0") || EndsIn(query, ".webm") ||
             ct is "video/webm" or "audio/webm")
             return "webm";
-        if (path.EndsWith(".mp4") || query.Contains(".mp4") || ct == "video/mp4")
+        if (path.EndsWith(".mp4") || EndsIn(query, ".mp4") || ct == "video/mp4")
             return "mp4";
         return null;
     }
+
+    // Im Query zählt eine Endung nur am Ende eines Werts („?datei=film.mp4&…“), nicht in „tabelle.tsv“.
+    private static bool EndsIn(string query, string ext) => Regex.IsMatch(query, Regex.Escape(ext) + "(?:&|$)");
 
     public static string Badge(string format) => format.ToLowerInvariant() switch {
         "m3u8" => "HLS (.m3u8)",
@@ -65,9 +68,10 @@ public static class StreamDetector
 
     // URL-fähige Zeichen UND JSON-Escaping: Streams stecken oft in
     // "url":"https:\/\/…". Ohne "\" lief der Treffer in die schließenden
-    // Anführungszeichen, und die Datei wurde nie gefunden.
+    // Anführungszeichen, und die Datei wurde nie gefunden. Die Endung muss den Pfad beenden:
+    // „cdn.tsinghua…“ oder „…/mp4:film.mp4/playlist.m3u8“ enden dort nicht.
     private static readonly Regex s_streamUrlRx = new(
-        """https?://[^\s<>"'\\]+?\.(?:m3u8|mpd|m4s|ts|mp4|webm0?)(?:\?[^\s<>"'\\]*)?""",
+        """https?://[^\s<>"'\\]+?\.(?:m3u8|mpd|m4s|ts|mp4|webm0?)(?![\w./%-])(?:\?[^\s<>"'\\]*)?""",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
