@@ -10,8 +10,9 @@ internal static class QrScanner
     /// <summary>Der Text des QR-Codes; null, wenn keiner zu finden ist.</summary>
     public static string? Decode(SoftwareBitmap bitmap)
     {
-        if (bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8)
-            bitmap = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8);
+        // Eine umgewandelte Kopie gehört uns und wird am Ende freigegeben.
+        using var converted = bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8 ? SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8) : null;
+        bitmap = converted ?? bitmap;
         var pixels = new byte[bitmap.PixelWidth * bitmap.PixelHeight * 4];
         bitmap.CopyToBuffer(pixels.AsBuffer());
         var reader = new BarcodeReaderGeneric

@@ -44,10 +44,18 @@ internal sealed class Vault
         try
         {
             var text = Unprotect(File.ReadAllText(s_file));
-            if (text == null) { Log.Warn("Tresor: nicht zu entschlüsseln"); return; }
+            if (text == null) { Log.Warn("Tresor: nicht zu entschlüsseln"); SetAside(); return; }
             _data = JsonSerializer.Deserialize(text, VaultJson.Default.VaultData) ?? new();
         }
-        catch (Exception ex) { Log.Warn("Tresor laden: " + ex.Message); }
+        catch (Exception ex) { Log.Warn("Tresor laden: " + ex.Message); SetAside(); }
+    }
+
+    // Eine unlesbare vault.dat (beschädigt oder von einem anderen Windows-Konto) wird beiseitegelegt,
+    // sonst überschriebe das nächste Speichern des leeren Tresors alle Logins und 2FA-Schlüssel darin.
+    private static void SetAside()
+    {
+        try { File.Move(s_file, $"{s_file}.{DateTime.Now:yyyyMMdd-HHmmss}.bad"); }
+        catch (Exception ex) { Log.Warn("Tresor beiseitelegen: " + ex.Message); }
     }
 
     // ── Logins ────────────────────────────────────────────
@@ -82,6 +90,12 @@ internal sealed class Vault
     {
         _data.Entries.Clear();
         Save();
+    }
+
+    /// <summary>Löscht einen Login.</summary>
+    public void Remove(string id)
+    {
+        if (_data.Entries.RemoveAll(e => e.Id == id) > 0) Save();
     }
 
     // ── 2FA ───────────────────────────────────────────────

@@ -36,6 +36,7 @@ public sealed partial class NotchView : UserControl
         var typingDiag = (Environment.GetEnvironmentVariable("NOTCH_DIAG") ?? "").Contains("typing");
         // Während des Tests keine Töne und keine Idle-Aktionen
         Sounds.Enabled = false; _idleTimer.Stop();
+        var loginsBefore = _settings.Logins;   // die Login-Erkennung wird für den Test eingeschaltet und danach zurückgestellt
         try
         {
             // Erreichbarkeit der Testseite
@@ -155,7 +156,7 @@ public sealed partial class NotchView : UserControl
             Check(_state == NotchState.Activity && ActivityTitle.Text == "Notch Testseite" && _primaryAction != null
                   && _otpUnlockedUntil == 0, "2FA-Seite mit Konto: Mochi bietet den Code an (Hello noch nicht gefragt)", $"„{ActivityTitle.Text}“ / „{ActivitySub.Text}“");
             EndActivity(); await Task.Delay(600);
-            foreach (var gone in _vault.Otp.ToList()) _vault.RemoveOtp(gone.Id);   // Einmalcodes wieder aus dem Tresor nehmen
+            foreach (var gone in _vault.Otp.Where(o => o.Issuer == "Notch Testseite" && o.Account == TestUser).ToList()) _vault.RemoveOtp(gone.Id);   // den Test-Einmalcode wieder aus dem Tresor nehmen
             // QR-Code erzeugen (ZXing) und ihn mit der eingebauten Erkennung zurücklesen
             var qrm = new ZXing.QrCode.QRCodeWriter().encode("otpauth://totp/Notch%20Testseite:test%40notch.local?secret=JBSWY3DPEHPK3PXP", ZXing.BarcodeFormat.QR_CODE, 300, 300);
             var qrpx = new byte[qrm.Width * qrm.Height * 4];
@@ -226,6 +227,7 @@ public sealed partial class NotchView : UserControl
             Check(wrote && reread.Items.Count == _chat.Items.Count && kept, "Chatverlauf samt Bild verschlüsselt gespeichert und wieder geladen");
             _chat.SetPersist(false);
             Check(!File.Exists(chatFile) && !Directory.Exists(chatFolder), "Chatverlauf: Ausschalten löscht Verlauf und Bilder");
+            if (_settings.ChatHistory) _chat.SetPersist(true);   // behält der Nutzer den Verlauf, kommt er samt Bildern (noch im Speicher) zurück auf die Platte
             EndChatEdit(true);
             // Zugeklappt räumt Notch die Ansicht weg und baut sie beim nächsten Aufklappen neu
             Go(NotchState.Compact); await Task.Delay(500);
@@ -397,6 +399,9 @@ public sealed partial class NotchView : UserControl
         {
             Sounds.Enabled = _settings.Sounds;
             _idleTimer.Start();
+            SaveSetting(() => _settings.Logins = loginsBefore);
+            _login.Enabled = loginsBefore;
+            foreach (var gone in _vault.Entries.Where(e => e.App == "Notch Testseite" && e.Username == TestUser).ToList()) _vault.Remove(gone.Id);   // Test-Login wieder aus dem Tresor nehmen
             Log.Info($"E2E-Test fertig: {pass} OK, {fail} FAIL");
         }
     }

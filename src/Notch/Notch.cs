@@ -98,9 +98,9 @@ internal sealed class ClipHistory
     /// <summary>Merkt eine Bilddatei, die schon auf der Platte liegt, als Kopie.</summary>
     public async Task<ClipImage?> AddFileAsync(string file)
     {
+        string path = NextPath(Path.GetExtension(file));
         try
         {
-            string path = NextPath(Path.GetExtension(file));
             File.Copy(file, path);
             using Stream stream = File.OpenRead(path);
 
@@ -111,6 +111,7 @@ internal sealed class ClipHistory
         catch (Exception ex)
         {
             Log.Warn("Screenshot merken: " + ex.Message);
+            TryDelete(path);   // eine unlesbare Kopie bliebe sonst ungezählt im Ordner liegen
             return null;
         }
     }

@@ -456,7 +456,7 @@ namespace Notch.UI
             string? payload;
             try
             {
-                var stream = await Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(
+                using var stream = await Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(
                     await Windows.Storage.StorageFile.GetFileFromPathAsync(path)).OpenReadAsync();
                 payload = await DecodeQrAsync(stream);
             }
@@ -470,7 +470,7 @@ namespace Notch.UI
             var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
             var soft = await decoder.GetSoftwareBitmapAsync();
             if (soft.BitmapPixelFormat != Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8)
-                soft = Windows.Graphics.Imaging.SoftwareBitmap.Convert(soft, Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8);
+                using (var original = soft) soft = Windows.Graphics.Imaging.SoftwareBitmap.Convert(original, Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8);
             // Upscale small images. ZXing struggles with code modules narrower than about two pixels.
             // Große Kamerafotos auf höchstens 1600 px verkleinern.
             var max = Math.Max(soft.PixelWidth, soft.PixelHeight);
@@ -483,13 +483,14 @@ namespace Notch.UI
                     ScaledHeight = (uint)(soft.PixelHeight * scale),
                     InterpolationMode = max < 800 ? Windows.Graphics.Imaging.BitmapInterpolationMode.NearestNeighbor : Windows.Graphics.Imaging.BitmapInterpolationMode.Fant,
                 };
+                soft.Dispose();   // ersetzt durch die neu skalierte Fassung
                 soft = await decoder.GetSoftwareBitmapAsync(
                     Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, t,
                     Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation,
                     Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
             }
-            return await Task.Factory.StartNew(() => QrScanner.Decode(soft),
+            using (soft) return await Task.Factory.StartNew(() => QrScanner.Decode(soft),
                 CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
