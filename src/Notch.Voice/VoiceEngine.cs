@@ -325,7 +325,7 @@ public sealed partial class VoiceEngine : IDisposable
     {
         string rest = text.TrimStart();
         var m = System.Text.RegularExpressions.Regex.Match(rest,
-            @"^((?:hey|hi|hallo|he|ey)[\s,]+)?([\p{L}]+)");
+            @"^((?:hey|hi|hallo|he|ey)[\s,]+)?([\p{L}]+)", RegexOptions.IgnoreCase);
         if (!m.Success) return 0;
         string word = m.Groups[2].Value;
         foreach (var taught in LearnedForms)

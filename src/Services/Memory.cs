@@ -115,7 +115,7 @@ public sealed class Memory
         var hit = Items.FirstOrDefault(i => string.Equals(i.List, list, StringComparison.OrdinalIgnoreCase)
                                         && string.Equals(i.Text, e, StringComparison.OrdinalIgnoreCase))
                ?? Items.FirstOrDefault(i => string.Equals(i.List, list, StringComparison.OrdinalIgnoreCase)
-                                        && i.Text.Contains(e, StringComparison.OrdinalIgnoreCase));
+                                        && e.Length > 0 && i.Text.Contains(e, StringComparison.OrdinalIgnoreCase));
         if (hit is null) return null;
         Items.Remove(hit);
         Save();

@@ -41,6 +41,17 @@ public class AssistantTests
     }
 
     [Fact]
+    public async Task AssistantSendsPhotosToTheLocalProviderAsItsImagesList()
+    {
+        // /api/chat nimmt als content nur Text; ein Array weist es ab
+        using var srv = new LocalHttp(r => r.Body.Contains("\"content\":[") ? (400, "") : (200, Reply("Eine Katze.")));
+        Assistant.Providers = () => [new("Ollama", srv.Url, "llama3.2:3b", "", "llava")];
+
+        Assert.Equal("Eine Katze.", await Assistant.AskAsync("Was ist auf dem Foto?", "Alex", (_, _) => Task.FromResult(""), images: [[1, 2, 3]]));
+        Assert.Contains("\"images\":[\"AQID\"]", srv.Seen.Single().Body);
+    }
+
+    [Fact]
     public async Task AssistantAsksTheOpenAiShapeWithKeyWhenTheFirstProviderFails()
     {
         using var broken = new LocalHttp(_ => (500, ""));

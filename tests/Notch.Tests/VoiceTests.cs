@@ -21,6 +21,10 @@ public class VoiceTests
     [InlineData("Schick mir die Einkaufsliste", IntentKind.ListSend)]
     [InlineData("Zeig meine Erinnerungen", IntentKind.OpenNotes)]
     [InlineData("Warum ist der Himmel blau", IntentKind.Question)]
+    [InlineData("Stopp den Wecker", IntentKind.CancelTimer)]
+    [InlineData("Mach lauter", IntentKind.VolumeUp)]
+    [InlineData("Mach eine Pause", IntentKind.Pause)]
+    [InlineData("Erinnere mich in 20 Minuten an das nächste Meeting", IntentKind.Reminder)]
     public void TypedCommandResolvesToTheKindItsHandlerServes(string text, IntentKind kind)
     {
         Assert.Equal(kind, VoiceIntents.Resolve(text, s_now).Kind);
@@ -136,5 +140,12 @@ public class VoiceTests
         voice.BeginEnroll((_, _) => { });
         Assert.Equal((false, 0f), voice.FinishEnroll([new float[16000], new float[16000], new float[16000]], ["Mochi", "Mochi", "Mochi"]));
         Assert.False(voice.Running);
+    }
+
+    [Fact]
+    public void LearnedWakeFormIsFoundAndStrippedAfterAGreeting()
+    {
+        VoiceEngine.LearnedForms.Add("Nochi");
+        Assert.Equal("Wie spät ist es", VoiceEngine.StripWakeWord("Hey Nochi, wie spät ist es"));
     }
 }

@@ -103,7 +103,7 @@ public static partial class Calculator
     private static double Factor(string e, ref int p)
     {
         if (p >= e.Length) throw new FormatException();
-        if (e[p] == '-') { p++; return -Factor(e, ref p); }
+        if (e[p] == '-') { p++; return -Power(e, ref p); }   // „minus 2 hoch 2“ ist -(2^2)
         if (e[p] == '√') { p++; var r = Factor(e, ref p); if (r < 0) throw new FormatException(); return Math.Sqrt(r); }
         if (e[p] == '(')
         {

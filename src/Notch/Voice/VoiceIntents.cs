@@ -62,7 +62,7 @@ public static partial class VoiceIntents
         var goog = Regex.Match(s, @"^(?:google|googel|such\w*\s+(?:im internet|im web|online)\s+nach|such\w*\s+nach)\s+(.+)$", RegexOptions.IgnoreCase);
         if (goog.Success) return new Intent(IntentKind.WebSearch, goog.Groups[1].Value.Trim());
         var openApp = Regex.Match(s, @"^(?:bitte\s+)?(?:öffne|öffnen|starte|start|mach)\s+(?:mir\s+)?(?:mal\s+)?(?:die\s+app\s+|das\s+programm\s+)?(.+?)(?:\s+auf|\s+an)?$", RegexOptions.IgnoreCase);
-        if (openApp.Success && !Regex.IsMatch(openApp.Groups[1].Value, @"\b(timer|erinnerung|ordner|musik)\b", RegexOptions.IgnoreCase))
+        if (openApp.Success && !Regex.IsMatch(openApp.Groups[1].Value, @"\b(timer|erinnerung|ordner|musik|lauter|leiser|pause|stumm)\b", RegexOptions.IgnoreCase))
             return new Intent(IntentKind.OpenApp, openApp.Groups[1].Value.Trim());
         if (Regex.IsMatch(l, @"sperr\w*\s+(?:den\s+|meinen\s+)?(bildschirm|pc|computer|laptop|rechner)|(bildschirm|pc|computer|laptop)\s+sperren"))
             return new Intent(IntentKind.LockScreen);
@@ -73,9 +73,9 @@ public static partial class VoiceIntents
         if (Regex.IsMatch(l, @"wetter|regnet|regen\b|regenschirm|\bschirm\b|jacke|schnee|gewitter|sonnig|wie (warm|kalt|heiß)|temperatur|grad (draußen|heute|morgen)|wird es (warm|kalt|heiß)")) return new Intent(IntentKind.Weather, s);
 
         // ===== Musik / Mediensteuerung (explizit — vor allem anderen abfangen) =====
-        if (Regex.IsMatch(l, @"\b(pause|stopp?|anhalten|halt an)\b") && !l.Contains("timer"))
+        if (Regex.IsMatch(l, @"\b(pause|stopp?|anhalten|halt an)\b") && !Regex.IsMatch(l, @"timer|wecker|stoppuhr|countdown"))
             return new Intent(IntentKind.MusicPause);
-        if (Regex.IsMatch(l, @"\b(nächste[sn]?|weiter\w*\s+(lied|song|titel)|überspring\w*|skip)\b"))
+        if (Regex.IsMatch(l, @"\b(^nächste[sn]?$|nächste[sn]?\s+(lied|song|titel)|weiter\w*\s+(lied|song|titel)|überspring\w*|skip)\b"))
             return new Intent(IntentKind.MusicNext);
         if (Regex.IsMatch(l, @"\b(vorherige[sn]?|letzte[sn]? (lied|song|titel)|zurück)\b"))
             return new Intent(IntentKind.MusicPrevious);

@@ -161,8 +161,8 @@ public static class Assistant
 
     /// <summary>
     /// The bytes of one chat request body: the OpenAI-compatible shape for cloud providers,
-    /// the local shape (keep_alive, options) otherwise. Both carry the system prompt, the
-    /// working memory, the question (with its photos, if any) and the tools.
+    /// the local shape (keep_alive, options, photos as base64 "images") otherwise. Both carry
+    /// the system prompt, the working memory, the question (with its photos, if any) and the tools.
     /// </summary>
     static byte[] Build(string model, bool openAi, bool chat, string system, string question,
         IReadOnlyList<byte[]>? images, bool withImages)
@@ -190,7 +190,19 @@ public static class Assistant
             Message(w, "system", system);
             foreach (var (role, content) in s_history)
                 Message(w, role, content);
-            if (withImages)
+            if (withImages && !openAi)
+            {
+                // the local /api/chat takes text content and the photos as a base64 "images" list
+                w.WriteStartObject();
+                w.WriteString("role", "user");
+                w.WriteString("content", question);
+                w.WriteStartArray("images");
+                foreach (var img in images!)
+                    w.WriteStringValue(Convert.ToBase64String(img));
+                w.WriteEndArray();
+                w.WriteEndObject();
+            }
+            else if (withImages)
             {
                 w.WriteStartObject();
                 w.WriteString("role", "user");
