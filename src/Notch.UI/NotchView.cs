@@ -181,8 +181,9 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
             else
             {
                 // Keine Untertitel: die Beschreibung – nicht das Gespräch, aber immer etwas.
-                var (_, body) = await RunAsync(exe, [.. YtBase(), "--skip-download",
+                var (code, body) = await RunAsync(exe, [.. YtBase(), "--skip-download",
                     "--print", "%(description)s", uri.AbsoluteUri], TimeSpan.FromSeconds(30));
+                if (code != 0) throw new InvalidOperationException("yt-dlp konnte die Videobeschreibung nicht holen.");
                 text = "(Keine Untertitel – Videobeschreibung:)\n\n" + body.Trim();
             }
             string path = Unique(Path.Combine(TargetFolder, SafeFileName(title) + ".txt"));
@@ -264,12 +265,16 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
         await using var src = await res.Content.ReadAsStreamAsync();
         await using var dst = File.Create(path);
         var buffer = new byte[81920];
-        for (int n; (n = await src.ReadAsync(buffer)) > 0;)
+        try
         {
-            await dst.WriteAsync(buffer.AsMemory(0, n));
-            done += n;
-            if (total > 0) SetLinkProgress((double)done / total);
+            for (int n; (n = await src.ReadAsync(buffer)) > 0;)
+            {
+                await dst.WriteAsync(buffer.AsMemory(0, n));
+                done += n;
+                if (total > 0) SetLinkProgress((double)done / total);
+            }
         }
+        catch { dst.Dispose(); File.Delete(path); throw; }   // abgebrochen: keine halbe Datei unter dem Zielnamen lassen
     }
 
     static string? Find(string exe)
@@ -281,7 +286,7 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
         return null;
     }
 
-    /// <summary>Startet ein Werkzeug im Hintergrund und gibt sein Protokoll zurück – mit Zeitlimit und Fortschritt.</summary>
+    /// <summary>Startet ein Werkzeug im Hintergrund und gibt seine Ausgabe zurück (die Fehlerausgabe landet in <paramref name="errors"/>) – mit Zeitlimit und Fortschritt.</summary>
     static async Task<(int code, string output)> RunAsync(string exe, IEnumerable<string> args, TimeSpan timeout, Action<string>? onLine = null, CancellationToken ct = default, StringBuilder? errors = null)
     {
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -292,7 +297,7 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
         var output = new StringBuilder();
         p.OutputDataReceived += (_, e) =>
         { if (e.Data == null) return; output.AppendLine(e.Data); onLine?.Invoke(e.Data); };
-        p.ErrorDataReceived += (_, e) => { if (e.Data is { } line) { output.AppendLine(line); errors?.AppendLine(line); } };
+        p.ErrorDataReceived += (_, e) => { if (e.Data is { } line) errors?.AppendLine(line); };
         p.BeginOutputReadLine(); p.BeginErrorReadLine();
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
         limit.CancelAfter(timeout);

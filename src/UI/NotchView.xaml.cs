@@ -228,6 +228,7 @@ public sealed partial class NotchView
                     continue;
                 }
 
+                File.SetAttributes(f, File.GetAttributes(f) & ~FileAttributes.ReadOnly);   // schreibgeschützte Kopien lassen sich sonst nie löschen
                 using FileStream fs = new(f, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             }
 

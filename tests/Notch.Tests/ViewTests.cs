@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
 using Notch.Core;
 using Notch.UI;
 using Xunit;
@@ -26,7 +29,8 @@ public class ViewTests
         Set("_actionQuestion", null);
         Assert.False((bool)Call("ReplyToWindowsQuestion", "ja")!);
 
-        foreach (var (said, yes, wish) in new[] { ("Ja!", true, (string?)null), ("abbrechen", false, null), (" nur die Fotos ", true, "nur die Fotos") })
+        foreach (var (said, yes, wish) in new[] { ("Ja!", true, (string?)null), ("abbrechen", false, null), (" nur die Fotos ", true, "nur die Fotos"),
+                     ("Nein, danke.", false, null), ("lieber nicht", false, null) })
         {
             var question = new TaskCompletionSource<bool>();
             Set("_actionQuestion", question);
@@ -41,6 +45,25 @@ public class ViewTests
         Call("ReplyToWindowsQuestion", "äh");
         Assert.False(open.Task.IsCompleted);
         Set("_actionQuestion", null);
+    }
+
+    [Fact]
+    public async Task BrokenOffToolDownloadLeavesNoFileAtTheToolPath()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var c = await listener.AcceptTcpClientAsync();
+            var s = c.GetStream();
+            await s.ReadAsync(new byte[4096]);
+            await s.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nMZ..\r\n"));
+        });   // die Verbindung reißt mitten im Körper ab
+        string path = Path.Combine(Path.GetTempPath(), "notch-" + Guid.NewGuid().ToString("N") + ".exe");
+        string url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/yt-dlp.exe";
+        await Assert.ThrowsAnyAsync<Exception>(() => (Task)Call("FetchAsync", url, path)!);
+        Assert.False(File.Exists(path));
+        listener.Stop();
     }
 
     [Fact]

@@ -217,7 +217,7 @@ public sealed partial class NotchView
         catch (Exception ex) { Log.Error("Unterbrechungs-Test", ex); fail++; }
         finally
         {
-            Notch.Core.Sounds.Enabled = true;
+            Notch.Core.Sounds.Enabled = _settings.Sounds;   // die Wahl des Nutzers, nicht einfach „an“
             _idleTimer.Start();
             Log.Info($"Unterbrechungs-Test fertig: {pass} OK, {fail} FAIL");
         }

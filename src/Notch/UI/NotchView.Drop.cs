@@ -62,11 +62,11 @@ public sealed partial class NotchView
             await Take(async v => await ReadFormatAsync(v, fmt));
         await Take(v => v.GetTextAsync().AsTask().ContinueWith(t => (object?)t.Result));
         await Take(v => v.GetHtmlFormatAsync().AsTask().ContinueWith(t => (object?)t.Result));
-        // Mitgezogene '.url'-Verknüpfungen: Titel aus dem Dateinamen
+        // Mitgezogene '.url'-Verknüpfungen: Titel aus dem Dateinamen, die Adresse aus der Zeile „URL=“
         foreach (var f in items.Where(i => IsShortcut(i.Name)))
         {
             title ??= Path.GetFileNameWithoutExtension(f.Name);
-            await Take(async _ => IoFile.ReadAllText(f.Path));
+            await Take(async _ => IoFile.ReadLines(f.Path).FirstOrDefault(l => l.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))?[4..]);
         }
 
         foreach (var raw in found)
@@ -94,11 +94,13 @@ public sealed partial class NotchView
                     "application/vnd.android.package-archive" or "application/x-msdownload")
                 throw new InvalidOperationException("Binärer Drop-Wert ist kein Link");
         }
-        using var reader = new DataReader(stream.GetInputStreamAt(0)) { InputStreamOptions = InputStreamOptions.None };
+        bool wide = format.EndsWith('W');   // „…W“-Formate tragen UTF-16
+        using var reader = new DataReader(stream.GetInputStreamAt(0))
+            { InputStreamOptions = InputStreamOptions.None, UnicodeEncoding = wide ? UnicodeEncoding.Utf16LE : UnicodeEncoding.Utf8 };
         uint n = (uint)Math.Min(stream.Size, 16L * 1024);
         if (n == 0) return "";
         await reader.LoadAsync(n).AsTask().ConfigureAwait(false);
-        return reader.ReadString(n);
+        return reader.ReadString(wide ? n / 2 : n).TrimEnd('\0');
     }
 
     /// <summary>Folgt Link-Weiterleitungen: Suchtreffer,

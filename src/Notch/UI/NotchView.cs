@@ -138,7 +138,7 @@ namespace Notch.UI
                 case CommandKind.Timer or CommandKind.Focus:
                     StartCountdown(c.Duration ?? TimeSpan.FromMinutes(5), c.Kind == CommandKind.Focus);
                     Sounds.Play(Sfx.Toggle);
-                    Toast(c.Kind == CommandKind.Focus ? "Fokus läuft" : "Timer läuft", $"{Fmt(c.Duration!.Value)} – ich sag Bescheid", Mood.Happy, 1800);
+                    Toast(c.Kind == CommandKind.Focus ? "Fokus läuft" : "Timer läuft", $"{Fmt(c.Duration ?? TimeSpan.FromMinutes(5))} – ich sag Bescheid", Mood.Happy, 1800);
                     break;
                 case CommandKind.Reminder:
                     _mem.Items.Add(new MemoryItem { Text = c.Text, Due = c.Due });

@@ -302,8 +302,6 @@ public sealed partial class NotchView : UserControl
             Later(2600, _blob.EatPopcorn);
         }, false),
         new("Gesten", "Drehwurm", "Beim Herumtragen im Kreis schwingen", 2700, _blob.Dizzy, false),
-        new("Windows", "Licht an", "Windows wechselt auf hell", 2200, () => _blob.PullCord(true), false),
-        new("Windows", "Licht aus", "Windows wechselt auf dunkel", 2800, () => _blob.PullCord(false), false),
         new("Gesten", "Boop", "Mittelklick (Mausrad drücken) auf Mochi", 1300, _blob.Boop, false),
         new("Gesten", "Wange zupfen", "Mochi am Rand packen und zur Seite ziehen", 1700, () =>
         {
@@ -317,6 +315,8 @@ public sealed partial class NotchView : UserControl
         new("Gesten", "Schüchtern", "Maus 4 s still auf Mochi in der offenen Notch", 3500, _blob.Shy, false),
         new("Gesten", "Kitzeln", "Maus schnell über Mochi hin und her", 1800, _blob.Tickle, false),
         new("Gesten", "Ich hab geholfen!", "Datei gesendet, Ordner sortiert, Link gemerkt", 1900, _blob.Helped, false),
+        new("Windows", "Licht an", "Windows wechselt auf hell", 2200, () => _blob.PullCord(true), false),
+        new("Windows", "Licht aus", "Windows wechselt auf dunkel", 2800, () => _blob.PullCord(false), false),
         new("Windows", "Angestupst", "Fenster rastet oben ein (maximieren)", 1600, _blob.Bonk, true),
         new("Windows", "Mikrofon", "Eine App nutzt das Mikrofon", 2200, _blob.Microphone, false),
         new("Windows", "Heimlich spielen", "Alle Fenster minimiert (Win+D)", 5800, () =>

@@ -179,7 +179,7 @@ public sealed partial class NotchView : UserControl
         string answer = text.Trim().Trim('.', '!', '?').ToLowerInvariant();
         if (answer is "ja" or "genau" or "den da" or "bestätigen" or "diesen ordner")
             _actionQuestion.TrySetResult(true);
-        else if (answer is "nein" or "abbrechen" or "stopp")
+        else if (answer.Split(' ', ',')[0] is "nein" or "abbrechen" or "stopp" || answer.EndsWith(" nicht"))   // auch „nein danke“, „lieber nicht“
             _actionQuestion.TrySetResult(false);
         else if (answer.Length >= 3)
         {

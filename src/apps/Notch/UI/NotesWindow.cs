@@ -285,12 +285,13 @@ internal sealed class NotesWindow : Window
             ? $"Bearbeitet heute, {n.Updated:HH:mm}"
             : $"Bearbeitet am {n.Updated:dd.MM.yyyy}, {n.Updated:HH:mm}";
 
-    /// <summary>Neu angelegt und dann wieder verlassen: kein Leereintrag übrig lassen.</summary>
+    /// <summary>Neu angelegt und dann wieder verlassen: kein Leereintrag übrig lassen – auch nicht als Zeile links.</summary>
     void DropEmptyNote()
     {
         if (_note is { } n && n.Text.Trim().Length == 0 && _mem.Items.Remove(n))
         {
             _note = null;
+            if (_list.Items.OfType<ListViewItem>().FirstOrDefault(it => it.Tag == n) is { } row) _list.Items.Remove(row);
             Persist(force: true);
         }
     }
@@ -394,7 +395,7 @@ internal sealed class NotesWindow : Window
         void Strike(bool done) { text.TextDecorations = done ? TextDecorations.Strikethrough : TextDecorations.None; text.Opacity = done ? 0.55 : 1; }
         Strike(it.Done);
         var box = new CheckBox { IsChecked = it.Done, Content = text, MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
-        box.Click += (_, _) => { it.Done = box.IsChecked ?? false; it.Updated = DateTime.Now; Strike(it.Done); Persist(force: true); Rebuild(); };
+        box.Click += (_, _) => { it.Done = box.IsChecked ?? false; it.Updated = DateTime.Now; Strike(it.Done); Persist(force: true); Refresh(); };
         var remove = IconButton("\uE711", it.Text + " entfernen", () => { _mem.Items.Remove(it); Persist(force: true); Refresh(); });
         remove.Opacity = 0.7;
         var row = new Grid { ColumnSpacing = 8, Padding = new Thickness(4, 2, 0, 2), ColumnDefinitions = { new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }, new ColumnDefinition { Width = GridLength.Auto } } };
