@@ -207,7 +207,7 @@ internal static class Motion
         }
         var t = DispatcherQueue.GetForCurrentThread().CreateTimer();
         t.Interval = TimeSpan.FromMilliseconds(ms + 30); t.IsRepeating = false;
-        t.Tick += (_, _) => { t.Stop(); if (Current(e, gen)) e.Visibility = Visibility.Collapsed; done?.Invoke(); };
+        t.Tick += (_, _) => { t.Stop(); if (!Current(e, gen)) return; e.Visibility = Visibility.Collapsed; done?.Invoke(); };
         t.Start();
     }
 }

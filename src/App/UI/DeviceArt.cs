@@ -165,7 +165,8 @@ internal sealed class DeviceArt
             _frames = decoded;
             _flipHideAtEnd = hideAtEnd;
             _flipEnd = atEnd;
-            _flipStart = DateTime.UtcNow;
+            // Bei reduzierter Bewegung gleich das Schlussbild statt des Ablaufs.
+            _flipStart = Motion.Reduced ? DateTime.UtcNow.AddSeconds(-files.Count) : DateTime.UtcNow;
             // Vorher abmelden, sonst laufen bei einem zweiten Abspiel zwei Takte.
             Microsoft.UI.Xaml.Media.CompositionTarget.Rendering -= OnFlipFrame;
             Microsoft.UI.Xaml.Media.CompositionTarget.Rendering += OnFlipFrame;
@@ -371,7 +372,8 @@ internal sealed class DeviceArt
                 _ring.StartAnimation("TrimEnd", grow);
                 return;
             }
-            if (_anim != null) _ = PlayClipAsync(clip);
+            // Reduzierte Bewegung: nur das Schlussbild des Clips (s. PlayClipAsync); ein gescheiterter Clip wird nicht wiederholt.
+            if (_anim != null && Motion.Reduced) _ = PlayClipAsync(clip);
 
             if (Motion.Reduced)
             {

@@ -99,6 +99,7 @@ internal sealed partial class Blob
         // The first bite begins once the hand has paused at the tub; while holding popcorn, the next
         // bite begins sooner.
         kernelFrames.DelayTime = TimeSpan.FromMilliseconds(delay + 230);
+        kernelFrames.DelayBehavior = AnimationDelayBehavior.SetInitialValueBeforeDelay;
         _kernel.Opacity = 0;
         _kernel.StartAnimation(nameof(Visual.Offset), kernelFrames);
 

@@ -116,13 +116,14 @@ sealed partial class Blob
         Later(70, () =>
         {
             if (_eyeSwap != swap) return;
+            // Ein Zähler für beide Augen, sonst überspringt das zweite das späte Zeigen des ersten.
+            var gen = _eyeSwap = unchecked(_eyeSwap + 1);
             foreach (var e in Eyes(form))
             {
                 // Reset before the opacity goes up.
                 e.StopAnimation("Scale");
                 e.Scale = form == EyeForm.Happy ? new Vector3(.2f, .2f, 1) : unsquash;
                 // Shown now and once more a turn later, in case this frame's value is overruled.
-                var gen = _eyeSwap = unchecked(_eyeSwap + 1);
                 void show()
                 {
                     if (_eyeSwap != gen) return;

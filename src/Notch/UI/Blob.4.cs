@@ -348,7 +348,7 @@ internal sealed partial class Blob
             whirl.InsertKeyFrame(0f, 0);
             whirl.InsertKeyFrame(1f, 360, _c.CreateLinearEasingFunction());  // linear: never stops
             whirl.Duration = rise.Duration; whirl.IterationBehavior = rise.IterationBehavior;
-            toy.CenterPoint = new Vector3(7, 7, 0);  // the bulb's, not the whole widget's middle
+            toy.CenterPoint = new Vector3(8, 8, 0);  // the bulb's, not the whole widget's middle
             toy.StartAnimation("Offset", rise);
             toy.StartAnimation("RotationAngleInDegrees", whirl);
             rod.StartAnimation("Scale", roll);

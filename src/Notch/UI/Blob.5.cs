@@ -236,10 +236,6 @@ sealed partial class Blob
                     Pulse(drop, new Vector3(-6f, 30f, 0), new Vector3(-12f, -12f, 0),
                         1100, 500 + i * 1000, generation);
                 }
-                Later(4000, () =>
-                {
-                    if (generation == _reactionGeneration) SetTint(null, null);
-                });
                 break;
             case "cold":
                 var hat = Shapes(new Vector2(72, 26),
@@ -265,6 +261,10 @@ sealed partial class Blob
                 Squint(3800, generation, 0.55f);
                 Later(250, () => { if (generation == _reactionGeneration) Wiggle(1.3f, 800, 10); });
                 Later(1900, () => { if (generation == _reactionGeneration) Wiggle(1.1f, 700, 8); });
+                Later(4000, () =>
+                {
+                    if (generation == _reactionGeneration) SetTint(null, null);
+                });
                 break;
             default:
                 var hanger = Shapes(new Vector2(W, 14),

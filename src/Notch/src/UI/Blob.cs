@@ -327,11 +327,14 @@ internal sealed partial class Blob
         {
             var open = _c.CreateScalarKeyFrameAnimation(); open.InsertKeyFrame(0, 0); open.InsertKeyFrame(1, 32, Motion.EaseInOut(_c));
             var up = _c.CreateScalarKeyFrameAnimation(); up.InsertKeyFrame(0, 0); up.InsertKeyFrame(1, -32, Motion.EaseInOut(_c));
-            open.Duration = up.Duration = TimeSpan.FromMilliseconds(ms);
+            // Die Höhe pendelt zwischen 0.8 und 1.2, nicht mit den Winkeln der Drehung.
+            var grow = _c.CreateScalarKeyFrameAnimation(); grow.InsertKeyFrame(0, 0.8f); grow.InsertKeyFrame(1, 1.2f, Motion.EaseInOut(_c));
+            var shrink = _c.CreateScalarKeyFrameAnimation(); shrink.InsertKeyFrame(0, 1.2f); shrink.InsertKeyFrame(1, 0.8f, Motion.EaseInOut(_c));
+            open.Duration = up.Duration = grow.Duration = shrink.Duration = TimeSpan.FromMilliseconds(ms);
             left.Scale = new Vector3(1, 0.8f, 1); right.Scale = new Vector3(1, 1.2f, 1);
             left.RotationAngleInDegrees = -20; right.RotationAngleInDegrees = 20;
-            left.StartAnimation("RotationAngleInDegrees", open); left.StartAnimation("Scale.Y", up);
-            right.StartAnimation("RotationAngleInDegrees", up); right.StartAnimation("Scale.Y", open);
+            left.StartAnimation("RotationAngleInDegrees", open); left.StartAnimation("Scale.Y", grow);
+            right.StartAnimation("RotationAngleInDegrees", up); right.StartAnimation("Scale.Y", shrink);
         }
         Flap(240);
         var land = new Vector3(22, -16, 0); // where it settles

@@ -261,7 +261,8 @@ internal sealed partial class Blob
         batch.End();
         batch.Completed += (_, _) =>
         {
-            if (generation == _headphoneGeneration && Mood == Mood.Idle)
+            // Kommt die Musik vor dem Ende zurück, gehören Augen und Blinzeln trotzdem zurückgesetzt.
+            if ((generation == _headphoneGeneration || _musicListening) && Mood == Mood.Idle)
             {
                 Motion.SpringV3(_eyeL, "Scale", Vector3.One, Motion.Soft);
                 Motion.SpringV3(_eyeR, "Scale", Vector3.One, Motion.Soft);
