@@ -206,10 +206,15 @@ public sealed class OpenRgb : IDisposable
         r.U32();
         var type = r.I32();
         var name = r.Str();
-        var desc = protocol >= 1 ? r.Str() : "";
-        for (var i = 0; i < 4; i++)
+        if (protocol >= 1)
         {
-            r.Str(); // version, serial, location, vendor
+            r.Str(); // vendor (ab Protokoll 1)
+        }
+
+        var desc = r.Str();
+        for (var i = 0; i < 3; i++)
+        {
+            r.Str(); // version, serial, location
         }
 
         var nModes = r.U16();

@@ -67,7 +67,16 @@ internal sealed class DeviceEvents : IDisposable
                 DeviceInformationKind.AssociationEndpoint);
             _bluetooth.Added += (_, d) => OnBluetooth(d.Id, d.Name, d.Properties);
             _bluetooth.Updated += (_, u) => OnBluetooth(u.Id, null, u.Properties);
-            _bluetooth.Removed += (_, u) => { lock (_bt) _bt.Remove(u.Id); };
+            _bluetooth.Removed += (_, u) =>
+            {
+                (string Name, bool Connected, Guid? Container) gone;
+                lock (_bt) if (!_bt.Remove(u.Id, out gone)) return;
+                StopBattery(u.Id);
+                // Verbunden entkoppelt: als getrennt melden, sonst bleibt es in der Anzeige.
+                if (!gone.Connected || !_bluetoothReady) return;
+                var (major, minor) = Cod(u.Id);
+                _ui.TryEnqueue(() => BluetoothChanged?.Invoke(new BluetoothDevice(u.Id, gone.Name, false, null, false, major, minor)));
+            };
             _bluetooth.EnumerationCompleted += (_, _) => BluetoothReady();
             _ = Task.Delay(6000).ContinueWith(_ => BluetoothReady(), TaskScheduler.Default);
             _bluetooth.Stopped += (w, _) => Log.Warn($"Bluetooth-Beobachtung beendet: {w.Status}");

@@ -107,7 +107,15 @@ internal static class FileConvert
             await file.DeleteAsync();
             throw new InvalidOperationException("Windows kann das nicht umwandeln: " + prepared.FailureReason);
         }
-        await prepared.TranscodeAsync();
+        try
+        {
+            await prepared.TranscodeAsync();
+        }
+        catch
+        {
+            File.Delete(target);   // keine halbe Datei liegen lassen
+            throw;
+        }
     }
 
     private static async Task FfmpegAsync(string ffmpeg, string path, string target, string to, ConvertKind kind)

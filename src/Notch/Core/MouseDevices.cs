@@ -17,14 +17,14 @@ internal sealed class MouseDevices
     public event Action<string>? Connected;
 
     readonly DispatcherQueue _ui;
-    readonly Dictionary<string, string> _mice = [];    // Schnittstellen-Id → Gerätename, in Ankunftsreihenfolge
+    readonly OrderedDictionary<string, string?> _mice = [];    // Schnittstellen-Id → Gerätename (null, solange er gesucht wird), in Ankunftsreihenfolge
     DeviceWatcher? _watcher;
     bool _ready;
 
     public MouseDevices(DispatcherQueue ui) => _ui = ui;
 
     /// <summary>Die zuletzt verbundene Maus, null wenn keine.</summary>
-    public string? Current { get { lock (_mice) return _mice.Values.LastOrDefault(); } }
+    public string? Current { get { lock (_mice) return _mice.Values.LastOrDefault(n => n != null); } }
 
     public void Start()
     {
@@ -33,9 +33,11 @@ internal sealed class MouseDevices
             _watcher = DeviceInformation.CreateWatcher(HidDevice.GetDeviceSelector(0x01, 0x02), [ContainerIdKey]);   // Generic Desktop / Mouse
             _watcher.Added += async (_, d) =>
             {
+                bool fresh = _ready;                         // vor dem Warten: beim Start vorhandene Mäuse sind nicht neu
+                lock (_mice) _mice[d.Id] = null;              // Platz in Ankunftsreihenfolge, Name folgt
                 var name = await NameOf(d);
-                lock (_mice) _mice[d.Id] = name;
-                if (_ready) _ui.TryEnqueue(() => Connected?.Invoke(name));
+                lock (_mice) { if (!_mice.ContainsKey(d.Id)) return; _mice[d.Id] = name; }   // inzwischen abgezogen
+                if (fresh) _ui.TryEnqueue(() => Connected?.Invoke(name));
             };
             _watcher.Removed += (_, u) => { lock (_mice) _mice.Remove(u.Id); };
             _watcher.EnumerationCompleted += (_, _) => _ready = true;

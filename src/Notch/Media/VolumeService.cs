@@ -150,7 +150,12 @@ internal sealed class VolumeService
     {
         public void OnDefaultDeviceChanged(DataFlow flow, Role role, string? id)
         {
-            if (flow == DataFlow.Render && role == Role.Multimedia) Task.Run(owner.Endpoint);
+            if (flow == DataFlow.Render && role == Role.Multimedia)
+                Task.Run(() =>
+                {
+                    try { owner.Endpoint(); }
+                    catch (Exception ex) { Log.Warn("Lautstärke: Standardausgabe folgen: " + ex.Message); }
+                });
         }
 
         public void OnDeviceStateChanged(string id, uint state) { }

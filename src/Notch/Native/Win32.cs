@@ -164,7 +164,7 @@ internal static class Win32
     [DllImport(User, CharSet = CharSet.Unicode)] public static extern int GetWindowText(nint hwnd, char[] text, int max);
     [DllImport(User, CharSet = CharSet.Unicode)] public static extern int GetClassName(nint hwnd, char[] text, int max);
     [DllImport(User, EntryPoint = "GetWindowLongPtrW")] public static extern nint GetWindowLongPtr(nint hwnd, int index);
-    [DllImport(User, EntryPoint = "SetWindowLongPtrW")] public static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
+    [DllImport(User, EntryPoint = "SetWindowLongPtrW", SetLastError = true)] public static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
     [DllImport(User, SetLastError = true)] public static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport(User)] public static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
     [DllImport(User, SetLastError = true)] public static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);

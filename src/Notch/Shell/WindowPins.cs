@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Notch.Native;
 
 namespace Notch.Shell;
@@ -94,7 +95,10 @@ internal static class WindowPins
                 return (false, title);
             }
             long ex = Win32.GetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE);
-            if (Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, (nint)(ex | Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT)) == 0)
+            // 0 heißt nur dann Fehler, wenn auch ein Fehlercode gesetzt ist – der alte Stil kann selbst 0 sein.
+            Marshal.SetLastSystemError(0);
+            if (Win32.SetWindowLongPtr(hwnd, Win32.GWL_EXSTYLE, (nint)(ex | Win32.WS_EX_LAYERED | Win32.WS_EX_TRANSPARENT)) == 0
+                && Marshal.GetLastPInvokeError() != 0)
                 return null;
             // Ein frisch geschichtetes Fenster zeichnet erst mit gesetzter Deckkraft.
             if ((ex & Win32.WS_EX_LAYERED) == 0) Win32.SetLayeredWindowAttributes(hwnd, 0, 255, Win32.LWA_ALPHA);
