@@ -101,7 +101,7 @@ public sealed partial class NotchView
         });
     }
 
-    private void OnTabClips(object s, RoutedEventArgs e) => SwitchPage(Page.Stash);
+    private void OnTabClips(object s, RoutedEventArgs e) => SwitchPage(Page.Clips);
 
     private void OnClipsClear(object s, RoutedEventArgs e) { Sounds.Play(Sfx.Tap); _clips.Clear(); _clipsShown = 60; }
 
