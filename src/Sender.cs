@@ -69,7 +69,7 @@ internal sealed partial class Sender(LocalSendService svc)
             // 95 Sekunden bewahren den ersten Abschnitt vor einem lokalen vorzeitigen Trennen.
             using var preparation = CancellationTokenSource.CreateLinkedTokenSource(ct);
             preparation.CancelAfter(TimeSpan.FromSeconds(95));
-            using var prep = await svc.Http.PostAsync(dev.BaseUrl + "/api/localsend/v2/prepare-upload",
+            using var prep = await svc.Http(dev.Fingerprint).PostAsync(dev.BaseUrl + "/api/localsend/v2/prepare-upload",
                 LocalSendService.Json(req, LsJson.Default.LsPrepareRequest), preparation.Token);
             switch (prep.StatusCode)
             {
@@ -166,7 +166,7 @@ internal sealed partial class Sender(LocalSendService svc)
 
     private async Task CancelRemoteAsync(Device dev, string session)
     {
-        try { using var r = await svc.Probe.PostAsync(dev.BaseUrl + "/api/localsend/v2/cancel?sessionId=" + session, null); }
+        try { using var r = await svc.Probe(dev.Fingerprint).PostAsync(dev.BaseUrl + "/api/localsend/v2/cancel?sessionId=" + session, null); }
         catch { }
     }
 
@@ -192,7 +192,7 @@ internal sealed partial class Sender(LocalSendService svc)
                     Interlocked.Add(ref job.Sent, n);
                 }), 1 << 20);
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(Mime.Of(file.Name));
-                using var r = await svc.Http.PostAsync(url, content, ct);
+                using var r = await svc.Http(dev.Fingerprint).PostAsync(url, content, ct);
                 r.EnsureSuccessStatusCode();
                 return;
             }

@@ -135,6 +135,52 @@ public sealed class TransferTests(TransferFixture fx)
     }
 
     [Fact]
+    public async Task SenderDeliversNothingWhereAnotherDeviceAnswers()
+    {
+        // Der alte Laptop ist nicht mehr unter seiner Adresse; dort antwortet dieser Empfänger mit eigenem Zertifikat.
+        fx.Ls.Server.Ask = _ => Task.FromResult(true);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("notch-out-").FullName, "fuer-laptop.bin");
+        File.WriteAllBytes(path, [1, 2, 3]);
+        var laptop = new Device { Fingerprint = "ALTER-LAPTOP", Alias = "Laptop", Ip = "127.0.0.1", Port = fx.Ls.Port };
+
+        var job = fx.Ls.Sender.Start(laptop, [new ShelfFile(path, "fuer-laptop.bin", 3)]);
+        await Until(() => Finished(job));
+
+        Assert.Equal(SendStage.Error, job.Stage);
+        Assert.False(File.Exists(Path.Combine(fx.Inbox, "fuer-laptop.bin")));
+    }
+
+    [Fact]
+    public async Task TrustedDeviceSkipsTheQuestionOnlyWithItsCertificate()
+    {
+        var fp = fx.Ls.Identity.Fingerprint;
+        lock (fx.Ls.Settings) fx.Ls.Settings.TrustedDevices.Add(fp);
+        try
+        {
+            var asked = 0;
+            fx.Ls.Server.Ask = _ => { asked++; return Task.FromResult(false); };
+            // Eine LocalSend-App schickt kein Client-Zertifikat: sie wird gefragt, auch mit vertrautem Fingerabdruck.
+            using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+            var offer = new LsPrepareRequest
+            {
+                Info = new LsInfo { Alias = "Handy", Fingerprint = fp },
+                Files = { ["f1"] = new LsFile { Id = "f1", FileName = "b.zip", Size = 5, FileType = "application/zip" } },
+            };
+            using var r = await http.PostAsync($"https://127.0.0.1:{fx.Ls.Port}/api/localsend/v2/prepare-upload",
+                LocalSendService.Json(offer, LsJson.Default.LsPrepareRequest));
+            Assert.Equal((HttpStatusCode.Forbidden, 1), (r.StatusCode, asked));
+
+            // Notch zeigt sein Zertifikat vor: ohne Nachfrage
+            var path = Path.Combine(Directory.CreateTempSubdirectory("notch-out-").FullName, "vertraut.bin");
+            File.WriteAllBytes(path, [1, 2, 3]);
+            var job = fx.Ls.Sender.Start(fx.Self, [new ShelfFile(path, "vertraut.bin", 3)]);
+            await Until(() => Finished(job) && fx.Ls.Server.Active == null);
+            Assert.Equal((SendStage.Done, 1), (job.Stage, asked));
+        }
+        finally { lock (fx.Ls.Settings) fx.Ls.Settings.TrustedDevices.Remove(fp); }
+    }
+
+    [Fact]
     public async Task TextOfferReachesTextReceivedWithoutAsking()
     {
         fx.Ls.Server.Ask = _ => throw new InvalidOperationException("Text darf nicht fragen");

@@ -127,7 +127,7 @@ internal sealed class ClipSync(LocalSendService svc)
     {
         var req = new ClipPairRequest(svc.Identity.Fingerprint, svc.Settings.DeviceName, code);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(95));   // dort wartet ein Mensch
-        using var r = await svc.Http.PostAsync(d.BaseUrl + Prefix + "pair",
+        using var r = await svc.Http(d.Fingerprint).PostAsync(d.BaseUrl + Prefix + "pair",
             LocalSendService.Json(req, ClipJson.Default.ClipPairRequest), cts.Token);
         if (!r.IsSuccessStatusCode) return false;
         var resp = JsonSerializer.Deserialize(await r.Content.ReadAsByteArrayAsync(cts.Token), ClipJson.Default.ClipPairResponse);
@@ -197,7 +197,7 @@ internal sealed class ClipSync(LocalSendService svc)
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            using var r = await svc.Http.PostAsync($"{baseUrl}{Prefix}{kind}?from={from}&time={time}&sig={sig}",
+            using var r = await svc.Http(fingerprint).PostAsync($"{baseUrl}{Prefix}{kind}?from={from}&time={time}&sig={sig}",
                 new ByteArrayContent(body), cts.Token);
             return r.IsSuccessStatusCode;
         }

@@ -17,9 +17,10 @@ internal sealed class Discovery(LocalSendService svc) : IDisposable
 
     public void Start()
     {
+        UdpClient? udp = null;
         try
         {
-            var udp = new UdpClient(AddressFamily.InterNetwork);
+            udp = new UdpClient(AddressFamily.InterNetwork);
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             udp.Client.Bind(new IPEndPoint(IPAddress.Any, LocalSendService.DefaultPort));
             // Auf jeder LAN-Schnittstelle beitreten, sonst hört Windows nur auf der Standardroute.
@@ -30,7 +31,7 @@ internal sealed class Discovery(LocalSendService svc) : IDisposable
             _udp = udp;
             _ = ListenAsync(udp, _cts.Token);
         }
-        catch (Exception ex) { Log.Warn("Multicast lauschen: " + ex.Message); }
+        catch (Exception ex) { udp?.Dispose(); Log.Warn("Multicast lauschen: " + ex.Message); }
     }
 
     private async Task ListenAsync(UdpClient udp, CancellationToken ct)
@@ -61,7 +62,7 @@ internal sealed class Discovery(LocalSendService svc) : IDisposable
     {
         try
         {
-            using var r = await svc.Probe.PostAsync($"{to.Protocol}://{ip}:{to.Port}/api/localsend/v2/register",
+            using var r = await svc.Probe(to.Fingerprint).PostAsync($"{to.Protocol}://{ip}:{to.Port}/api/localsend/v2/register",
                 LocalSendService.Json(svc.MyInfo(), LsJson.Default.LsInfo));
             if (r.IsSuccessStatusCode) return;
         }

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json.Serialization.Metadata;
 using Notch.Core;
 
@@ -14,11 +15,17 @@ internal sealed class LocalSendService : IDisposable
 {
     public const int DefaultPort = 53317;
 
-    /// <summary>Eigene Verbindungen mit NoDelay (ohne Nagle) und großen Puffern.</summary>
-    internal HttpClient Http { get; } = CreateClient(TimeSpan.FromSeconds(4), Timeout.InfiniteTimeSpan);
-    internal HttpClient Probe { get; } = CreateClient(TimeSpan.FromMilliseconds(900), TimeSpan.FromSeconds(2));
+    /// <summary>Eigene Verbindungen mit NoDelay (ohne Nagle) und großen Puffern, je Gerät eigene: dessen Zertifikat muss
+    /// den behaupteten Fingerabdruck haben (SHA-256, wie LocalSend ihn bildet); ohne Fingerabdruck gilt jedes.</summary>
+    internal HttpClient Http(string? fingerprint) => Client(fingerprint, TimeSpan.FromSeconds(4), Timeout.InfiniteTimeSpan);
+    internal HttpClient Probe(string? fingerprint) => Client(fingerprint, TimeSpan.FromMilliseconds(900), TimeSpan.FromSeconds(2));
 
-    private static HttpClient CreateClient(TimeSpan connect, TimeSpan total)
+    private readonly ConcurrentDictionary<(string?, TimeSpan), HttpClient> _clients = new();
+
+    private HttpClient Client(string? fingerprint, TimeSpan connect, TimeSpan total) =>
+        _clients.GetOrAdd((fingerprint?.ToUpperInvariant(), connect), _ => CreateClient(connect, total, fingerprint));
+
+    private HttpClient CreateClient(TimeSpan connect, TimeSpan total, string? fingerprint)
     {
         var handler = new SocketsHttpHandler {
             ConnectTimeout = connect,
@@ -26,7 +33,13 @@ internal sealed class LocalSendService : IDisposable
             AutomaticDecompression = DecompressionMethods.None,
             UseProxy = false,
             MaxConnectionsPerServer = 8,
-            SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = static (_, _, _, _) => true },
+            SslOptions = new SslClientAuthenticationOptions {
+                // Selbst signiert wie bei LocalSend: keine PKI-Kette, nur der SHA-256 des Zertifikats zählt.
+                RemoteCertificateValidationCallback = (_, cert, _, _) => fingerprint == null || cert != null && string.Equals(
+                    Convert.ToHexString(SHA256.HashData(cert.GetRawCertData())), fingerprint, StringComparison.OrdinalIgnoreCase),
+                // Das eigene Zertifikat als Client-Zertifikat: daran erkennt ein Notch-Empfänger ein vertrautes Gerät.
+                LocalCertificateSelectionCallback = (_, _, _, _, _) => Identity.Certificate,
+            },
             ConnectCallback = async (ctx, ct) => {
                 var s = new Socket(SocketType.Stream, ProtocolType.Tcp) {
                     NoDelay = true, SendBufferSize = 4 << 20, ReceiveBufferSize = 1 << 20
@@ -159,9 +172,10 @@ internal sealed class LocalSendService : IDisposable
             try
             {
                 var host = ip.Contains(':') ? "[" + ip + "]" : ip;
-                var info = await Probe.GetFromJsonAsync(
-                    $"{proto}://{host}:{port}/api/localsend/v2/info?fingerprint={Identity.Fingerprint}",
-                    LsJson.Default.LsInfo, ct);
+                var url = $"{proto}://{host}:{port}/api/localsend/v2/info?fingerprint={Identity.Fingerprint}";
+                var info = await Probe(null).GetFromJsonAsync(url, LsJson.Default.LsInfo, ct);
+                // HTTPS: die Angaben zählen nur, wenn das Zertifikat zum behaupteten Fingerabdruck passt.
+                if (info is not null && proto == "https") info = await Probe(info.Fingerprint).GetFromJsonAsync(url, LsJson.Default.LsInfo, ct);
                 if (info is null) continue;
                 info.Protocol ??= proto;
                 info.Port ??= port;
@@ -249,8 +263,7 @@ internal sealed class LocalSendService : IDisposable
     {
         Discovery.Dispose();
         Server.Dispose();
-        Http.Dispose();
-        Probe.Dispose();
+        foreach (var c in _clients.Values) c.Dispose();
     }
 }
 

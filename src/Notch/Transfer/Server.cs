@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Notch.Core;
 
@@ -72,17 +73,20 @@ internal sealed class Server : IDisposable
             if (await stream.ReadAsync(peek, ct) == 0) return;
             var pre = new PrefixedStream(stream, peek[0]);
             bool isTls = peek[0] == 0x16;
+            string? peer = null;   // SHA-256 des Client-Zertifikats, falls eins kam
             if (isTls)
             {
                 var tls = new SslStream(pre, leaveInnerStreamOpen: false);
                 await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                 {
                     ServerCertificate = _svc.Identity.Certificate,
-                    ClientCertificateRequired = false,       // LocalSend: fingerprint-only, no PKI chain
+                    ClientCertificateRequired = true,        // erbeten, nicht verlangt: LocalSend-Apps senden keins
+                    RemoteCertificateValidationCallback = static (_, _, _, _) => true,   // nur der Fingerabdruck zählt, keine PKI-Kette
                     EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                     CertificateRevocationCheckMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck
                 }, ct);
                 stream = tls;
+                if (tls.RemoteCertificate is { } cert) peer = Convert.ToHexString(SHA256.HashData(cert.GetRawCertData()));
             }
             else
             {
@@ -93,7 +97,7 @@ internal sealed class Server : IDisposable
             {
                 var req = await conn.ReadRequestAsync(ct);
                 if (req == null) break;
-                var keep = await Route(conn, req, ip, ct);
+                var keep = await Route(conn, req, ip, peer, ct);
                 if (!keep || req.Close) break;
             }
         }
@@ -107,7 +111,7 @@ internal sealed class Server : IDisposable
         finally { if (stream != ns) await stream.DisposeAsync(); }
     }
 
-    private async Task<bool> Route(HttpConn c, HttpRequest r, string ip, CancellationToken ct)
+    private async Task<bool> Route(HttpConn c, HttpRequest r, string ip, string? peer, CancellationToken ct)
     {
         var path = r.Path.TrimEnd('/');
         // LocalSend v1 paths are mapped onto v2.
@@ -140,7 +144,7 @@ internal sealed class Server : IDisposable
             }
 
             case "POST" when path == "/api/localsend/v2/prepare-upload":
-                return await PrepareUpload(c, r, ip, ct);
+                return await PrepareUpload(c, r, ip, peer, ct);
 
             case "POST" when path == "/api/localsend/v2/upload":
                 return await Upload(c, r, ip, ct);
@@ -169,7 +173,7 @@ internal sealed class Server : IDisposable
     private string Info() { var i = _svc.MyInfo(false, false); i.Port = null; i.Protocol = null; return JsonSerializer.Serialize(i, LsJson.Default.LsInfo); }
 
     // ---- prepare-upload ----
-    private async Task<bool> PrepareUpload(HttpConn c, HttpRequest r, string ip, CancellationToken ct)
+    private async Task<bool> PrepareUpload(HttpConn c, HttpRequest r, string ip, string? peer, CancellationToken ct)
     {
         var body = await c.ReadSmallBodyAsync(r, ct);
         LsPrepareRequest req;
@@ -211,7 +215,9 @@ internal sealed class Server : IDisposable
             Files = files
         };
         bool trusted;
-        lock (_svc.Settings) trusted = _svc.Settings.TrustedDevices.Contains(req.Info.Fingerprint, StringComparer.OrdinalIgnoreCase);
+        // Vertraut nur mit passendem Client-Zertifikat: den Fingerabdruck im Rumpf kann jeder behaupten.
+        lock (_svc.Settings) trusted = string.Equals(peer, req.Info.Fingerprint, StringComparison.OrdinalIgnoreCase) &&
+                                       _svc.Settings.TrustedDevices.Contains(req.Info.Fingerprint, StringComparer.OrdinalIgnoreCase);
         bool accept = trusted;
         if (!accept && Ask != null)
         {
@@ -228,7 +234,13 @@ internal sealed class Server : IDisposable
             Files = req.Files.ToDictionary(kv => kv.Key, kv => (kv.Value, Guid.NewGuid().ToString("N"))),
             TotalBytes = incoming.TotalBytes
         };
-        lock (_lock) _session = s;
+        lock (_lock)
+        {
+            // Während der Nachfrage kann ein anderes Angebot angenommen worden sein: dessen Sitzung bleibt.
+            busy = _session != null && Environment.TickCount64 - _session.LastActivity < 120000;
+            if (!busy) _session = s;
+        }
+        if (busy) { await c.EmptyAsync(409, ct); return true; }
         SessionStarted?.Invoke(s);
 
         var resp = new LsPrepareResponse
