@@ -6,7 +6,7 @@ public sealed class Device
     public required string Fingerprint { get; init; }
     public string Alias { get; set; } = "";
     public string Ip { get; set; } = "";
-    public int Port { get; set; } = 53317;
+    public int Port { get; set; } = LocalSendService.DefaultPort;
     public string Protocol { get; set; } = "https";
     public string? DeviceType { get; set; }
     public string? DeviceModel { get; set; }

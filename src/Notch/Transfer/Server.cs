@@ -33,7 +33,7 @@ internal sealed class Server : IDisposable
             try
             {
                 var l = new TcpListener(IPAddress.Any, p);
-                l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, false);
+                l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 l.Start(64);
                 _listener = l;
                 AcceptLoop(_cts.Token);   // fire-and-forget
@@ -133,7 +133,7 @@ internal sealed class Server : IDisposable
                     var info = body.Length > 0 ? JsonSerializer.Deserialize<LsInfo>(body, LsJson.Default.LsInfo) : null;
                     if (info != null)
                     {
-                        if (info.Port == null) info.Port = 53317;
+                        if (info.Port == null) info.Port = LocalSendService.DefaultPort;
                         if (info.Protocol == null) info.Protocol = "https";
                         _svc.Upsert(info, ip);
                     }
@@ -191,7 +191,7 @@ internal sealed class Server : IDisposable
         }
         if (busy) { await c.EmptyAsync(409, ct); return true; }   // LocalSend: recipient busy
 
-        if (req.Info.Port == null) req.Info.Port = 53317;
+        if (req.Info.Port == null) req.Info.Port = LocalSendService.DefaultPort;
         _svc.Upsert(req.Info, ip);
 
         var files = req.Files.Values.ToList();
@@ -246,7 +246,7 @@ internal sealed class Server : IDisposable
         var resp = new LsPrepareResponse
         {
             SessionId = s.Id,
-            Files = s.Files.ToDictionary(kv => kv.Key, kv => kv.Value.Item2)
+            Files = s.Files.ToDictionary(kv => kv.Key, kv => kv.Value.Token)
         };
         await c.JsonAsync(200, JsonSerializer.Serialize(resp, LsJson.Default.LsPrepareResponse), ct);
         return true;
@@ -259,11 +259,11 @@ internal sealed class Server : IDisposable
         string fileId = r.Query("fileId"), token = r.Query("token");
         var sessionId = s != null ? r.Query("sessionId") : null;
         if (s == null || (sessionId != null && sessionId != s.Id) || fileId == null ||
-            !s.Files.TryGetValue(fileId, out var f) || f.Item2 != token || s.SenderIp != ip)
+            !s.Files.TryGetValue(fileId, out var f) || f.Token != token || s.SenderIp != ip)
         { await c.DrainAsync(r, ct); await c.EmptyAsync(403, ct); return true; }
 
         var dir = _svc.Settings.ResolveReceiveFolder();
-        var rel = SafeRelative(f.Item1.FileName);
+        var rel = SafeRelative(f.File.FileName);
         var finalPath = UniquePath(Path.Combine(dir, rel));
         Directory.CreateDirectory(Path.GetDirectoryName(finalPath));
         var partPath = finalPath + ".notchpart";
@@ -274,19 +274,19 @@ internal sealed class Server : IDisposable
             await using (var fs = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None,
                              bufferSize: 1 << 20, options: FileOptions.Asynchronous))
             {
-                if (f.Item1.Size > 0) fs.SetLength(f.Item1.Size);
+                if (f.File.Size > 0) fs.SetLength(f.File.Size);
                 var total = await c.CopyBodyAsync(r, fs, n =>
                 {
                     Interlocked.Add(ref s.Received, n);
                     s.LastActivity = Environment.TickCount64;
-                }, cts.Token, f.Item1.Size);
-                if (total != f.Item1.Size) throw new IOException("Unvollständige Datei empfangen");
+                }, cts.Token, f.File.Size);
+                if (total != f.File.Size) throw new IOException("Unvollständige Datei empfangen");
                 fs.SetLength(total);
             }
 
             var dest = UniquePath(finalPath);
             File.Move(partPath, dest, overwrite: false);
-            if (DateTime.TryParse(f.Item1.Metadata?.Modified, out var mod))
+            if (DateTime.TryParse(f.File.Metadata?.Modified, out var mod))
                 try { File.SetLastWriteTime(dest, mod); } catch { }
             lock (s.Saved) s.Saved.Add(dest);
 
