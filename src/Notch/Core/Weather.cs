@@ -138,9 +138,9 @@ internal static class Weather
         if (off == 0 && !asksRain)
         {
             var cur = root.GetProperty("current");
-            int now0 = (int)Math.Round(cur.GetProperty("temperature_2m").GetDouble());
+            int temperature = (int)Math.Round(cur.GetProperty("temperature_2m").GetDouble());
             int feels = (int)Math.Round(cur.GetProperty("apparent_temperature").GetDouble());
-            head = $"Gerade {now0} Grad{(Math.Abs(feels - now0) >= 3 ? $", gefühlt {feels}" : "")}, {Code(cur.GetProperty("weather_code").GetInt32())}. Heute {min} bis {max} Grad";
+            head = $"Gerade {temperature} Grad{(Math.Abs(feels - temperature) >= 3 ? $", gefühlt {feels}" : "")}, {Code(cur.GetProperty("weather_code").GetInt32())}. Heute {min} bis {max} Grad";
         }
         else
             head = $"{when} {cond}, {min} bis {max} Grad";
