@@ -80,7 +80,7 @@ public sealed class Memory
 
     public IEnumerable<MemoryItem> Open => Items
         .Where(i => !i.Done && i.List == null && i.Text.Trim().Length > 0)
-        .OrderBy(i => (DateTime?)i.Due ?? DateTime.MaxValue).ThenByDescending(i => i.Pinned).ThenByDescending(i => i.Updated);
+        .OrderBy(i => i.Due ?? DateTime.MaxValue).ThenByDescending(i => i.Pinned).ThenByDescending(i => i.Updated);
     public IEnumerable<MemoryItem> Notes => Items
         .Where(i => i.IsNote && !i.Done).OrderByDescending(i => i.Pinned).ThenByDescending(i => i.Updated);
     public IEnumerable<string> Lists => Items
@@ -134,8 +134,7 @@ public sealed class Memory
 
     public string ListText(string list, bool withChecks = true)
     {
-        var its = ListItems(list);
-        return list + "\n" + string.Join("\n", its.Select(i =>
+        return list + "\n" + string.Join("\n", ListItems(list).Select(i =>
             (withChecks ? (i.Done ? "☑ " : "☐ ") : "• ") + i.Text));
     }
 

@@ -179,7 +179,7 @@ public sealed class KnownDevice
     public string Fingerprint { get; set; } = "";
     public string Alias { get; set; } = "";
     public string Ip { get; set; } = "";
-    public int Port { get; set; } = 53317;
+    public int Port { get; set; } = Notch.Transfer.LocalSendService.DefaultPort;
     public string Protocol { get; set; } = "https";
     public string? DeviceType { get; set; }
     public string? DeviceModel { get; set; }

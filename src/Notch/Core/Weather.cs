@@ -126,8 +126,7 @@ internal static class Weather
         int min = (int)Math.Round(daily.GetProperty("temperature_2m_min")[i].GetDouble());
         double rainMax = daily.GetProperty("precipitation_probability_max")[i].ValueKind == JsonValueKind.Number
             ? daily.GetProperty("precipitation_probability_max")[i].GetInt32() : 0;
-        int wcode = daily.GetProperty("weather_code")[i].GetInt32();
-        string cond = Code(wcode);
+        string cond = Code(daily.GetProperty("weather_code")[i].GetInt32());
         string when = off switch { 0 => "Heute", 1 => "Morgen", 2 => "Übermorgen", _ => "Am " + DayName(dates[i]) };
 
         bool asksRain = System.Text.RegularExpressions.Regex.IsMatch(q, "regen|regnet|schirm|nass|schauer|gewitter");
@@ -153,8 +152,7 @@ internal static class Weather
                 : $"Eher nicht, nur {rainMax} % Regenrisiko";
             if (off == 0)
             {
-                var hit = NextRain(root, now);
-                if (hit is { } at) rainMsg += $", am ehesten ab {at:HH} Uhr";
+                if (NextRain(root, now) is { } at) rainMsg += $", am ehesten ab {at:HH} Uhr";
             }
             return $"{rainMsg}. {when} {min} bis {max} Grad.";
         }
