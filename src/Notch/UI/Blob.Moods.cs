@@ -70,7 +70,7 @@ sealed partial class Blob
     void Fade(Visual v, bool on) =>
         Motion.Scalar(v, "Opacity", on ? 1 : 0, on ? 140 : 90);
 
-    // Which pair of eyes is showing, held as a value and shown as plain opacity (EyeForm: Notch.UI/Character/Blob.cs).
+    // Which pair of eyes is showing, held as a value and shown as plain opacity (EyeForm: Blob.Touch.cs).
     ShapeVisual[] Eyes(EyeForm form) => form switch
     {
         EyeForm.Happy => [_happyL, _happyR],
