@@ -267,7 +267,7 @@ public sealed partial class NotchView : UserControl
             // Erscheinungsbild: ruhig beruhigt Blob, Bewegung und Klang, pure blendet den Blob aus
             var appearanceBefore = _settings.Appearance;
             _settings.Appearance = "calm"; ApplyAppearance();
-            var calm = _blob.Calm && Motion.Calm && Sounds.Pro && Motion.Bouncy.Stiffness > 0.9f;
+            var calm = _blob.Calm && Motion.Calm && Sounds.Pro && Motion.Bouncy.Damping > 0.9f;
             _settings.Appearance = "pure"; ApplyAppearance(); await Task.Delay(300);
             var pureSize = _blobScale < 0.01f; // pure blendet den Blob aus
             _settings.Appearance = appearanceBefore; ApplyAppearance();

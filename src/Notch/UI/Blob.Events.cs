@@ -200,7 +200,7 @@ sealed partial class Blob
             case "rain":
                 var umbrella = _c.CreateContainerVisual();
                 umbrella.Size = new Vector2(H, 50);
-                var canopy = Shapes(new Vector2(H, 50),
+                var shaft = Shapes(new Vector2(H, 50),
                     RRect(new(25, 12), new(2.4f, 30), 1.2f,
                         Windows.UI.Color.FromArgb(255, 96, 98, 118)));
                 var awning = Shapes(new Vector2(H, 16),
@@ -209,7 +209,7 @@ sealed partial class Blob
                     Ell(new(26, 16), new(8.5f, 14),
                         Windows.UI.Color.FromArgb(255, 150, 190, 255)));
                 awning.Clip = _c.CreateInsetClip(0f, 0f, 0f, 0f);
-                umbrella.Children.InsertAtTop(canopy);
+                umbrella.Children.InsertAtTop(shaft);
                 umbrella.Children.InsertAtTop(awning);
                 umbrella.Offset = new Vector3(32, -22, 0);
                 umbrella.CenterPoint = new Vector3(26, 40, 0);
@@ -267,7 +267,7 @@ sealed partial class Blob
                 });
                 break;
             default:
-                var hanger = Shapes(new Vector2(W, 14),
+                var sunglasses = Shapes(new Vector2(W, 14),
                     RRect(new(15, 1), new(15, 10), 4.5f,
                         Windows.UI.Color.FromArgb(255, 30, 32, 40)),
                     RRect(new(34, 1), new(15, 10), 4.5f,
@@ -278,8 +278,8 @@ sealed partial class Blob
                         Windows.UI.Color.FromArgb(120, 255, 255, 255)),
                     RRect(new(37, 3), new(4, 2), 1f,
                         Windows.UI.Color.FromArgb(120, 255, 255, 255)));
-                hanger.Offset = new Vector3(0, 18, 0);
-                outfit.Children.InsertAtTop(hanger);
+                sunglasses.Offset = new Vector3(0, 18, 0);
+                outfit.Children.InsertAtTop(sunglasses);
                 FlashMood(Mood.Happy, 3800, Mood.Idle);
                 break;
         }
@@ -291,15 +291,15 @@ sealed partial class Blob
         Later(250 + i * 330, () =>
         {
             if (generation != _reactionGeneration) return;
-            var bubble = Shapes(new Vector2(4, 8),
+            var drop = Shapes(new Vector2(4, 8),
                 Ell(new(2, 5.2f), new(2, 2.6f), Water),
                 Ell(new(2, 3f), new(1, 2.4f), Water));
-            _root.Children.InsertAtTop(bubble);
+            _root.Children.InsertAtTop(drop);
             bool leftSide = i % 2 == 0;
             float x = leftSide
                 ? -4f - (float)_rng.NextDouble() * 5f
                 : W + 18f + (float)_rng.NextDouble() * 4f;
-            Float(bubble, new Vector3(x, -14, 0), new Vector3(leftSide ? -2 : 2, 38, 0),
+            Float(drop, new Vector3(x, -14, 0), new Vector3(leftSide ? -2 : 2, 38, 0),
                 650);
         });
     }

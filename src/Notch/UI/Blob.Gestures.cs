@@ -46,14 +46,14 @@ internal sealed partial class Blob
             _body.CenterPoint = new Vector3(W / 2, H / 2, 0);
             _body.StartAnimation("RotationAngleInDegrees", spin);
 
-            var before = _c.CreateVector3KeyFrameAnimation();
+            var circle = _c.CreateVector3KeyFrameAnimation();
             for (int i = 0; i <= 8; i++)
             {
                 var a = i * MathF.PI / 2;
-                before.InsertKeyFrame(i / 8f, new Vector3(MathF.Cos(a) * 4, MathF.Sin(a) * 2.5f, 0));
+                circle.InsertKeyFrame(i / 8f, new Vector3(MathF.Cos(a) * 4, MathF.Sin(a) * 2.5f, 0));
             }
-            before.Duration = TimeSpan.FromMilliseconds(1400);
-            _eyes.StartAnimation("Offset", before);
+            circle.Duration = TimeSpan.FromMilliseconds(1400);
+            _eyes.StartAnimation("Offset", circle);
 
             dq.TryEnqueue(DispatcherQueuePriority.Low, async () =>
             {

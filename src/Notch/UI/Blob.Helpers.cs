@@ -34,12 +34,12 @@ internal sealed partial class Blob
                 ShapeVisual p = _c.CreateShapeVisual();
                 p.Size = new(w, h);
                 p.Offset = new(x, y, 0);
-                var q = _c.CreateRoundedRectangleGeometry();
-                q.Size = p.Size;
-                q.CornerRadius = new(radius);
-                CompositionSpriteShape r = _c.CreateSpriteShape(q);
-                r.FillBrush = _c.CreateColorBrush(color);
-                p.Shapes.Add(r);
+                var geometry = _c.CreateRoundedRectangleGeometry();
+                geometry.Size = p.Size;
+                geometry.CornerRadius = new(radius);
+                CompositionSpriteShape shape = _c.CreateSpriteShape(geometry);
+                shape.FillBrush = _c.CreateColorBrush(color);
+                p.Shapes.Add(shape);
                 _popcorn.Children.InsertAtTop(p);
                 return p;
             }

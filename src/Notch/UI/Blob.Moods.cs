@@ -83,12 +83,12 @@ sealed partial class Blob
         var from = _eyeForm;
         _eyeForm = form;
         var swap = ++_eyeSwap;
-        var unsquash = new Vector3(1.05f, 0.1f, 1);
+        var squashed = new Vector3(1.05f, 0.1f, 1);
         if (from == EyeForm.Open)
         {
             // Squash the open eyes flat first, then swap once the squash has run.
             foreach (var e in Eyes(EyeForm.Open))
-                Motion.SpringV3(e, "Scale", unsquash, Motion.Snappy);
+                Motion.SpringV3(e, "Scale", squashed, Motion.Snappy);
             Later(70, () =>
             {
                 if (_eyeSwap != swap) return;
@@ -104,7 +104,7 @@ sealed partial class Blob
             foreach (var e in Eyes(EyeForm.Open))
             {
                 e.StopAnimation("Scale");
-                e.Scale = unsquash;
+                e.Scale = squashed;
                 SetOpacityNow(e, 1);
                 Motion.SpringV3(e, "Scale", Vector3.One, Motion.Snappy);
             }
@@ -122,7 +122,7 @@ sealed partial class Blob
             {
                 // Reset before the opacity goes up.
                 e.StopAnimation("Scale");
-                e.Scale = form == EyeForm.Happy ? new Vector3(.2f, .2f, 1) : unsquash;
+                e.Scale = form == EyeForm.Happy ? new Vector3(.2f, .2f, 1) : squashed;
                 // Shown now and once more a turn later, in case this frame's value is overruled.
                 void show()
                 {
@@ -408,12 +408,12 @@ sealed partial class Blob
         spin.InsertKeyFrame(0.7f, 360, ease);
         spin.InsertKeyFrame(1f, 360);
         spin.Duration = TimeSpan.FromMilliseconds(1050);
-        var my = ++_spinGeneration;
+        var spinGeneration = ++_spinGeneration;
         var batch = _c.CreateScopedBatch(CompositionBatchTypes.Animation);
         _body.CenterPoint = new Vector3(32, 26, 0);
         _body.StartAnimation("RotationAngleInDegrees", spin);
         batch.End();
-        batch.Completed += (_, _) => EndSpin(my);
+        batch.Completed += (_, _) => EndSpin(spinGeneration);
 
         DispatcherQueue.GetForCurrentThread().TryEnqueue(DispatcherQueuePriority.Low, async () =>
         {

@@ -142,9 +142,9 @@ internal sealed partial class Blob
         {
             if (g != _reactionGeneration) return;
             HandTo(_handR, new Vector3(55, 8, 0));
-            var trust = Shapes(new Vector2(6, 8), Ell(new Vector2(3, 5), new Vector2(2.4f, 2.7f), Water), Ell(new Vector2(3, 3), new Vector2(1.2f, 2.2f), Water));
-            _root.Children.InsertAtTop(trust);
-            Float(trust, new Vector3(65, 2, 0), new Vector3(9, 6, 0), 520);
+            var drop = Shapes(new Vector2(6, 8), Ell(new Vector2(3, 5), new Vector2(2.4f, 2.7f), Water), Ell(new Vector2(3, 3), new Vector2(1.2f, 2.2f), Water));
+            _root.Children.InsertAtTop(drop);
+            Float(drop, new Vector3(65, 2, 0), new Vector3(9, 6, 0), 520);
         });
         Later(620, () =>
         {

@@ -160,9 +160,9 @@ internal sealed partial class Blob
         Blush(true);
         // Hands come up over the face, the body shrinks a little, the eyes glance down,
         // everything relaxes after.
-        var face = new Vector3(17, 17.5f, 0);
+        var coverL = new Vector3(17, 17.5f, 0);
         var coverR = new Vector3(34, 17.5f, 0);
-        HandTo(_handL, face, 1.05f); HandTo(_handR, coverR, 1.05f);
+        HandTo(_handL, coverL, 1.05f); HandTo(_handR, coverR, 1.05f);
         if (!Motion.Reduced)
         {
             var shrink = _c.CreateVector3KeyFrameAnimation();
@@ -206,7 +206,7 @@ internal sealed partial class Blob
         wriggle.Duration = TimeSpan.FromMilliseconds(1300);
         _body.StartAnimation(nameof(Visual.Scale), wriggle);
         // A quick squirm from side to side.
-        var quick = ++_spinGeneration;
+        var spinGeneration = ++_spinGeneration;
         _body.CenterPoint = new Vector3(W / 2, H, 0);   // squirm from the feet
         var spin = _c.CreateScalarKeyFrameAnimation();
         var turns = new[] { 0f, -10, 10, -9, 9, -6, 5, 0 };
@@ -215,11 +215,11 @@ internal sealed partial class Blob
         var batch = _c.CreateScopedBatch(CompositionBatchTypes.Animation);
         _body.StartAnimation(nameof(Visual.RotationAngleInDegrees), spin);
         batch.End();
-        batch.Completed += (_, _) => { EndSpin(quick); };
+        batch.Completed += (_, _) => { EndSpin(spinGeneration); };
         foreach (var side in new[] { -1f, 1f })
         {
-            var wave = Shapes(new Vector2(6, 8), Ell(new Vector2(3, 5), new Vector2(2.4f, 2.7f), Water), Ell(new Vector2(3, 3), new Vector2(1.2f, 2.2f), Water));
-            Pulse(wave, new Vector3(side < 0 ? 6 : W - 12, 16, 0), new Vector3(side * 12, -6, 0), 520, 200, gen);
+            var drop = Shapes(new Vector2(6, 8), Ell(new Vector2(3, 5), new Vector2(2.4f, 2.7f), Water), Ell(new Vector2(3, 3), new Vector2(1.2f, 2.2f), Water));
+            Pulse(drop, new Vector3(side < 0 ? 6 : W - 12, 16, 0), new Vector3(side * 12, -6, 0), 520, 200, gen);
         }
         Later(1700, () => { Blush(false); });
     }

@@ -21,7 +21,7 @@ internal static class Motion
     // period stays the same.
     public static readonly (float, TimeSpan) Expand = (0.9f, TimeSpan.FromMilliseconds(58));
     public static readonly (float, TimeSpan) Collapse = (0.92f, TimeSpan.FromMilliseconds(55));
-    public static (float Stiffness, TimeSpan) Bouncy => Calm ? (0.92f, TimeSpan.FromMilliseconds(48)) : (0.55f, TimeSpan.FromMilliseconds(48));
+    public static (float Damping, TimeSpan) Bouncy => Calm ? (0.92f, TimeSpan.FromMilliseconds(48)) : (0.55f, TimeSpan.FromMilliseconds(48));
     public static readonly (float, TimeSpan) Soft = (1f, TimeSpan.FromMilliseconds(50));
     // Very fast follow spring, barely any overshoot.
     public static readonly (float, TimeSpan) Snappy = (0.92f, TimeSpan.FromMilliseconds(32));
@@ -44,7 +44,7 @@ internal static class Motion
     public static void SpringV2(CompositionObject target, string prop, Vector2 to, (float d, TimeSpan p) s, int delayMs = 0)
     {
         var c = target.Compositor;
-        if (Reduced) { FadeTo(target, prop, to); return; }
+        if (Reduced) { EaseTo(target, prop, to); return; }
         var a = c.CreateSpringVector2Animation();
         a.FinalValue = to; a.DampingRatio = s.d; a.Period = s.p;
         if (delayMs > 0) a.DelayTime = TimeSpan.FromMilliseconds(delayMs);
@@ -88,7 +88,7 @@ internal static class Motion
         target.StartAnimation(prop, a);
     }
 
-    private static void FadeTo(CompositionObject target, string prop, Vector2 to)
+    private static void EaseTo(CompositionObject target, string prop, Vector2 to)
     {
         var c = target.Compositor;
         var k = c.CreateVector2KeyFrameAnimation();
