@@ -135,7 +135,7 @@ sealed partial class Blob
         var slash = Shapes(new Vector2(28, 22),
             RRect(Vector2.Zero, new(27, 2.8f), 1.4f,
                 Windows.UI.Color.FromArgb(255, 255, 120, 110)));
-        ((CompositionSpriteShape)slash.Shapes[0]).TransformMatrix =
+        slash.Shapes[0].TransformMatrix =
             Matrix3x2.CreateRotation(0.72f) * Matrix3x2.CreateTranslation(5, 1);
         slash.Opacity = 0f;
         icon.Children.InsertAtTop(slash);

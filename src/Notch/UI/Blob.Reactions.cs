@@ -31,13 +31,13 @@ internal sealed partial class Blob
         path.InsertKeyFrame(0, new Vector3(126, -22, 0));
         path.InsertKeyFrame(0.55f, new Vector3(86, -6, 0), Motion.EaseInOut(_c));     // sweeping past
         path.InsertKeyFrame(1, restPos, Motion.EaseOut(_c));  // lands by the hand
-        ((KeyFrameAnimation)path).Duration = TimeSpan.FromMilliseconds(t);
+        path.Duration = TimeSpan.FromMilliseconds(t);
         var bank = _c.CreateScalarKeyFrameAnimation();
         bank.InsertKeyFrame(0, -14); bank.InsertKeyFrame(0.55f, 6, Motion.EaseInOut(_c)); bank.InsertKeyFrame(1, 0, Motion.EaseOut(_c));
-        ((KeyFrameAnimation)bank).Duration = ((KeyFrameAnimation)path).Duration;
+        bank.Duration = path.Duration;
         var show = _c.CreateScalarKeyFrameAnimation();
         show.InsertKeyFrame(0, 0); show.InsertKeyFrame(0.15f, 1); // fade in; it shrinks away on departure
-        ((KeyFrameAnimation)show).Duration = ((KeyFrameAnimation)path).Duration;
+        show.Duration = path.Duration;
         plane.StartAnimation("Offset", path);
         plane.StartAnimation("RotationAngleInDegrees", bank);
         plane.StartAnimation("Opacity", show);
@@ -290,8 +290,8 @@ internal sealed partial class Blob
                 _mouth.StartAnimation("Scale", open);
                 // A bubble floats up.
                 var bubble = Shapes(new Vector2(16),
-                    Ring(new Vector2(8f, 8f), new Vector2(6.4f), Color.FromArgb((byte)220, (byte)205, (byte)225, (byte)255), 2f),
-                    Ell(new Vector2(5.6f, 5.4f), new Vector2(1.8f, 1.4f), Color.FromArgb((byte)230, (byte)255, (byte)255, (byte)255)));
+                    Ring(new Vector2(8f, 8f), new Vector2(6.4f), Color.FromArgb(220, 205, 225, 255), 2f),
+                    Ell(new Vector2(5.6f, 5.4f), new Vector2(1.8f, 1.4f), Color.FromArgb(230, 255, 255, 255)));
                 _root.Children.InsertAtTop(bubble);
                 Float(bubble, new Vector3(46, 6, 0), new Vector3(8, -22, 0), 760);
             });
@@ -308,8 +308,8 @@ internal sealed partial class Blob
         if (Calm) return;
         if (Motion.Reduced) return;
         int g = BeginReaction("Butterfly");
-        var wing = Color.FromArgb((byte)235, (byte)236, (byte)232, (byte)255); // pale lavender wing
-        var inner = Color.FromArgb((byte)255, (byte)205, (byte)196, (byte)250); // lilac inner edge
+        var wing = Color.FromArgb(235, 236, 232, 255); // pale lavender wing
+        var inner = Color.FromArgb(255, 205, 196, 250); // lilac inner edge
         var fly = _c.CreateContainerVisual();
         fly.Size = new Vector2(20); fly.CenterPoint = new Vector3(10, 10, 0);
         ShapeVisual Wing(float dx)
@@ -320,7 +320,7 @@ internal sealed partial class Blob
             return w;
         }
         var left = Wing(-1); var right = Wing(1);
-        fly.Children.InsertAtTop(Shapes(new Vector2(20), RRect(new Vector2(9, 4.5f), new Vector2(2, 11), 1, Color.FromArgb((byte)255, (byte)150, (byte)140, (byte)190))));
+        fly.Children.InsertAtTop(Shapes(new Vector2(20), RRect(new Vector2(9, 4.5f), new Vector2(2, 11), 1, Color.FromArgb(255, 150, 140, 190))));
         _root.Children.InsertAtTop(fly);
         bool removed = false;
         void Flap(int ms)

@@ -199,8 +199,7 @@ internal sealed partial class Blob
     public void Proud()
     {
         var beat = BeginReaction(nameof(Proud));
-        var (proudCell, _) = BatteryProp(1, ChargeGreen);
-        var cell = proudCell;
+        var (cell, _) = BatteryProp(1, ChargeGreen);
         cell.Offset = new Vector3(21, -21, 0);
         cell.RotationAngleInDegrees = -8;
         SetEyes(EyeForm.Happy);

@@ -214,14 +214,13 @@ internal sealed class DeviceArt
             _budR = new Vector2((float)r.GetProperty("budR")[0].GetDouble(),
                                 (float)r.GetProperty("budR")[1].GetDouble()) * size;
 
-            var list = new[] { "lid", "body", "budL", "budR", "front" }.Select(n =>
+            return new[] { "lid", "body", "budL", "budR", "front" }.Select(n =>
             {
                 var img = new Image { Width = IconSize, Height = IconSize, Stretch = Stretch.Uniform };
                 ElementCompositionPreview.SetIsTranslationEnabled(img, true);
                 _ = LoadAsync(img, Path.Combine(dir, n + ".png"), _scale);
                 return img;
             }).ToArray();
-            return list;
         }
         catch (Exception ex)
         {
