@@ -199,11 +199,11 @@ sealed partial class Blob
         {
             case "rain":
                 var umbrella = _c.CreateContainerVisual();
-                umbrella.Size = new Vector2(H, 50);
-                var shaft = Shapes(new Vector2(H, 50),
+                umbrella.Size = new Vector2(52, 50);
+                var shaft = Shapes(new Vector2(52, 50),
                     RRect(new(25, 12), new(2.4f, 30), 1.2f,
                         Windows.UI.Color.FromArgb(255, 96, 98, 118)));
-                var awning = Shapes(new Vector2(H, 16),
+                var awning = Shapes(new Vector2(52, 16),
                     Ell(new(26, 16), new(26, 14),
                         Windows.UI.Color.FromArgb(255, 96, 150, 255)),
                     Ell(new(26, 16), new(8.5f, 14),
@@ -243,9 +243,9 @@ sealed partial class Blob
                         Windows.UI.Color.FromArgb(255, 236, 84, 84)),
                     RRect(new(0, 6.5f), new(72, 2.5f), 1.2f,
                         Windows.UI.Color.FromArgb(255, 200, 60, 64)),
-                    RRect(new(H, 5), new(8, 19), 3.5f,
+                    RRect(new(52, 5), new(8, 19), 3.5f,
                         Windows.UI.Color.FromArgb(255, 214, 66, 70)),
-                    RRect(new(H, 20), new(8, 2.2f), 1f,
+                    RRect(new(52, 20), new(8, 2.2f), 1f,
                         Windows.UI.Color.FromArgb(255, 255, 210, 210)),
                     RRect(new(12, 3), new(3, 3), 1.5f,
                         Windows.UI.Color.FromArgb(255, 255, 215, 215)),
@@ -364,7 +364,7 @@ sealed partial class Blob
                         {
                             Look(0, 0);
                             Sparkle(Windows.UI.Color.FromArgb(255, 200, 225, 255),
-                                5, W - 18, 0);
+                                5, 46, 0);
                         }
                     });
                 break;

@@ -93,7 +93,7 @@ internal sealed partial class Blob
             star.StartAnimation("Offset", move);
             star.StartAnimation("Scale", pulse);
         }
-        ShowProp(_root, stars, gen, 1700, new Vector3(W / 2, W / 2 - 24, 0));
+        ShowProp(_root, stars, gen, 1700, new Vector3(W / 2, 8, 0));
         Later(1750, () =>
         {
             if (gen != _reactionGeneration) return;  // a newer flop owns the face
@@ -119,7 +119,7 @@ internal sealed partial class Blob
         }
         // The string: a thin line over Blob's right edge, with a pull at the end.
         Color cord = Color.FromArgb(255, 205, 208, 220);
-        Color pull = Color.FromArgb(255, 255, 214, 102);
+        Color pull = Gold;
         var prop = _c.CreateContainerVisual();
         prop.Size = new Vector2(8, 32);
         prop.Children.InsertAtTop(Shapes(new Vector2(8, 32),
@@ -323,7 +323,7 @@ internal sealed partial class Blob
             rod.CenterPoint = Vector3.Zero;
             var toy = Shapes(new Vector2(16, 16),
                 Ell(new Vector2(8, 8), new Vector2(7.5f, 7.5f), Color.FromArgb(255, 255, 120, 160)),
-                Ell(new Vector2(8, 8), new Vector2(3f, 3f), Color.FromArgb(255, 255, 214, 102)),
+                Ell(new Vector2(8, 8), new Vector2(3f, 3f), Gold),
                 Ell(new Vector2(5.4f, 5.2f), new Vector2(1.5f, 1.5f), Color.FromArgb(200, 255, 255, 255)));
             stick.Children.InsertAtTop(rod);
             stick.Children.InsertAtTop(toy);

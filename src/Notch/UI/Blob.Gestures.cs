@@ -190,7 +190,7 @@ internal sealed partial class Blob
                 _body.Children.InsertAtTop(_headphones);
 
                 var band = _c.CreateShapeVisual();
-                band.Size = new Vector2(72, W);
+                band.Size = new Vector2(72, 64);
                 band.Offset = new Vector3(-4, -12, 0);
                 band.Clip = _c.CreateInsetClip(0, 0, 0, 27);
                 var bandGeometry = _c.CreateEllipseGeometry();
@@ -277,7 +277,7 @@ internal sealed partial class Blob
     ContainerVisual PaperPlane()
     {
         var plane = _c.CreateContainerVisual();
-        plane.Size = new Vector2(22, HandSize);
+        plane.Size = new Vector2(22, 13);
         var fold = _c.CreateSpriteShape(Path(
             new Vector2(7, 6.6f), new Vector2(22, 6.5f), new Vector2(3, 12.5f), new Vector2(8.5f, 8.6f)));
         fold.FillBrush = _c.CreateColorBrush(PlaneFold);
@@ -287,7 +287,7 @@ internal sealed partial class Blob
         top.StrokeBrush = _c.CreateColorBrush(PlaneFold);
         top.StrokeThickness = 0.8f;
         top.StrokeLineJoin = CompositionStrokeLineJoin.Round;
-        plane.Children.InsertAtTop(Shapes(new Vector2(22, HandSize), fold, top));
+        plane.Children.InsertAtTop(Shapes(new Vector2(22, 13), fold, top));
         plane.CenterPoint = new Vector3(11, 6.5f, 0);
         return plane;
     }

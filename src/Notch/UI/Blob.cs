@@ -191,7 +191,7 @@ internal sealed partial class Blob
                     Ell(new Vector2(4, 7), new Vector2(3.2f, 3.6f), Water),
                     Ell(new Vector2(4, 4), new Vector2(1.6f, 3), Water))!;
             _body.Children.InsertAtTop(drop);
-            Float(drop, new Vector3(H, 4, 0), new Vector3(0.5f, 12, 0), 1100, 200);
+            Float(drop, new Vector3(52, 4, 0), new Vector3(0.5f, 12, 0), 1100, 200);
         });
     }
 
