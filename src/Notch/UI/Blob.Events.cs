@@ -135,7 +135,7 @@ sealed partial class Blob
         var slash = Shapes(new Vector2(28, 22),
             RRect(Vector2.Zero, new(27, 2.8f), 1.4f,
                 Windows.UI.Color.FromArgb(255, 255, 120, 110)));
-        ((CompositionSpriteShape)slash.Shapes[0]).TransformMatrix =
+        slash.Shapes[0].TransformMatrix =
             Matrix3x2.CreateRotation(0.72f) * Matrix3x2.CreateTranslation(5, 1);
         slash.Opacity = 0f;
         icon.Children.InsertAtTop(slash);
@@ -199,17 +199,17 @@ sealed partial class Blob
         {
             case "rain":
                 var umbrella = _c.CreateContainerVisual();
-                umbrella.Size = new Vector2(H, 50);
-                var canopy = Shapes(new Vector2(H, 50),
+                umbrella.Size = new Vector2(52, 50);
+                var shaft = Shapes(new Vector2(52, 50),
                     RRect(new(25, 12), new(2.4f, 30), 1.2f,
                         Windows.UI.Color.FromArgb(255, 96, 98, 118)));
-                var awning = Shapes(new Vector2(H, 16),
+                var awning = Shapes(new Vector2(52, 16),
                     Ell(new(26, 16), new(26, 14),
                         Windows.UI.Color.FromArgb(255, 96, 150, 255)),
                     Ell(new(26, 16), new(8.5f, 14),
                         Windows.UI.Color.FromArgb(255, 150, 190, 255)));
                 awning.Clip = _c.CreateInsetClip(0f, 0f, 0f, 0f);
-                umbrella.Children.InsertAtTop(canopy);
+                umbrella.Children.InsertAtTop(shaft);
                 umbrella.Children.InsertAtTop(awning);
                 umbrella.Offset = new Vector3(32, -22, 0);
                 umbrella.CenterPoint = new Vector3(26, 40, 0);
@@ -243,9 +243,9 @@ sealed partial class Blob
                         Windows.UI.Color.FromArgb(255, 236, 84, 84)),
                     RRect(new(0, 6.5f), new(72, 2.5f), 1.2f,
                         Windows.UI.Color.FromArgb(255, 200, 60, 64)),
-                    RRect(new(H, 5), new(8, 19), 3.5f,
+                    RRect(new(52, 5), new(8, 19), 3.5f,
                         Windows.UI.Color.FromArgb(255, 214, 66, 70)),
-                    RRect(new(H, 20), new(8, 2.2f), 1f,
+                    RRect(new(52, 20), new(8, 2.2f), 1f,
                         Windows.UI.Color.FromArgb(255, 255, 210, 210)),
                     RRect(new(12, 3), new(3, 3), 1.5f,
                         Windows.UI.Color.FromArgb(255, 255, 215, 215)),
@@ -267,7 +267,7 @@ sealed partial class Blob
                 });
                 break;
             default:
-                var hanger = Shapes(new Vector2(W, 14),
+                var sunglasses = Shapes(new Vector2(W, 14),
                     RRect(new(15, 1), new(15, 10), 4.5f,
                         Windows.UI.Color.FromArgb(255, 30, 32, 40)),
                     RRect(new(34, 1), new(15, 10), 4.5f,
@@ -278,8 +278,8 @@ sealed partial class Blob
                         Windows.UI.Color.FromArgb(120, 255, 255, 255)),
                     RRect(new(37, 3), new(4, 2), 1f,
                         Windows.UI.Color.FromArgb(120, 255, 255, 255)));
-                hanger.Offset = new Vector3(0, 18, 0);
-                outfit.Children.InsertAtTop(hanger);
+                sunglasses.Offset = new Vector3(0, 18, 0);
+                outfit.Children.InsertAtTop(sunglasses);
                 FlashMood(Mood.Happy, 3800, Mood.Idle);
                 break;
         }
@@ -291,15 +291,15 @@ sealed partial class Blob
         Later(250 + i * 330, () =>
         {
             if (generation != _reactionGeneration) return;
-            var bubble = Shapes(new Vector2(4, 8),
+            var drop = Shapes(new Vector2(4, 8),
                 Ell(new(2, 5.2f), new(2, 2.6f), Water),
                 Ell(new(2, 3f), new(1, 2.4f), Water));
-            _root.Children.InsertAtTop(bubble);
+            _root.Children.InsertAtTop(drop);
             bool leftSide = i % 2 == 0;
             float x = leftSide
                 ? -4f - (float)_rng.NextDouble() * 5f
                 : W + 18f + (float)_rng.NextDouble() * 4f;
-            Float(bubble, new Vector3(x, -14, 0), new Vector3(leftSide ? -2 : 2, 38, 0),
+            Float(drop, new Vector3(x, -14, 0), new Vector3(leftSide ? -2 : 2, 38, 0),
                 650);
         });
     }
@@ -364,7 +364,7 @@ sealed partial class Blob
                         {
                             Look(0, 0);
                             Sparkle(Windows.UI.Color.FromArgb(255, 200, 225, 255),
-                                5, W - 18, 0);
+                                5, 46, 0);
                         }
                     });
                 break;
