@@ -20,7 +20,7 @@ public sealed partial class NotchView : UserControl
         internal async void OnDrop(object sender, DragEventArgs e)
         {
             e.Handled = true;
-            cmm._dragLeaveTimer.Stop();
+            view._dragLeaveTimer.Stop();
             var deferral = e.GetDeferral();
             var paths = new List<string>();
             try
@@ -36,18 +36,18 @@ public sealed partial class NotchView : UserControl
             {
                 deferral.Complete();
             }
-            cmm._dragAttract = false;
-            if (cmm._blob.Mood == Mood.Hungry)
+            view._dragAttract = false;
+            if (view._blob.Mood == Mood.Hungry)
             {
-                cmm._blob.SetMood(Mood.Idle);
+                view._blob.SetMood(Mood.Idle);
             }
             if (paths.Count > 0)
             {
-                await cmm.ConvertFilesAsync(paths, kind, format, label);
+                await view.ConvertFilesAsync(paths, kind, format, label);
             }
             else
             {
-                cmm.Go(NotchState.Compact);
+                view.Go(NotchState.Compact);
             }
         }
     }

@@ -16,7 +16,7 @@ public sealed partial class NotchView
     /// <summary>Ein Ziel im Konvertier-Ring: wohin der Drop geht, in welches Format umgewandelt wird.</summary>
     private sealed partial class DropScope
     {
-        public NotchView cmm;
+        public NotchView view;
         public ConvertKind kind;
         public string format;
         public string label;
@@ -94,7 +94,7 @@ public sealed partial class NotchView
                 target.Background = green;
             };
             target.DragLeave += (_, _) => target.Background = Res.FillSubtle;
-            target.Drop += new DropScope { cmm = this, kind = kind, format = format, label = label }.OnDrop;
+            target.Drop += new DropScope { view = this, kind = kind, format = format, label = label }.OnDrop;
 
             // Abwechselnd links und rechts von Mochi (Mitte 280/64 im Ablagefeld), nach außen leicht ansteigend.
             int side = i % 2 == 0 ? -1 : 1, step = i / 2;

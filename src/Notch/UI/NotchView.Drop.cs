@@ -184,13 +184,13 @@ public sealed partial class NotchView
             if (IsVideoSite(uri)) { await OfferVideoAsync(uri, link.Title); return; }
 
             // Inhaltstyp und Größe der Adresse erfragen.
-            var (ct, len) = await ProbeAsync(uri);
+            var (ct, name) = await ProbeAsync(uri);
             if (_settings.StreamSniffer)
             {
                 var kind = ClassifyStreamUrl(uri, ct);
                 if (kind != null)
                 {
-                    OfferDetectedStream(new DetectedStream(uri.AbsoluteUri, kind, link.Title ?? len,
+                    OfferDetectedStream(new DetectedStream(uri.AbsoluteUri, kind, link.Title ?? name,
                         uri.AbsoluteUri, uri.AbsoluteUri, null, DateTime.Now));
                     return;
                 }
@@ -204,12 +204,12 @@ public sealed partial class NotchView
 
             if (looksLikeImage)
             {
-                OfferImage(uri, len, ct);
+                OfferImage(uri, name, ct);
                 return;
             }
             if (looksLikeFile)
             {
-                OfferFile(uri, len);
+                OfferFile(uri, name);
                 return;
             }
 

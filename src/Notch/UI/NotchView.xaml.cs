@@ -343,12 +343,12 @@ public sealed partial class NotchView
 
         foreach (var d in devices)
         {
-            bool paired_ = paired.Contains(d.Fingerprint, StringComparer.OrdinalIgnoreCase);
+            bool isPaired = paired.Contains(d.Fingerprint, StringComparer.OrdinalIgnoreCase);
             var status = new TextBlock { Style = Res.Style("SettingsDescription"), MaxWidth = 220 };
-            var action = paired_
+            var action = isPaired
                 ? SettingsWindow.Action("Entkoppeln", () => { _ls.Clip.Unpair(d.Fingerprint); _settingsWindow?.Refresh(); }, true)
                 : SettingsWindow.Action("Koppeln", () => { }, true);
-            if (!paired_)
+            if (!isPaired)
                 action.Click += async (_, __) =>
                 {
                     string code = RandomNumberGenerator.GetInt32(1000, 10000).ToString();
@@ -365,7 +365,7 @@ public sealed partial class NotchView
             var right = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
             right.Children.Add(action);
             right.Children.Add(status);
-            children.Add(SettingsWindow.Card("\uE7F8", d.Alias, paired_ ? "Gekoppelt – Zwischenablage wird geteilt." : "Gefunden im Netz.", right));
+            children.Add(SettingsWindow.Card("\uE7F8", d.Alias, isPaired ? "Gekoppelt – Zwischenablage wird geteilt." : "Gefunden im Netz.", right));
         }
         if (devices.Count == 0)
             children.Add(SettingsWindow.Card("\uE7F8", "Noch kein anderer PC gefunden",
