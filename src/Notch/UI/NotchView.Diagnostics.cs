@@ -29,7 +29,7 @@ public sealed partial class NotchView
         {
             var read = readBuds ? System.Threading.Tasks.Task.Run(() =>
                 Notch.Core.BudsInfo.ReadAsync(b.Id, d => _ui.TryEnqueue(() => Safe(
-                    () => OnBudsChanged(b.Id, art, d), "() => OnBudsChanged(b.Id, art, d)")), 7000))
+                    () => OnBudsChanged(b.Id, art, d))), 7000))
                 : System.Threading.Tasks.Task.FromResult<Notch.Core.BudsDetails?>(null);
             if (readBuds)
             {

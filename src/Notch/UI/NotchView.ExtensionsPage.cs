@@ -490,16 +490,16 @@ chrome.tabs.query({ active: true, currentWindow: true }, (tabs) => {
             _settings.Save();
         }
         _voice = new VoiceService(_ui);
-        _voice.Woke += () => Safe(OnWoke, nameof(OnWoke));
+        _voice.Woke += () => Safe(OnWoke);
         _voice.Level += l => { if (_listening || _enrolling) ActivityBarFill.Width = Math.Max(4, ActivityBar.ActualWidth * l); };
-        _voice.Command += c => Safe(() => HandleVoice(c), "() => HandleVoice(c)");
-        _voice.ListenTimeout += () => Safe(() => { if (_listening) { _listening = false; _blob.SetMood(Mood.Idle); EndActivity(); } }, "() => { if (_listening) { _listening = false; _blob.SetMood(Mood.Idle); EndActivity(); } }");
+        _voice.Command += c => Safe(() => HandleVoice(c));
+        _voice.ListenTimeout += () => Safe(() => { if (_listening) { _listening = false; _blob.SetMood(Mood.Idle); EndActivity(); } });
         _voice.Faulted += reason => Safe(() =>
         {
             if (_enrolling) CancelEnroll();
                 _listening = false;
                 Toast("Mochi kann gerade nicht zuhören", reason, Mood.Sad, 4000);
-        }, "() => { if (_enrolling) CancelEnroll(); _listening = false; Toast(\"Mochi kann gerade nicht zuhören\", reason, Mood.Sad, 4000); }");
+        });
         _voice.Rejected += r => Log.Info("Stimme ignoriert: " + r);
         if (_voice.Profile.Enabled && _voice.Profile.Owner != null) _voice.Start();
     }

@@ -76,7 +76,7 @@ public sealed partial class NotchView : UserControl
         _ui.TryEnqueue(DispatcherQueuePriority.Low, async () =>
         {
             await Task.Delay(plugged ? 2600 : 1800);
-            if (gen == _chargePulseGen) Safe(EndChargePulse, nameof(EndChargePulse));
+            if (gen == _chargePulseGen) Safe(EndChargePulse);
         });
     }
 

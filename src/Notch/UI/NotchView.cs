@@ -38,11 +38,11 @@ namespace Notch.UI
 
             _countdown = _ui.CreateTimer();
             _countdown.Interval = TimeSpan.FromMilliseconds(500);
-            _countdown.Tick += (_, _) => Safe(TickCountdown, nameof(TickCountdown));
+            _countdown.Tick += (_, _) => Safe(TickCountdown);
 
             _reminderTimer = _ui.CreateTimer();
             _reminderTimer.IsRepeating = false;
-            _reminderTimer.Tick += (_, _) => Safe(FireDueReminders, nameof(FireDueReminders));
+            _reminderTimer.Tick += (_, _) => Safe(FireDueReminders);
 
             AskBox.LostFocus += (_, _) =>
             {
@@ -55,7 +55,7 @@ namespace Notch.UI
             };
 
             ClipboardWatcher.RegisterExtras(_win.Hwnd);
-            ClipboardWatcher.Message += (msg, w) => Safe(() => OnWindowMessage(msg, (int)w), $"() => OnWindowMessage(msg, (int)w)");
+            ClipboardWatcher.Message += (msg, w) => Safe(() => OnWindowMessage(msg, (int)w));
 
             _ = LoadFirstNameAsync();
             ScheduleReminders();

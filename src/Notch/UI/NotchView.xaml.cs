@@ -68,7 +68,7 @@ public sealed partial class NotchView
         {
             _lastClipboardImage = Environment.TickCount64;
             bool snip = ClipboardWatcher.LastImageIsSnip;
-            if (snip) Safe(ShotFlash, nameof(ShotFlash));
+            if (snip) Safe(ShotFlash);
             var item = await _clips.AddAsync(bitmap);
             if (snip && item != null && await TextScan.RecognizeAsync(item.Path) is { } text
                 && text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).Length >= 3)
@@ -78,7 +78,7 @@ public sealed partial class NotchView
         {
             if (_state != NotchState.Expanded) return;
             if (_page == Page.Clips) RenderClips(); else if (_page == Page.Stash) RenderStash();
-        }, "() => { if (_state != NotchState.Expanded) return; if (_page == Page.Clips) RenderClips(); else if (_page == Page.Stash) RenderStash(); }"));
+        }));
 
         // Mausrad dreht in der horizontalen Leiste ebenfalls – wie überall sonst.
         ClipsScroll.PointerWheelChanged += (_, e) =>
@@ -226,7 +226,7 @@ public sealed partial class NotchView
                     primary: ("Teilen", () => { tcs.TrySetResult(true); EndActivity(); Toast("Gekoppelt", $"Kopieren auf {Truncate(alias, 40)} landet jetzt auch hier.", Mood.Happy, 2600); }),
                     secondary: ("Nein", () => { tcs.TrySetResult(false); EndActivity(); }));
                 _dismissTimer.Stop(); // so lange warten, wie man nachschauen muss
-            }, "() =>\n            {\n                Sounds.Play(Sfx.Ask);\n                ShowActivity($\"{Truncate(alias, 40)} möchte die Zwischenablage teilen\", $\"Code {code} – steht derselbe Code auf dem anderen PC?\", 72, Mood.Ask,\n                    primary: (\"Teilen\", () => { tcs.TrySetResult(true); EndActivity(); Toast(\"Gekoppelt\", $\"Kopieren auf {Truncate(alias, 40)} landet jetzt auch hier.\", Mood.Happy, 2600); }),\n                    secondary: (\"Nein\", () => { tcs.TrySetResult(false); EndActivity(); }));\n                _dismissTimer.Stop();\n            }"));
+            }));
             return tcs.Task;
         };
 
@@ -236,7 +236,7 @@ public sealed partial class NotchView
             _lastSyncedHash = Hash(Encoding.UTF8.GetBytes(text)); // sonst liefe es gleich zurück
             ClipboardWatcher.SetText(text);
             Log.Info($"Zwischenablage von {alias}: Text ({text.Length} Zeichen)");
-        }, "() =>\n        {\n            if (!_settings.ClipSync) return;\n            _lastSyncedHash = Hash(Encoding.UTF8.GetBytes(text));\n            ClipboardWatcher.SetText(text);\n            Log.Info($\"Zwischenablage von {alias}: Text ({text.Length} Zeichen)\");\n        }"));
+        }));
 
         clip.ImageArrived = (alias, png) => _ui.TryEnqueue(async () =>
         {
@@ -259,7 +259,7 @@ public sealed partial class NotchView
             ShowActivity($"{Truncate(alias, 30)} hat {Truncate(what, 50)} kopiert", $"{SizeText(size)} · holen?", 72, Mood.Curious,
                 primary: ("Holen", () => { EndActivity(); _ = PullOfferAsync(fingerprint, offer.Id); }), secondary: null);
             _dismissTimer.Interval = TimeSpan.FromSeconds(10); _dismissTimer.Start();
-        }, "() =>\n        {\n            if (!_settings.ClipSync) return;\n            string what = offer.Files.Count == 1 ? offer.Files[0].Name : $\"{offer.Files.Count} Dateien\";\n            long size = offer.Files.Sum(f => f.Size);\n            Sounds.Play(Sfx.Tick);\n            ShowActivity($\"{Truncate(alias, 30)} hat {Truncate(what, 50)} kopiert\", $\"{SizeText(size)} · holen?\", 72, Mood.Curious,\n                primary: (\"Holen\", () => { EndActivity(); _ = PullOfferAsync(fingerprint, offer.Id); }), secondary: null);\n            _dismissTimer.Interval = TimeSpan.FromSeconds(10); _dismissTimer.Start();\n        }"));
+        }));
 
         ClipboardWatcher.Copied = OnCopiedForSync;
     }
