@@ -21,8 +21,7 @@ public sealed partial class NotchView : global::Microsoft.UI.Xaml.Controls.UserC
         {
             return uri.OriginalString;
         }
-        IRandomAccessStream randomAccessStream = data.As<IRandomAccessStream>();
-        using Stream source = randomAccessStream.AsStreamForRead();
+        using Stream source = data.As<IRandomAccessStream>().AsStreamForRead();
         using MemoryStream buffer = new MemoryStream();
         await source.CopyToAsync(buffer);
         return Encoding.Unicode.GetString(buffer.ToArray()).Replace("\0", "")

@@ -69,7 +69,7 @@ public sealed partial class NotchView
         if (kind == ConvertKind.None) return;
         _ringKind = kind;
         string[] formats = FileConvert.Formats(kind);
-        var green = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 48, 209, 88));
+        var green = new SolidColorBrush(Green);
         for (int i = 0; i < formats.Length; i++)
         {
             string format = formats[i], label = format.ToUpperInvariant();

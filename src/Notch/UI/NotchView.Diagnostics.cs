@@ -75,7 +75,7 @@ public sealed partial class NotchView
         if (connected.Battery is not int level) { HeaderBuds.Visibility = Visibility.Collapsed; return; }
         HeaderBudsGlyph.Text = DeviceArt.Glyph(connected.Shape);
         HeaderBudsText.Text = level + " %";
-        HeaderBudsText.Foreground = level < 20 ? new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xFF, 0x69, 0x61))
+        HeaderBudsText.Foreground = level < 20 ? new SolidColorBrush(Red)
                                    : (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources["InkSecondaryBrush"];
         ToolTipService.SetToolTip(HeaderBuds, $"{connected.Name} · {level} %");
         HeaderBuds.Visibility = Visibility.Visible;
@@ -102,7 +102,7 @@ public sealed partial class NotchView
             await Task.Delay(150);
             _blob.Bop(1.0f);
             await Task.Delay(450);
-            _blob.Celebrate(Windows.UI.Color.FromArgb(255, 0x30, 0xD1, 0x58));
+            _blob.Celebrate(Green);
             await Task.Delay(300);
             _blob.Poke();
             _blob.Poke();
@@ -273,7 +273,7 @@ public sealed partial class NotchView
                 ("Laden", _blob.PlugIn), ("Drehwurm", _blob.Dizzy), ("Licht an", () => _blob.PullCord(true)), ("Licht aus", () => _blob.PullCord(false)), ("Mikrofon", _blob.Microphone),
                 ("Jo-Jo", _blob.SneakToy), ("Erwischt", _blob.CaughtPlaying),
                 ("Pipette", () => _blob.HoldSwatch(Windows.UI.Color.FromArgb(255, 90, 140, 255))), ("Pipette weg", () => _blob.HoldSwatch(null)),
-                ("Freude", () => _blob.Celebrate(Windows.UI.Color.FromArgb(255, 48, 209, 88))),
+                ("Freude", () => _blob.Celebrate(Green)),
                 ("Einnicken", _blob.MicroNap), ("Geholfen", _blob.Helped), ("Bonk", _blob.Bonk), ("Falter", _blob.Butterfly),
                 ("Schlaf", () => { _blob.SetMood(Mood.Sleepy); _blob.Nightcap(true); _blob.Breathe(); }), ("Aufwachen", () => { _blob.Nightcap(false); _blob.SetMood(Mood.Idle); }),
                 ("Boop", _blob.Boop),

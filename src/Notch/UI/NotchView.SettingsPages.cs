@@ -105,7 +105,6 @@ public sealed partial class NotchView
             ApplyAppearance();
         };
         AutomationProperties.SetName(look, "Erscheinungsbild");
-        string gerty = "Mochi";
         var sections = new List<UIElement>
         {
             SettingsWindow.Card("\uE790", "Erscheinungsbild",
@@ -127,7 +126,7 @@ public sealed partial class NotchView
             SettingsWindow.Action("Winken lassen",
                 () => { Sounds.Play(Sfx.Hello); _blob.Wave(); })));
         sections.AddRange(CloudCards());
-        return SettingsWindow.Page(gerty, sections.ToArray());
+        return SettingsWindow.Page("Mochi", sections.ToArray());
     }
 
     /// <summary>Voice enrolment, listening and accuracy.</summary>
@@ -364,9 +363,8 @@ public sealed partial class NotchView
             if (bat.text != null)
             {
                 var power = _power.Current;
-                int pct = (int)power.Percent;
                 bat.text.Text = BatteryText(power);
-                bat.bar!.Value = pct;
+                bat.bar!.Value = power.Percent;
             }
         }
     }

@@ -186,8 +186,8 @@ namespace Notch.UI
                 ShowActivity(focus ? "Fokuszeit geschafft!" : "Timer abgelaufen",
                     focus ? "Zeit für eine kurze Pause." : "Die Zeit ist um.",
                     72, Mood.Happy,
-                    ("OK", new Action(EndActivity)),
-                    ((focus ? "+5 min" : "+1 min"), new Action(() => { EndActivity(); StartCountdown(TimeSpan.FromMinutes(focus ? 5 : 1), focus); })));
+                    ("OK", EndActivity),
+                    ((focus ? "+5 min" : "+1 min"), () => { EndActivity(); StartCountdown(TimeSpan.FromMinutes(focus ? 5 : 1), focus); }));
                 _dismissTimer.Interval = TimeSpan.FromSeconds(20);
                 _dismissTimer.Start();
                 return;
@@ -223,7 +223,7 @@ namespace Notch.UI
             ShowActivity(Truncate(due.Text, 90),
                 late ? $"Verpasst · war {CommandParser.When(due.Due!.Value, DateTime.Now)}" : $"Erinnerung · {due.Due:HH:mm}",
                 72, Mood.Ask,
-                ("Erledigt", new Action(() =>
+                ("Erledigt", () =>
                 {
                     due.Done = true; _mem.Save(); _alert = false;
                     Sounds.Play(Sfx.Success);
@@ -231,13 +231,13 @@ namespace Notch.UI
                     EndActivity();
                     RenderMochiPage();
                     ScheduleReminders();
-                })),
-                ("Später", new Action(() =>
+                }),
+                ("Später", () =>
                 {
                     due.Due = DateTime.Now.AddMinutes(10); _mem.Save(); _alert = false;
                     EndActivity();
                     ScheduleReminders();
-                })));
+                }));
             UpdateWindowVisibility();
         }
 
@@ -311,7 +311,7 @@ namespace Notch.UI
                 it.Done = true;
                 _mem.Save();
                 check.Text = "\uE73E";
-                check.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 48, 209, 88));
+                check.Foreground = new SolidColorBrush(Green);
                 Sounds.Play(Sfx.Toggle);
                 Motion.Disappear(grid, 260, () =>
                 {
@@ -393,7 +393,7 @@ namespace Notch.UI
             ShowActivity(Truncate(entry.Label, 60),
                 entry.Account.Length > 0 ? "Code für " + Truncate(entry.Account, 50) + " einsetzen?" : "Zwei-Faktor-Code einsetzen?",
                 72, Mood.Curious,
-                ("Code einsetzen", new Action(() => { EndActivity(); _ = FillOtpAsync(entry, target); })));
+                ("Code einsetzen", () => { EndActivity(); _ = FillOtpAsync(entry, target); }));
             _dismissTimer.Interval = TimeSpan.FromSeconds(12);
             _dismissTimer.Start();
             return true;
@@ -429,7 +429,7 @@ namespace Notch.UI
             {
                 Sounds.Play(Sfx.Error);
                 ShowActivity("Hello nicht erkannt", msg, 72, Mood.Sad,
-                    ("Später erneut versuchen", new Action(EndActivity)));
+                    ("Später erneut versuchen", EndActivity));
                 _dismissTimer.Interval = TimeSpan.FromSeconds(12);
                 _dismissTimer.Start();
             }

@@ -119,7 +119,7 @@ public sealed partial class NotchView
             var more = new Button
             {
                 Content = $"+{items.Count - _clipsShown}", Width = 64, Height = 92, CornerRadius = new CornerRadius(10),
-                Background = (Brush)Res.FillSubtle, BorderThickness = new Thickness(0), FontSize = 13,
+                Background = Res.FillSubtle, BorderThickness = new Thickness(0), FontSize = 13,
                 Foreground = (Brush)Application.Current.Resources["InkSecondaryBrush"],
             };
             A11y.SetName(more, "Weitere Bilder anzeigen");
@@ -145,7 +145,7 @@ public sealed partial class NotchView
         var tile = new Button
         {
             Content = grid, Padding = new Thickness(0), BorderThickness = new Thickness(.5), CornerRadius = new CornerRadius(10),
-            Background = (Brush)Res.FillSubtle, BorderBrush = (Brush)Application.Current.Resources["HairlineBrush"],
+            Background = Res.FillSubtle, BorderBrush = (Brush)Application.Current.Resources["HairlineBrush"],
         };
         tile.CanDrag = true;
         string when = (DateTime.Now - item.Created).TotalMinutes < 1 ? "gerade eben" : $"um {item.Created:HH:mm}";
