@@ -68,7 +68,7 @@ public sealed partial class NotchView
         {
             _lastClipboardImage = Environment.TickCount64;
             bool snip = ClipboardWatcher.LastImageIsSnip;
-            if (snip) Safe(ShotFlash, nameof(ShotFlash));
+            if (snip) Safe(ShotFlash);
             var item = await _clips.AddAsync(bitmap);
             if (snip && item != null && await TextScan.RecognizeAsync(item.Path) is { } text
                 && text.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries).Length >= 3)
@@ -78,7 +78,7 @@ public sealed partial class NotchView
         {
             if (_state != NotchState.Expanded) return;
             if (_page == Page.Clips) RenderClips(); else if (_page == Page.Stash) RenderStash();
-        }, "() => { if (_state != NotchState.Expanded) return; if (_page == Page.Clips) RenderClips(); else if (_page == Page.Stash) RenderStash(); }"));
+        }));
 
         // Mausrad dreht in der horizontalen Leiste ebenfalls – wie überall sonst.
         ClipsScroll.PointerWheelChanged += (_, e) =>
@@ -119,7 +119,7 @@ public sealed partial class NotchView
             var more = new Button
             {
                 Content = $"+{items.Count - _clipsShown}", Width = 64, Height = 92, CornerRadius = new CornerRadius(10),
-                Background = (Brush)Res.FillSubtle, BorderThickness = new Thickness(0), FontSize = 13,
+                Background = Res.FillSubtle, BorderThickness = new Thickness(0), FontSize = 13,
                 Foreground = (Brush)Application.Current.Resources["InkSecondaryBrush"],
             };
             A11y.SetName(more, "Weitere Bilder anzeigen");
@@ -145,7 +145,7 @@ public sealed partial class NotchView
         var tile = new Button
         {
             Content = grid, Padding = new Thickness(0), BorderThickness = new Thickness(.5), CornerRadius = new CornerRadius(10),
-            Background = (Brush)Res.FillSubtle, BorderBrush = (Brush)Application.Current.Resources["HairlineBrush"],
+            Background = Res.FillSubtle, BorderBrush = (Brush)Application.Current.Resources["HairlineBrush"],
         };
         tile.CanDrag = true;
         string when = (DateTime.Now - item.Created).TotalMinutes < 1 ? "gerade eben" : $"um {item.Created:HH:mm}";
@@ -226,7 +226,7 @@ public sealed partial class NotchView
                     primary: ("Teilen", () => { tcs.TrySetResult(true); EndActivity(); Toast("Gekoppelt", $"Kopieren auf {Truncate(alias, 40)} landet jetzt auch hier.", Mood.Happy, 2600); }),
                     secondary: ("Nein", () => { tcs.TrySetResult(false); EndActivity(); }));
                 _dismissTimer.Stop(); // so lange warten, wie man nachschauen muss
-            }, "() =>\n            {\n                Sounds.Play(Sfx.Ask);\n                ShowActivity($\"{Truncate(alias, 40)} möchte die Zwischenablage teilen\", $\"Code {code} – steht derselbe Code auf dem anderen PC?\", 72, Mood.Ask,\n                    primary: (\"Teilen\", () => { tcs.TrySetResult(true); EndActivity(); Toast(\"Gekoppelt\", $\"Kopieren auf {Truncate(alias, 40)} landet jetzt auch hier.\", Mood.Happy, 2600); }),\n                    secondary: (\"Nein\", () => { tcs.TrySetResult(false); EndActivity(); }));\n                _dismissTimer.Stop();\n            }"));
+            }));
             return tcs.Task;
         };
 
@@ -236,7 +236,7 @@ public sealed partial class NotchView
             _lastSyncedHash = Hash(Encoding.UTF8.GetBytes(text)); // sonst liefe es gleich zurück
             ClipboardWatcher.SetText(text);
             Log.Info($"Zwischenablage von {alias}: Text ({text.Length} Zeichen)");
-        }, "() =>\n        {\n            if (!_settings.ClipSync) return;\n            _lastSyncedHash = Hash(Encoding.UTF8.GetBytes(text));\n            ClipboardWatcher.SetText(text);\n            Log.Info($\"Zwischenablage von {alias}: Text ({text.Length} Zeichen)\");\n        }"));
+        }));
 
         clip.ImageArrived = (alias, png) => _ui.TryEnqueue(async () =>
         {
@@ -259,7 +259,7 @@ public sealed partial class NotchView
             ShowActivity($"{Truncate(alias, 30)} hat {Truncate(what, 50)} kopiert", $"{SizeText(size)} · holen?", 72, Mood.Curious,
                 primary: ("Holen", () => { EndActivity(); _ = PullOfferAsync(fingerprint, offer.Id); }), secondary: null);
             _dismissTimer.Interval = TimeSpan.FromSeconds(10); _dismissTimer.Start();
-        }, "() =>\n        {\n            if (!_settings.ClipSync) return;\n            string what = offer.Files.Count == 1 ? offer.Files[0].Name : $\"{offer.Files.Count} Dateien\";\n            long size = offer.Files.Sum(f => f.Size);\n            Sounds.Play(Sfx.Tick);\n            ShowActivity($\"{Truncate(alias, 30)} hat {Truncate(what, 50)} kopiert\", $\"{SizeText(size)} · holen?\", 72, Mood.Curious,\n                primary: (\"Holen\", () => { EndActivity(); _ = PullOfferAsync(fingerprint, offer.Id); }), secondary: null);\n            _dismissTimer.Interval = TimeSpan.FromSeconds(10); _dismissTimer.Start();\n        }"));
+        }));
 
         ClipboardWatcher.Copied = OnCopiedForSync;
     }
@@ -343,12 +343,12 @@ public sealed partial class NotchView
 
         foreach (var d in devices)
         {
-            bool paired_ = paired.Contains(d.Fingerprint, StringComparer.OrdinalIgnoreCase);
+            bool isPaired = paired.Contains(d.Fingerprint, StringComparer.OrdinalIgnoreCase);
             var status = new TextBlock { Style = Res.Style("SettingsDescription"), MaxWidth = 220 };
-            var action = paired_
+            var action = isPaired
                 ? SettingsWindow.Action("Entkoppeln", () => { _ls.Clip.Unpair(d.Fingerprint); _settingsWindow?.Refresh(); }, true)
                 : SettingsWindow.Action("Koppeln", () => { }, true);
-            if (!paired_)
+            if (!isPaired)
                 action.Click += async (_, __) =>
                 {
                     string code = RandomNumberGenerator.GetInt32(1000, 10000).ToString();
@@ -365,7 +365,7 @@ public sealed partial class NotchView
             var right = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
             right.Children.Add(action);
             right.Children.Add(status);
-            children.Add(SettingsWindow.Card("\uE7F8", d.Alias, paired_ ? "Gekoppelt – Zwischenablage wird geteilt." : "Gefunden im Netz.", right));
+            children.Add(SettingsWindow.Card("\uE7F8", d.Alias, isPaired ? "Gekoppelt – Zwischenablage wird geteilt." : "Gefunden im Netz.", right));
         }
         if (devices.Count == 0)
             children.Add(SettingsWindow.Card("\uE7F8", "Noch kein anderer PC gefunden",
