@@ -54,7 +54,7 @@ public sealed partial class NotchView : UserControl
 
     private sealed class TileScope
     {
-        public INotchPlugin p;
+        public INotchPlugin plugin;
         public TextBlock state;
         public Button tile;
         public FontIcon glyph;
@@ -67,19 +67,19 @@ public sealed partial class NotchView : UserControl
             bool active;
             try
             {
-                text = p.QuickStateText;
+                text = plugin.QuickStateText;
             }
             catch (Exception ex)
             {
                 text = "Fehler";
-                Log.Warn("Kachel " + p.Id + ": " + ex.Message);
+                Log.Warn("Kachel " + plugin.Id + ": " + ex.Message);
             }
             state.Text = text;
             state.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            active = p.IsActive;
+            active = plugin.IsActive;
             tile.Background = active ? new SolidColorBrush(Windows.UI.Color.FromArgb((byte)46, (byte)48, (byte)209, (byte)88)) : Res.FillSubtle;
             glyph.Foreground = (Brush)Application.Current.Resources[active ? "SuccessBrush" : "InkPrimaryBrush"];
-            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(tile, p.Name + (text.Length > 0 ? ", " + text : ""));
+            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(tile, plugin.Name + (text.Length > 0 ? ", " + text : ""));
         }
 
         internal void OnClick(object sender, RoutedEventArgs args)
@@ -89,8 +89,8 @@ public sealed partial class NotchView : UserControl
 
         internal void RunPrimary()
         {
-            Log.Info("Kachel: " + p.Id);
-            p.ExecutePrimaryAction();
+            Log.Info("Kachel: " + plugin.Id);
+            plugin.ExecutePrimaryAction();
             Refresh();
         }
 
@@ -99,19 +99,19 @@ public sealed partial class NotchView : UserControl
             Safe(delegate
             {
                 e.Handled = true;
-                p.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);
+                plugin.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);
                 Refresh();
             }, "() =>\n            {\n                e.Handled = true;\n                p.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);\n                Refresh();\n            }");
         }
 
         internal void OnFavoriteClick(object sender, RoutedEventArgs args)
         {
-            view.ToggleFavorite(p.Id);
+            view.ToggleFavorite(plugin.Id);
         }
 
         internal void OnExportClick(object sender, RoutedEventArgs args)
         {
-            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == p.Id).Item2;
+            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == plugin.Id).Item2;
             if (manifest != null)
             {
                 string text = Notch.Core.CustomPlugins.Export(manifest, view.TargetFolder);
@@ -128,7 +128,7 @@ public sealed partial class NotchView : UserControl
 
         internal void OnSecondaryClick(object sender, RoutedEventArgs args)
         {
-            p.ExecuteSecondaryAction();
+            plugin.ExecuteSecondaryAction();
         }
 
         internal void OnMenuOpened(object sender, object args)

@@ -52,7 +52,7 @@ public sealed partial class NotchView
         Root.PointerWheelChanged += (_, e) => Safe(() => OnWheel(e));
         Root.PointerReleased += (_, e) => Safe(() => OnRootReleased(e));
 
-        DispatcherQueueTimer T(int ms, Action a, bool repeat)
+        DispatcherQueueTimer NewTimer(int ms, Action a, bool repeat)
         {
             DispatcherQueueTimer timer = _ui.CreateTimer();
             timer.Interval = TimeSpan.FromMilliseconds(ms);
@@ -61,11 +61,11 @@ public sealed partial class NotchView
             return timer;
         }
 
-        _idleTimer = T(15000, CheckIdle, true);
+        _idleTimer = NewTimer(15000, CheckIdle, true);
         _idleTimer.Start();
-        _breathTimer = T(5200, () => { if (_sleeping) _blob.Breathe(); }, true);
-        _volumeHud = T(1300, HideVolumeHud, false);
-        _holdTimer = T(450, OnHold, false);
+        _breathTimer = NewTimer(5200, () => { if (_sleeping) _blob.Breathe(); }, true);
+        _volumeHud = NewTimer(1300, HideVolumeHud, false);
+        _holdTimer = NewTimer(450, OnHold, false);
         RenderPrivacy();
     }
 

@@ -331,7 +331,7 @@ public sealed partial class NotchView : UserControl
         var disc = new Button { Style = ActionSecondary.Style, Content = stack,
             Padding = new Thickness(0), Height = 32, CornerRadius = new CornerRadius(8),
             HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        AutomationPropertiesHelper(disc, "An " + d.Alias + " senden");
+        SetAutomationName(disc, "An " + d.Alias + " senden");
         ToolTipService.SetToolTip(disc, d.Alias);    // gekürzte Namen sagt der Zeiger, was sie verschweigen
         disc.Click += (_, _) =>
         {
@@ -351,7 +351,7 @@ public sealed partial class NotchView : UserControl
         return (disc, fill, pct);
     }
 
-    private static void AutomationPropertiesHelper(UIElement e, string name)
+    private static void SetAutomationName(UIElement e, string name)
         => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(e, name);
 
     private void SendTo(string fingerprint, IReadOnlyList<ShelfFile>? files = null)

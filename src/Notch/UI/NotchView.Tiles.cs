@@ -83,7 +83,7 @@ public sealed partial class NotchView
     /// Kontextmenü heftet an die Favoriten (eigene Plugins: exportieren). <c>DataContext</c> ist ihr Auffrischen.</summary>
     private Button Tile(INotchPlugin p, bool favorite, bool small, double width = 124)
     {
-        var scope = new TileScope { p = p, view = this };
+        var scope = new TileScope { plugin = p, view = this };
         scope.glyph = new FontIcon { Glyph = p.Glyph, FontSize = 16, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
         scope.state = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = (Brush)Application.Current.Resources["InkSecondaryBrush"] };
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
