@@ -19,7 +19,6 @@ using Windows.UI;
 using System.Diagnostics;
 using System.Linq;
 using Windows.Foundation;
-using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Win32;
 using Microsoft.UI.Xaml.Navigation;
@@ -123,7 +122,7 @@ public sealed partial class NotchView : UserControl
     }
 
     // ──────────────────────────────────────────────────────────────
-    // Empfang (vom LanShare-Server aufgerufen)
+    // Empfang (vom LocalSend-Server aufgerufen)
     // ──────────────────────────────────────────────────────────────
 
     private Task<bool> AskIncomingAsync(IncomingRequest req)
@@ -305,7 +304,7 @@ public sealed partial class NotchView : UserControl
         SpeechBubble.CornerRadius = new CornerRadius(speech ? 12 : 0);
         SpeechBubble.Background = speech
             ? new SolidColorBrush(Windows.UI.Color.FromArgb(0x16, 0xFF, 0xFF, 0xFF))
-            : (Brush)null;
+            : null;
         SpeechScroll.MaxHeight = speech ? (primary != null ? 112 : 166) : 96;
         SpeechScroll.ChangeView(null, 0, null, disableAnimation: true);
         ActivityTitle.Text = title;

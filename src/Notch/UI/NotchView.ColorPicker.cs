@@ -168,7 +168,7 @@ public sealed partial class NotchView : UserControl
     /// <summary>Kommt die Maus der Notch nahe, spielt Mochi einen warmen Ton.</summary>
     private void MochiNoticesMouse(double x, double y)
     {
-        if (y < _shapeSize.Y + 60 && Math.Abs(x - 420) < _shapeSize.X / 2 + 60) Sounds.Warm();
+        if (y < _shapeSize.Y + 60 && Math.Abs(x - Cx) < _shapeSize.X / 2 + 60) Sounds.Warm();
     }
 
     /// <summary>Drückt jemand seitlich auf den Blob, wird die Wange gepackt; gezogen wird erst beim Bewegen.</summary>
@@ -251,7 +251,7 @@ public sealed partial class NotchView : UserControl
     /// <summary>Art der Wiedergabe bestimmen; einmal erkannte Arten bleiben je App und Titel gemerkt.</summary>
     private Notch.Media.MediaKind KindOf(Notch.Media.NowPlaying np)
     {
-        var kind = Notch.Media.MediaPolicy.Classify(np.IsVideo, np.AppId, np.Title, _foregroundMedia.Item1 ?? "", _foregroundMedia.Item2 ?? "");
+        var kind = Notch.Media.MediaPolicy.Classify(np.IsVideo, np.AppId, np.Title, _foregroundMedia.Process ?? "", _foregroundMedia.Title ?? "");
         string key = np.AppId + "|" + np.Title;
         if (kind != Notch.Media.MediaKind.Other)
         {

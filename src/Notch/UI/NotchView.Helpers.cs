@@ -77,7 +77,7 @@ public sealed partial class NotchView : UserControl
             state.Text = text;
             state.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             active = plugin.IsActive;
-            tile.Background = active ? new SolidColorBrush(Windows.UI.Color.FromArgb((byte)46, (byte)48, (byte)209, (byte)88)) : Res.FillSubtle;
+            tile.Background = active ? new SolidColorBrush(Windows.UI.Color.FromArgb(46, 48, 209, 88)) : Res.FillSubtle;
             glyph.Foreground = (Brush)Application.Current.Resources[active ? "SuccessBrush" : "InkPrimaryBrush"];
             Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(tile, plugin.Name + (text.Length > 0 ? ", " + text : ""));
         }
@@ -111,7 +111,7 @@ public sealed partial class NotchView : UserControl
 
         internal void OnExportClick(object sender, RoutedEventArgs args)
         {
-            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == plugin.Id).Item2;
+            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == plugin.Id).Manifest;
             if (manifest != null)
             {
                 string text = Notch.Core.CustomPlugins.Export(manifest, view.TargetFolder);
@@ -183,10 +183,10 @@ public sealed partial class NotchView : UserControl
                     {
                         Check(Win32.GetWindowRgn(view._win.Hwnd, region) > 0, "Fensterregion vorhanden");
                         Check(Win32.IsWindowVisible(view._win.Hwnd), "Fenster bleibt sichtbar");
-                        int centerX = (int)(420d * view._win.Scale);
+                        int centerX = (int)(Cx * view._win.Scale);
                         Check(Win32.PtInRegion(region, centerX, 1), "Mitte anklickbar");
-                        Check(!Win32.PtInRegion(region, centerX, (int)Math.Ceiling((view._target.Item2 + 3f) * view._win.Scale)), "Kein unsichtbarer Bereich unter der Form");
-                        Check(!Win32.PtInRegion(region, (int)((Cx + view._target.Item1 / 2f + Shoulder + 3f) * view._win.Scale), 1), "Kein unsichtbarer Bereich neben der Form");
+                        Check(!Win32.PtInRegion(region, centerX, (int)Math.Ceiling((view._target.H + 3f) * view._win.Scale)), "Kein unsichtbarer Bereich unter der Form");
+                        Check(!Win32.PtInRegion(region, (int)((Cx + view._target.W / 2f + Shoulder + 3f) * view._win.Scale), 1), "Kein unsichtbarer Bereich neben der Form");
                         if (view._enrolling)
                         {
                             Check(view.ActivityTitle.TextTrimming == TextTrimming.None, "Einlernsatz ohne Auslassung");
@@ -258,7 +258,7 @@ public sealed partial class NotchView : UserControl
                         view._win.SetReservedTop(true);
                         break;
                     case 11:
-                        nint monitor = Win32.MonitorFromWindow(view._win.Hwnd, 1);
+                        nint monitor = Win32.MonitorFromWindow(view._win.Hwnd, Win32.MONITOR_DEFAULTTOPRIMARY);
                         var info = new Win32.MONITORINFO
                         {
                             cbSize = global::System.Runtime.InteropServices.Marshal.SizeOf<Win32.MONITORINFO>()

@@ -42,27 +42,27 @@ public sealed partial class NotchView : UserControl
         SelfName.Text = settings.DeviceName;
         SetupBars();
 
-        _media.Changed += np => Safe(() => ApplyNowPlaying(np), "() => ApplyNowPlaying(np)");
-        _mouse.Moved += (x, y, left) => _ui!.TryEnqueue(() => Safe(() => OnMouse(x, y, left), "() => OnMouse(x, y, left)"));
+        _media.Changed += np => Safe(() => ApplyNowPlaying(np));
+        _mouse.Moved += (x, y, left) => _ui!.TryEnqueue(() => Safe(() => OnMouse(x, y, left)));
         _mouse.LeftButton += down =>
         {
             var (px, py) = _mouse.Position; // Position zum Zeitpunkt des Klicks festhalten
-            _ui!.TryEnqueue(() => Safe(() => { if (down) OnLeftDown(px, py); else OnLeftUp(); }, "() => { if (down) OnLeftDown(px, py); else OnLeftUp(); }"));
+            _ui!.TryEnqueue(() => Safe(() => { if (down) OnLeftDown(px, py); else OnLeftUp(); }));
         };
-        _power.Changed += (a, b) => Safe(() => OnPower(a, b), "() => OnPower(a, b)");
+        _power.Changed += (a, b) => Safe(() => OnPower(a, b));
 
         // 10 Sekunden Ruhe.
         if (Environment.GetEnvironmentVariable("NOTCH_DIAG") is null) Quiet(10000);
 
-        shots.Captured += p => Safe(() => OnScreenshot(p), "() => OnScreenshot(p)");
+        shots.Captured += p => Safe(() => OnScreenshot(p));
 
-        Root.PointerMoved += (_, e) => Safe(() => OnRootPointerMoved(e), "() => OnRootPointerMoved(e)");
+        Root.PointerMoved += (_, e) => Safe(() => OnRootPointerMoved(e));
         Root.PointerExited += (_, _) => _blob!.Pet(false);
-        _ls.DevicesChanged += () => _ui!.TryEnqueue(() => Safe(RenderTargets, "RenderTargets"));
+        _ls.DevicesChanged += () => _ui!.TryEnqueue(() => Safe(RenderTargets));
         _ls.Server.Ask = req => AskIncomingAsync(req);
-        _ls.Server.SessionStarted += s => _ui!.TryEnqueue(() => Safe(() => OnIncomingStarted(s), "() => OnIncomingStarted(s)"));
-        _ls.Server.SessionCompleted += s => _ui!.TryEnqueue(() => Safe(() => OnIncomingCompleted(s), "() => OnIncomingCompleted(s)"));
-        _ls.Server.SessionFailed += (s, why) => _ui!.TryEnqueue(() => Safe(() => OnIncomingFailed(s, why), "() => OnIncomingFailed(s, why)"));
+        _ls.Server.SessionStarted += s => _ui!.TryEnqueue(() => Safe(() => OnIncomingStarted(s)));
+        _ls.Server.SessionCompleted += s => _ui!.TryEnqueue(() => Safe(() => OnIncomingCompleted(s)));
+        _ls.Server.SessionFailed += (s, why) => _ui!.TryEnqueue(() => Safe(() => OnIncomingFailed(s, why)));
 
         Root.PointerPressed += OnRootPressed;
         Root.DragEnter += OnDragEnter;
@@ -190,7 +190,7 @@ public sealed partial class NotchView : UserControl
     private void SetupShape()
     {
         _props = _c!.CreatePropertySet();
-        _props.InsertVector2("Size", new System.Numerics.Vector2(186, 30));
+        _props.InsertVector2("Size", new System.Numerics.Vector2(CompactWidth, 30));
         _props.InsertScalar("Radius", 11);
         CompositionRoundedRectangleGeometry MakeGeometry()
         {
@@ -250,9 +250,9 @@ public sealed partial class NotchView : UserControl
             return;
         }
         // Am Anfang öffnen, am Ende schließen: während des Springs gilt das Größere
-        float pw = _animating ? _animFrom.Item1 : 0;
-        float ph = _animating ? _animFrom.Item2 : 0;
-        _animFrom = (Math.Max(pw, from.Item1), Math.Max(ph, from.Item2));
+        float pw = _animating ? _animFrom.W : 0;
+        float ph = _animating ? _animFrom.H : 0;
+        _animFrom = (Math.Max(pw, from.W), Math.Max(ph, from.H));
         _animating = true;
         UpdateRegion();
         var batch = _c!.CreateScopedBatch(CompositionBatchTypes.Animation);

@@ -226,7 +226,7 @@ public sealed partial class NotchView
             StepFrequency = 1,
             SmallChange = 2,
             LargeChange = 10,
-            Value = System.Math.Round((double)(a.Volume * 100f)),
+            Value = System.Math.Round(a.Volume * 100f),
             VerticalAlignment = VerticalAlignment.Center,
         };
         AutomationProperties.SetName(row.Slider, "Lautstärke " + a.Name);

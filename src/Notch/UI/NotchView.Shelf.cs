@@ -76,7 +76,7 @@ public sealed partial class NotchView : UserControl
     private void Pop(UIElement e)                          // ein kleiner Druck, wie eine Taste
     {
         if (Motion.Reduced) return;
-        e.CenterPoint = new System.Numerics.Vector3((float)e.ActualSize.X / 2, (float)e.ActualSize.Y / 2, 0);
+        e.CenterPoint = new System.Numerics.Vector3(e.ActualSize.X / 2, e.ActualSize.Y / 2, 0);
         e.Scale = new System.Numerics.Vector3(0.92f, 0.92f, 1);
         Motion.ElSpring(e, "Scale", System.Numerics.Vector3.One, Motion.Bouncy);
     }
@@ -290,7 +290,7 @@ public sealed partial class NotchView : UserControl
 
         var keep = show.Select(d => d.Fingerprint).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var key in _targetViews.Keys.Where(k => !keep.Contains(k)).ToList())
-        { Targets.Children.Remove(_targetViews[key].Item1); _targetViews.Remove(key); }
+        { Targets.Children.Remove(_targetViews[key].root); _targetViews.Remove(key); }
 
         for (int i = 0; i < show.Count; i++)
         {
@@ -299,10 +299,10 @@ public sealed partial class NotchView : UserControl
             {
                 v = TargetButton(d);
                 _targetViews[d.Fingerprint] = v;
-                Targets.Children.Insert(Math.Min(i, Targets.Children.Count), v.Item1);
-                Motion.Appear(v.Item1, 30 + i * 40, 0.96f);
+                Targets.Children.Insert(Math.Min(i, Targets.Children.Count), v.root);
+                Motion.Appear(v.root, 30 + i * 40, 0.96f);
             }
-            ((TextBlock)((Panel)((Panel)((ContentControl)v.Item1).Content).Children[1]).Children[1]).Text = d.Alias;
+            ((TextBlock)((Panel)((Panel)v.root.Content).Children[1]).Children[1]).Text = d.Alias;
         }
         RenderTransferProgress();
     }

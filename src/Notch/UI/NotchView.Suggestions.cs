@@ -95,7 +95,7 @@ public sealed partial class NotchView
             if (_seenDevices.Add(d.Fingerprint) && d.IsMobile && AblageFiles() is { Count: > 0 } files)
                 Suggest("shelfphone", Truncate(d.Alias, 40) + " ist da",
                     (files.Count == 1 ? "1 Datei" : $"{files.Count} Dateien") + " aus der Ablage senden?",
-                    "Senden", () => SendTo(d.Fingerprint, AblageFiles()!));
+                    "Senden", () => SendTo(d.Fingerprint, AblageFiles()));
     }
 
     private void SendText(Device d, string text)
@@ -217,7 +217,7 @@ public sealed partial class NotchView
             }
             case "liste_entfernen":
             {
-                var entries = SplitEntries(arg("eintraege")).OfType<string>().Select(s => s.ToLower()).ToList();
+                var entries = SplitEntries(arg("eintraege")).Select(s => s.ToLower()).ToList();
                 var removed = new List<string>();
                 foreach (var it in _mem.Items.Where(i => i.List == list && !i.Done).ToList())
                 {
