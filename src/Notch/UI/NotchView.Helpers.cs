@@ -54,7 +54,7 @@ public sealed partial class NotchView : UserControl
 
     private sealed class TileScope
     {
-        public INotchPlugin p;
+        public INotchPlugin plugin;
         public TextBlock state;
         public Button tile;
         public FontIcon glyph;
@@ -67,19 +67,19 @@ public sealed partial class NotchView : UserControl
             bool active;
             try
             {
-                text = p.QuickStateText;
+                text = plugin.QuickStateText;
             }
             catch (Exception ex)
             {
                 text = "Fehler";
-                Log.Warn("Kachel " + p.Id + ": " + ex.Message);
+                Log.Warn("Kachel " + plugin.Id + ": " + ex.Message);
             }
             state.Text = text;
             state.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            active = p.IsActive;
-            tile.Background = active ? new SolidColorBrush(Windows.UI.Color.FromArgb((byte)46, (byte)48, (byte)209, (byte)88)) : Res.FillSubtle;
+            active = plugin.IsActive;
+            tile.Background = active ? new SolidColorBrush(Windows.UI.Color.FromArgb(46, 48, 209, 88)) : Res.FillSubtle;
             glyph.Foreground = (Brush)Application.Current.Resources[active ? "SuccessBrush" : "InkPrimaryBrush"];
-            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(tile, p.Name + (text.Length > 0 ? ", " + text : ""));
+            Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(tile, plugin.Name + (text.Length > 0 ? ", " + text : ""));
         }
 
         internal void OnClick(object sender, RoutedEventArgs args)
@@ -89,8 +89,8 @@ public sealed partial class NotchView : UserControl
 
         internal void RunPrimary()
         {
-            Log.Info("Kachel: " + p.Id);
-            p.ExecutePrimaryAction();
+            Log.Info("Kachel: " + plugin.Id);
+            plugin.ExecutePrimaryAction();
             Refresh();
         }
 
@@ -99,19 +99,19 @@ public sealed partial class NotchView : UserControl
             Safe(delegate
             {
                 e.Handled = true;
-                p.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);
+                plugin.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);
                 Refresh();
             }, "() =>\n            {\n                e.Handled = true;\n                p.OnScrollDelta(e.GetCurrentPoint(tile).Properties.MouseWheelDelta);\n                Refresh();\n            }");
         }
 
         internal void OnFavoriteClick(object sender, RoutedEventArgs args)
         {
-            view.ToggleFavorite(p.Id);
+            view.ToggleFavorite(plugin.Id);
         }
 
         internal void OnExportClick(object sender, RoutedEventArgs args)
         {
-            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == p.Id).Item2;
+            PluginManifest manifest = Notch.Core.CustomPlugins.Installed().FirstOrDefault(((string Id, PluginManifest Manifest) x) => x.Id == plugin.Id).Manifest;
             if (manifest != null)
             {
                 string text = Notch.Core.CustomPlugins.Export(manifest, view.TargetFolder);
@@ -128,7 +128,7 @@ public sealed partial class NotchView : UserControl
 
         internal void OnSecondaryClick(object sender, RoutedEventArgs args)
         {
-            p.ExecuteSecondaryAction();
+            plugin.ExecuteSecondaryAction();
         }
 
         internal void OnMenuOpened(object sender, object args)
@@ -183,10 +183,10 @@ public sealed partial class NotchView : UserControl
                     {
                         Check(Win32.GetWindowRgn(view._win.Hwnd, region) > 0, "Fensterregion vorhanden");
                         Check(Win32.IsWindowVisible(view._win.Hwnd), "Fenster bleibt sichtbar");
-                        int centerX = (int)(420d * view._win.Scale);
+                        int centerX = (int)(Cx * view._win.Scale);
                         Check(Win32.PtInRegion(region, centerX, 1), "Mitte anklickbar");
-                        Check(!Win32.PtInRegion(region, centerX, (int)Math.Ceiling((view._target.Item2 + 3f) * view._win.Scale)), "Kein unsichtbarer Bereich unter der Form");
-                        Check(!Win32.PtInRegion(region, (int)((Cx + view._target.Item1 / 2f + Shoulder + 3f) * view._win.Scale), 1), "Kein unsichtbarer Bereich neben der Form");
+                        Check(!Win32.PtInRegion(region, centerX, (int)Math.Ceiling((view._target.H + 3f) * view._win.Scale)), "Kein unsichtbarer Bereich unter der Form");
+                        Check(!Win32.PtInRegion(region, (int)((Cx + view._target.W / 2f + Shoulder + 3f) * view._win.Scale), 1), "Kein unsichtbarer Bereich neben der Form");
                         if (view._enrolling)
                         {
                             Check(view.ActivityTitle.TextTrimming == TextTrimming.None, "Einlernsatz ohne Auslassung");
@@ -258,7 +258,7 @@ public sealed partial class NotchView : UserControl
                         view._win.SetReservedTop(true);
                         break;
                     case 11:
-                        nint monitor = Win32.MonitorFromWindow(view._win.Hwnd, 1);
+                        nint monitor = Win32.MonitorFromWindow(view._win.Hwnd, Win32.MONITOR_DEFAULTTOPRIMARY);
                         var info = new Win32.MONITORINFO
                         {
                             cbSize = global::System.Runtime.InteropServices.Marshal.SizeOf<Win32.MONITORINFO>()
