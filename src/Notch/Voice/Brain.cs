@@ -106,9 +106,9 @@ public static class Brain
 
         try
         {
-            using var http = await s_http.PostAsJsonAsync("/api/chat", req, BrainJson.Default.ChatReq);
-            http.EnsureSuccessStatusCode();
-            var res = await http.Content.ReadFromJsonAsync(BrainJson.Default.ChatRes);
+            using var response = await s_http.PostAsJsonAsync("/api/chat", req, BrainJson.Default.ChatReq);
+            response.EnsureSuccessStatusCode();
+            var res = await response.Content.ReadFromJsonAsync(BrainJson.Default.ChatRes);
             // Fettdruck aus Markdown; die Sprachausgabe soll ihn nicht mitsprechen
             return res?.Message?.Content?.Trim().Replace("**", "");
         }

@@ -25,7 +25,7 @@ internal static class MochiChatter
                 continue;
             }
 
-            int formants = ch switch
+            int vowel = ch switch
             {
                 'a' => 0,
                 'e' => 1,
@@ -46,7 +46,7 @@ internal static class MochiChatter
                 {
                     double hf = h * f0;
                     double amp = 0;
-                    foreach (double f in Formants[formants])
+                    foreach (double f in Formants[vowel])
                         amp += Math.Exp(-Math.Pow((hf - f) / 330, 2)) / h;
                     y += Math.Sin(phase * h) * amp * .6;
                 }
