@@ -292,7 +292,7 @@ internal sealed class VoiceService : IDisposable
         {
             wFormatTag = 1,
             nChannels = 1,
-            nSamplesPerSec = 16000,
+            nSamplesPerSec = VoiceEngine.Rate,
             wBitsPerSample = 16,
             nBlockAlign = 2,
             nAvgBytesPerSec = 32000,
@@ -425,7 +425,7 @@ internal sealed class VoiceService : IDisposable
                 }
             });
         }
-        else if (_enrollSilence >= 10 || _enrollBuf.Count > 20 * 16000) // a noise too short for a sentence, then ~1 s of silence; or runaway buffering beyond 20 s
+        else if (_enrollSilence >= 10 || _enrollBuf.Count > 20 * VoiceEngine.Rate) // a noise too short for a sentence, then ~1 s of silence; or runaway buffering beyond 20 s
         {
             _enrollBuf.Clear();
             _enrollSpeech = 0;
