@@ -249,7 +249,7 @@ public sealed partial class NotchView
     {
         if (!_settings.SideBar || _side != null) return;
         _side = new Notch.Shell.SideBarWindow(_win.Hwnd) { Build = BuildSideBar };
-        _side.Closed2 += () => _sideTimer?.Stop();
+        _side.Collapsed += () => _sideTimer?.Stop();
         ApplyCaptureExclusion(_side.Hwnd);
         _win.Closed += (_, _) => { _sideTimer?.Stop(); _side?.Close(); };
         UpdateSideBarVisibility();

@@ -175,12 +175,12 @@ internal sealed class NotesWindow : Window
 
     ListViewItem Row(object tag, string glyph, string title, string preview, MemoryItem note, bool pinned)
     {
-        var texts = new TextBlock { Text = title, Style = Res.Style("BodyStrongTextBlockStyle"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap };
+        var titleText = new TextBlock { Text = title, Style = Res.Style("BodyStrongTextBlockStyle"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap };
         var sub = new TextBlock { Text = preview, Style = Res.Style("SettingsDescription"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, MaxLines = 1 };
         var row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 8, 0, 8), ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) } } };
         if (glyph is not null || pinned) row.Children.Add(new FontIcon { Glyph = glyph ?? "\uE718", FontSize = 14, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) });
-        row.Children.Add(Place(new StackPanel { Spacing = 2, Children = { texts, sub } }, 1));
-        if (note is not null) _rows[note] = (texts, sub);
+        row.Children.Add(Place(new StackPanel { Spacing = 2, Children = { titleText, sub } }, 1));
+        if (note is not null) _rows[note] = (titleText, sub);
         var li = new ListViewItem { Content = row, Tag = tag };
         AutomationProperties.SetName(li, title);
         return li;
