@@ -86,7 +86,7 @@ internal static class Uia
 internal static class UnderNotch
 {
     // Button, CheckBox, ComboBox, Edit, Hyperlink, ListItem, MenuItem, RadioButton, Slider, Spinner, TabItem, SplitButton
-    static readonly HashSet<int> s_controls = [50000, 50002, 50003, 50004, 50005, 50007, 50011, 50013, 50015, 50016, 50019, 50031];
+    static readonly HashSet<int> s_controls = [50000, 50002, 50003, Uia.EditType, 50005, 50007, 50011, 50013, 50015, 50016, 50019, 50031];
 
     /// <summary>Trifft einer der Bildschirmpunkte ein Bedienelement des Fensters? Gesucht wird nur in den Zweigen
     /// des Baums, deren Rechteck einen der Punkte enthält.</summary>

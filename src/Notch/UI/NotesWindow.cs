@@ -105,7 +105,7 @@ internal sealed class NotesWindow : Window
 
         // 940 x 640 DIP, auf den Arbeitsbereich begrenzt und darin zentriert.
         var presenter = AppWindow.Presenter as OverlappedPresenter;
-        uint dpi; Win32.GetDpiForMonitor(Win32.MonitorFromWindow(WindowNative.GetWindowHandle(this), 2), 0, out dpi, out _);
+        uint dpi; Win32.GetDpiForMonitor(Win32.MonitorFromWindow(WindowNative.GetWindowHandle(this), Win32.MONITOR_DEFAULTTONEAREST), Win32.MDT_EFFECTIVE_DPI, out dpi, out _);
         double scale = dpi / 96.0;
         var work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         int pxW = Math.Min((int)(940 * scale), work.Width - 40);
