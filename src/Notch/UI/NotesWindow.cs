@@ -105,7 +105,7 @@ internal sealed class NotesWindow : Window
 
         // 940 x 640 DIP, auf den Arbeitsbereich begrenzt und darin zentriert.
         var presenter = AppWindow.Presenter as OverlappedPresenter;
-        uint dpi; Win32.GetDpiForMonitor(Win32.MonitorFromWindow(WindowNative.GetWindowHandle(this), 2), 0, out dpi, out _);
+        uint dpi; Win32.GetDpiForMonitor(Win32.MonitorFromWindow(WindowNative.GetWindowHandle(this), Win32.MONITOR_DEFAULTTONEAREST), Win32.MDT_EFFECTIVE_DPI, out dpi, out _);
         double scale = dpi / 96.0;
         var work = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
         int pxW = Math.Min((int)(940 * scale), work.Width - 40);
@@ -175,12 +175,12 @@ internal sealed class NotesWindow : Window
 
     ListViewItem Row(object tag, string glyph, string title, string preview, MemoryItem note, bool pinned)
     {
-        var texts = new TextBlock { Text = title, Style = Res.Style("BodyStrongTextBlockStyle"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap };
+        var titleText = new TextBlock { Text = title, Style = Res.Style("BodyStrongTextBlockStyle"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap };
         var sub = new TextBlock { Text = preview, Style = Res.Style("SettingsDescription"), TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, MaxLines = 1 };
         var row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 8, 0, 8), ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) } } };
         if (glyph is not null || pinned) row.Children.Add(new FontIcon { Glyph = glyph ?? "\uE718", FontSize = 14, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) });
-        row.Children.Add(Place(new StackPanel { Spacing = 2, Children = { texts, sub } }, 1));
-        if (note is not null) _rows[note] = (texts, sub);
+        row.Children.Add(Place(new StackPanel { Spacing = 2, Children = { titleText, sub } }, 1));
+        if (note is not null) _rows[note] = (titleText, sub);
         var li = new ListViewItem { Content = row, Tag = tag };
         AutomationProperties.SetName(li, title);
         return li;
