@@ -36,7 +36,7 @@ public sealed class Settings
     public double? WeatherLon { get; set; }
     public DateTime WeatherLocatedAt { get; set; }
 
-    /// <summary>Voice of Desktop Buddy's own lines, by voice name.</summary>
+    /// <summary>Voice of Mochi's own lines, by voice name.</summary>
     public string? MochiVoice { get; set; }
 
     /// <summary>Set once the welcome has run (whichever way it went), so it shows
@@ -44,84 +44,84 @@ public sealed class Settings
     public bool FirstRunDone { get; set; }
 
     // ------------------------------------------------------------------
-    // Clipper de arrastrar y soltar: de dónde vienen los archivos de una
-    // transferencia entrante y quién puede mandarlos sin que haya que
-    // preguntar.
+    // Empfang über LocalSend: wohin die Dateien einer eingehenden
+    // Übertragung gehen und wer sie schicken darf, ohne dass gefragt
+    // werden muss.
 
-    /// <summary>Carpeta a la que van las transferencias. Vacío = Descargas del equipo.</summary>
+    /// <summary>Ordner für empfangene Übertragungen. Leer = Downloads des Rechners.</summary>
     public string? ReceiveFolder { get; set; }
 
-    /// <summary>Huellas del certificado que se han recibido en confianza, de modo que
-    /// la siguiente vez no hace falta preguntar. Identifican a quién manda por su
-    /// certificado, que es lo que cambia cuando alguien lo manipula.</summary>
+    /// <summary>Zertifikats-Fingerabdrücke, denen beim Empfang vertraut wurde, damit
+    /// beim nächsten Mal nicht gefragt werden muss. Sie erkennen den Absender an seinem
+    /// Zertifikat, das sich ändert, wenn jemand es manipuliert.</summary>
     public List<string> TrustedDevices { get; set; } = new();
 
     // ------------------------------------------------------------------
-    // Modo de uso diario: desde qué aplicaciones se ofrece algo y qué
-    // aspecto lleva Notch.
+    // Alltag: in welchen Apps etwas angeboten wird und wie Notch
+    // aussieht.
 
-    /// <summary>Propuestas contextuales ("Rouvrir Visual Studio", "Mettre en pause"…)
-    /// según en qué aplicación está al mirar Notch.</summary>
+    /// <summary>Vorschläge je nach Lage ("Visual Studio wieder öffnen", "Pausieren"…),
+    /// je nachdem, in welcher App man beim Blick auf Notch ist.</summary>
     public bool Suggestions { get; set; } = true;
 
-    /// <summary>Pestaña "Connexion": qué puede lanzar Notch y el mando a distancia
-    /// por interruptor. OPTIN – desde fuera se controla este equipo.</summary>
+    /// <summary>Login-Erkennung: Anmeldemasken erkennen und gespeicherte Logins
+    /// anbieten. Nur eingeschaltet (opt-in).</summary>
     public bool Logins { get; set; }
 
-    /// <summary>Un disco para el chat: quién ha escrito y sobre qué, aunque se
-    /// reinicie el equipo o se vaya la luz. Son palabras tuyas escritas a una
-    /// inteligencia artificial, por eso es decisión del Usuario y no viene de serie.
-    /// Sin esta opción el chat vive solo mientras arde Notch.</summary>
+    /// <summary>Chatverlauf auf der Platte: wer was geschrieben hat, auch wenn der
+    /// Rechner neu startet oder der Strom ausfällt. Es sind eigene Worte an eine
+    /// künstliche Intelligenz, darum entscheidet der Benutzer, ab Werk ist es aus.
+    /// Ohne diese Einstellung lebt der Chat nur, solange Notch läuft.</summary>
     public bool ChatHistory { get; set; }
 
-    /// <summary>"auto" sigue el tema de Windows; "light"/"dark" fuerzan uno.</summary>
+    /// <summary>"auto" folgt dem Windows-Design; "light"/"dark" erzwingen eines.</summary>
     public string? Appearance { get; set; }
 
     // ------------------------------------------------------------------
-    // Expansión lateral configurable. Las aplicaciones inscritas, en qué orden
-    // van y si el panel está activado. Vacío = las que haya instaladas en
-    // ESTE equipo; `SideBar` es la opción dura (con ella apagada no sale nada,
-    // ni teclas, ni botones).
+    // Einstellbare Seitenleiste: die eingetragenen Apps, ihre Reihenfolge
+    // und ob die Leiste an ist. Leer = die auf DIESEM Rechner installierten;
+    // `SideBar` ist der harte Schalter (aus: nichts erscheint, weder Tasten
+    // noch Knöpfe).
 
-    /// <summary>Las aplicaciones que se ven, en orden. Vacío = las instaladas.</summary>
+    /// <summary>Die sichtbaren Apps, in Reihenfolge. Leer = die installierten.</summary>
     public List<string> FavoriteTiles { get; set; } = new();
 
-    /// <summary>Interruptor del panel entero.</summary>
+    /// <summary>Schalter für die ganze Leiste.</summary>
     public bool SideBar { get; set; } = true;
 
-    /// <summary>Lo último que se eligió en 🎵 Media, por si vuelve a abrirse.</summary>
+    /// <summary>Die letzte Wahl in 🎵 Medien, falls es wieder geöffnet wird.</summary>
     public string? LastMediaChoice { get; set; }
 
-    /// <summary>Aviso cuando el micro o la cámara están en uso.</summary>
+    /// <summary>Hinweis, wenn Mikrofon oder Kamera in Benutzung sind.</summary>
     public bool StreamSniffer { get; set; } = true;
 
-    /// <summary>Color de "⌨️ RGB" en hexadecimal (#RRGGBB).</summary>
+    /// <summary>Farbe von "⌨️ RGB" als Hex (#RRGGBB).</summary>
     public string? RgbColor { get; set; }
 
-    /// <summary>Los widgets del panel lateral, en orden. Vacío/null = los de serie.</summary>
+    /// <summary>Die Widgets der Seitenleiste, in Reihenfolge. Leer/null = die ab Werk.</summary>
     public List<string> SideBarWidgets { get; set; } = ["system", "weather", "tools", "notes", "clips"];
 
-    /// <summary>Perfiles de ratón guardados: nombre → [dpi, rate, speed, scrollLines].</summary>
+    /// <summary>Gespeicherte Maus-Profile: Name → [dpi, rate, speed, scrollLines].</summary>
     public Dictionary<string, int[]> MouseProfiles { get; set; } = new();
 
-    /// <summary>Consejos ya enseñados (los enseña una sola vez cada uno).</summary>
+    /// <summary>Schon gezeigte Tipps (jeder wird nur einmal gezeigt).</summary>
     public List<string> TipsShown { get; set; } = new();
 
-    /// <summary>Sincronización del portapapeles entre dispositivos de confianza.
-    /// OPTIN: nunca en marcha sola, el gesto es pulsar. Del mismo modo que el Clipper,
-    /// solo viaja entre dispositivos de confianza, los no de confianza se ignoran.</summary>
+    /// <summary>Zwischenablage-Abgleich zwischen vertrauten Geräten.
+    /// Opt-in: läuft nie von selbst, man schaltet ihn ein. Wie beim Empfang über LocalSend
+    /// geht er nur zwischen vertrauten Geräten, andere werden übergangen.</summary>
     public bool ClipSync { get; set; }
 
     public Dictionary<string, string>? ClipPeers { get; set; }
 
-    /// <summary>Propuestas que se cerraron sin aceptar, con cuántas veces.</summary>
+    /// <summary>Vorschläge, die ohne Annahme geschlossen wurden, mit Anzahl.</summary>
     public Dictionary<string, int> SuggestionIgnores { get; set; } = new();
 
-    /// <summary>Aperturas del panel.</summary>
+    /// <summary>Wie oft die Notch geöffnet wurde.</summary>
     public int Opens { get; set; }
 
-    /// <summary>Todo lo que se ha podido llamar en transferencias entrantes, para poder
-    /// volver a mandarle algo sin tener que ver cómo.</summary>
+    /// <summary>Alle Geräte, die bei eingehenden Übertragungen erreichbar waren, damit man
+    /// ihnen wieder etwas schicken kann, ohne nachzusehen wie.</summary>
     public List<KnownDevice> KnownDevices { get; set; } = new();
 
     // --- persistence -----------------------------------------------------
@@ -152,12 +152,12 @@ public sealed class Settings
         catch (Exception ex) { Log.Error("Settings speichern", ex); }
     }
 
-    /// <summary>Elección del Usuario o, si no, la carpeta de Descargas del sistema.</summary>
+    /// <summary>Die Wahl des Benutzers, sonst der Downloads-Ordner des Systems.</summary>
     public string ResolveReceiveFolder()
     {
         if (!string.IsNullOrWhiteSpace(ReceiveFolder) && Directory.Exists(ReceiveFolder)) return ReceiveFolder!;
 
-        // La carpeta de Descargas puede estar movida a otra unidad; el registro dice dónde está.
+        // Der Downloads-Ordner kann auf ein anderes Laufwerk verschoben sein; die Registry sagt, wo er liegt.
         var def = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         try
         {
@@ -171,8 +171,8 @@ public sealed class Settings
 }
 
 /// <summary>
-/// Un equipo al que se le ha mandado algo y cómo llegar a él sin que esté descubierto.
-/// La huella es lo que lo reconoce; el resto es el rastro publicado cuando lo vimos.
+/// Ein Gerät, dem etwas geschickt wurde, und wie man es erreicht, ohne dass es gefunden ist.
+/// Der Fingerabdruck erkennt es; der Rest ist, was es bei der letzten Sichtung veröffentlicht hat.
 /// </summary>
 public sealed class KnownDevice
 {
