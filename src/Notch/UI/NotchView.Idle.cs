@@ -9,7 +9,7 @@ namespace Notch.UI;
 public sealed partial class NotchView
 {
     // ─────────────────────────────────────────────────────────
-    // Boşta kalma süresi
+    // Leerlaufzeit
     // ─────────────────────────────────────────────────────────
     private static uint IdleMs()
     {
@@ -19,7 +19,7 @@ public sealed partial class NotchView
     }
 
     // ─────────────────────────────────────────────────────────
-    // Akıllı servisler: ses, gizlilik, indirmeler, pano, zamanlayıcılar
+    // Dienste: Sprache, Privatsphäre, Downloads, Zwischenablage, Timer
     // ─────────────────────────────────────────────────────────
     private void InitSmart()
     {
@@ -83,7 +83,7 @@ public sealed partial class NotchView
                     || _state != NotchState.Collapsed;
         long now = Environment.TickCount64;
 
-        // Mola hatırlatıcısı: 50 dakika kesintisiz çalışma
+        // Pausen-Erinnerung: 50 Minuten ununterbrochene Arbeit
         if (idle >= 300_000)
         {
             _activeSince = 0;
@@ -143,7 +143,7 @@ public sealed partial class NotchView
     }
 
     // ─────────────────────────────────────────────────────────
-    // Oturum kilidi, uyku ve uyanma
+    // Sitzungssperre, Ruhezustand und Aufwachen
     // ─────────────────────────────────────────────────────────
     private void OnSessionLock(bool locked)
     {

@@ -15,7 +15,7 @@ namespace Notch.UI;
 public sealed partial class NotchView
 {
     // ─────────────────────────────────────────────────────────
-    // Giriş bilgisi kaydetme: parola adımı
+    // Login speichern: Schritt Passwort
     // ─────────────────────────────────────────────────────────
     private void OnPassKey(object sender, KeyRoutedEventArgs e)
     {
@@ -78,7 +78,7 @@ public sealed partial class NotchView
     }
 
     // ─────────────────────────────────────────────────────────
-    // Ses karıştırıcı: çıkış aygıtları ve uygulama sesleri
+    // Lautstärkemixer: Ausgabegeräte und App-Lautstärken
     // ─────────────────────────────────────────────────────────
     private void OnOpenMixer(object s, RoutedEventArgs e) => OpenMixer(MixerButton);
 
@@ -271,7 +271,7 @@ public sealed partial class NotchView
     }
 
     // ─────────────────────────────────────────────────────────
-    // Blob'a basılı tutma (sarılma) ve dokunma
+    // Mochi gedrückt halten (Umarmung) und antippen
     // ─────────────────────────────────────────────────────────
     private void BeginBlobPress()
     {
