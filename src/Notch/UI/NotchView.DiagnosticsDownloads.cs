@@ -351,7 +351,7 @@ public sealed partial class NotchView
 
     private void MaybeProbeOnApproach(double x, double y)
     {
-        if (_topWindow == 0 || _state != NotchState.Compact || y > 90 || Math.Abs(x - 420) > 240) return;
+        if (_topWindow == 0 || _state != NotchState.Compact || y > 90 || Math.Abs(x - Cx) > 240) return;
         if (Environment.TickCount64 - _lastProbe < 1500) return;
         _lastProbe = Environment.TickCount64;
         ScheduleProbe(1);

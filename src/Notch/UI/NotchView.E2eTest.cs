@@ -19,7 +19,6 @@ using Notch.Contracts;
 
 namespace Notch.UI;
 
-// === Application ===
 public sealed partial class NotchView : UserControl
 {
     // Durchgehender Selbsttest gegen eine lokale Testseite
@@ -134,7 +133,7 @@ public sealed partial class NotchView : UserControl
             }
             else Check(false, "Fenster anpinnen", "Testfenster nicht gefunden");
 
-            // Login-Erkennung Stufe 2: eine echte Login-Seite und eine 2FA-Seite als Fenstertitel
+            // Login-Erkennung: eine echte Login-Seite und eine 2FA-Seite als Fenstertitel
             lock (_settings) _settings.Logins = true;
             _login.Enabled = true;
             _vault.AddOrUpdate("Notch Testseite", TestUser, TestPass);
@@ -316,9 +315,8 @@ public sealed partial class NotchView : UserControl
                     Check(got != null && new FileInfo(got).Length > 1000, $"Video → {to.ToUpperInvariant()}", got == null ? error : $"{Path.GetFileName(got)}, {new FileInfo(got).Length / 1024} KB");
                 }
             // LocalSend-Protokoll: Gegenstelle auf demselben Rechner öffnen und anbieten
-            var ls = _ls;
-            var gotClip = ls.Clip; var gotFp = ls.Identity.Fingerprint; var baseAddr = $"https://127.0.0.1:{ls.Port}";
-            var peer = new Device { Fingerprint = gotFp, Ip = "127.0.0.1", Port = ls.Port, Protocol = "https", Alias = "Test-PC" };
+            var gotClip = _ls.Clip; var gotFp = _ls.Identity.Fingerprint; var baseAddr = $"https://127.0.0.1:{_ls.Port}";
+            var peer = new Device { Fingerprint = gotFp, Ip = "127.0.0.1", Port = _ls.Port, Protocol = "https", Alias = "Test-PC" };
             // Koppeln mit Kopplungscode, signierter Text, echter Bild-Inhalt, Klopftest, Entkoppeln
             string? clipBeforeProbe = null; try { var dvProbe = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent(); if (dvProbe.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text)) clipBeforeProbe = await dvProbe.GetTextAsync(); } catch { }
             var pairBefore = gotClip.PairRequested;

@@ -64,7 +64,7 @@ public sealed partial class NotchView : UserControl
             var status = await radio.SetStateAsync(turnOn ? RadioState.On : RadioState.Off);
             _bluetoothOn = status == RadioAccessStatus.Allowed ? turnOn : radio.State == RadioState.On;
             Sounds.Play(Sfx.Toggle);
-            (((FrameworkElement)TileOf("bluetooth"))?.DataContext as Action)?.Invoke();
+            (TileOf("bluetooth")?.DataContext as Action)?.Invoke();
         }
         catch (Exception ex)
         {

@@ -63,7 +63,7 @@ public sealed partial class NotchView : UserControl
     private readonly float[] _shown = new float[4];
     private readonly List<ShelfFile> _shelf = new();
     private readonly Dictionary<string, (Button root, Rectangle bar, TextBlock right)> _targetViews = new(StringComparer.OrdinalIgnoreCase);
-    private System.Numerics.Vector3 _shapeSize = new(186, 30, 11);
+    private System.Numerics.Vector3 _shapeSize = new(CompactWidth, 30, 11);
     private double _downY = 999;
     private float _peak = 0.1f;
     private readonly float[] _hist = new float[4];
@@ -251,8 +251,7 @@ public sealed partial class NotchView : UserControl
         AskBox.Visibility = Visibility.Collapsed;
         AskPass.Visibility = Visibility.Collapsed;
         TrustToggle.Visibility = Visibility.Collapsed;
-        _voice.BeginEnroll((audio, text) => Safe(() => OnEnrollSentence(audio, text),
-            "() => OnEnrollSentence(audio, text)"));
+        _voice.BeginEnroll((audio, text) => Safe(() => OnEnrollSentence(audio, text)));
         Sounds.Play(Sfx.Hello);
         _blob.Wave();
         EnrollPrompt();
@@ -271,10 +270,10 @@ public sealed partial class NotchView : UserControl
     private async void OnEnrollSentence(float[] audio, string text)
     {
         if (!_enrolling || _enrollProcessing) return;
-        if (string.IsNullOrWhiteSpace(text) || audio.Length < 16000 * 0.35) return;
+        if (string.IsNullOrWhiteSpace(text) || audio.Length < Notch.Voice.VoiceEngine.Rate * 0.35) return;
         _enrollAudio.Add(audio);
         _enrollText.Add(text);
-        Log.Info($"Einlernen {_enrollAudio.Count}: „{text}“ ({audio.Length / 16000.0:0.0} s)");
+        Log.Info($"Einlernen {_enrollAudio.Count}: „{text}“ ({audio.Length / (double)Notch.Voice.VoiceEngine.Rate:0.0} s)");
         Sounds.Play(Sfx.Tick);
         _blob.Hop();
         if (_enrollAudio.Count < s_prompts.Length) { EnrollPrompt(); return; }

@@ -201,7 +201,7 @@ namespace Notch.UI
         private void UpdateRegion()
         {
             if (_dragAttract)                               // Ziehen-Feld vergrößern
-            { _win.SetHitShape(420, 600, 140, 0, 0); return; }
+            { _win.SetHitShape(Cx, 600, 140, 0, 0); return; }
 
             var (w, h, r) = _target;
             if (Peek) h = Math.Max(h, 3);                   // ein Streifen bleibt klickbar
@@ -214,7 +214,7 @@ namespace Notch.UI
                 float overshoot = vw * 0.08f + 12f, vs = vh * 0.1f + Shoulder;
                 _win.SetHitRegion(Cx - vw / 2 - Shoulder - overshoot, 0, vw + 2 * (Shoulder + overshoot), vh + vs);
             }
-            else _win.SetHitShape(420, w, h, r, Math.Min(Shoulder, h));
+            else _win.SetHitShape(Cx, w, h, r, Math.Min(Shoulder, h));
         }
 
         internal void UpdateMouseZone()
@@ -292,7 +292,7 @@ namespace Notch.UI
         {
             var (sx, sy) = _mouse.Position;
             var (x, y) = _win.ScreenToLocal(sx, sy);
-            return Notch.Core.NotchGeometry.Contains(x - 420, y, _shapeSize.X + 2 * margin, _shapeSize.Y + margin, _shapeSize.Z, Math.Min(Shoulder, _shapeSize.Y));
+            return Notch.Core.NotchGeometry.Contains(x - Cx, y, _shapeSize.X + 2 * margin, _shapeSize.Y + margin, _shapeSize.Z, Math.Min(Shoulder, _shapeSize.Y));
         }
 
         /// <summary>Zeigerbewegung; <paramref name="left"/> sagt, ob die Maustaste gehalten wird.</summary>
@@ -317,7 +317,7 @@ namespace Notch.UI
             // Ziehen über den Notch öffnet den Ablage-Bereich
             bool attract = left && _downY > 70
                            && _state == NotchState.Compact
-                           && Math.Abs(lx - 420) < 300
+                           && Math.Abs(lx - Cx) < 300
                            && ly < 140 && ly > -5;
             if (attract != _dragAttract) { _dragAttract = attract; UpdateRegion(); }
 

@@ -354,7 +354,7 @@ public sealed partial class NotchView : Microsoft.UI.Xaml.Controls.UserControl
     {
         _vault = new Vault();
         _login = new LoginWatcher(_win, _ui) { Enabled = _settings.Logins };
-        _login.Detected += ctx => Safe(() => OnLogin(ctx), "() => OnLogin(ctx)");
+        _login.Detected += ctx => Safe(() => OnLogin(ctx));
     }
 
     void OnLogin(LoginContext ctx)
