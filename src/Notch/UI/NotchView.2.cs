@@ -360,7 +360,7 @@ public sealed partial class NotchView
             }
             SetRow(cpu, c);
             GlobalMemoryStatusEx(out var m);
-            SetRow(ram, (int)m.Mem);
+            SetRow(ram, (int)m.MemoryLoad);
             if (bat.text != null)
             {
                 var power = _power.Current;

@@ -137,9 +137,9 @@ public sealed partial class NotchView
 
     static string DeviceSub(string name, string model, int? battery, BudsDetails? buds)
     {
-        var length = buds is { Left: { } l, Right: { } r } ? $"L {l} %  ·  R {r} %{(buds.Case is { } c ? $"  ·  Case {c} %" : "")}"
+        var status = buds is { Left: { } l, Right: { } r } ? $"L {l} %  ·  R {r} %{(buds.Case is { } c ? $"  ·  Case {c} %" : "")}"
                      : battery is { } b ? $"{b} %" : "Verbunden";
         var detail = buds is not null ? $"{buds.Model} {buds.ColorName}" : model;
-        return detail is { Length: > 0 } && !name.Contains(detail, StringComparison.OrdinalIgnoreCase) ? $"{detail}  ·  {length}" : length;
+        return detail is { Length: > 0 } && !name.Contains(detail, StringComparison.OrdinalIgnoreCase) ? $"{detail}  ·  {status}" : status;
     }
 }

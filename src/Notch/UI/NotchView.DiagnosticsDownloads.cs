@@ -128,8 +128,8 @@ public sealed partial class NotchView
                                           "Pixel Buds Pro", "MX Master 3S", "Lena's AirPods Pro",
                                           "Trail Runner X", "Mystery Headset 3000" })
             {
-                var (byName, match) = DeviceArt.Classify(name, 0, 0);
-                Log.Info($"Katalog: „{name}“ → {match?.Id ?? "—"} ({byName}), Warteliste-Name „{DeviceCatalog.WithoutOwner(name)}“");
+                var (shape, match) = DeviceArt.Classify(name, 0, 0);
+                Log.Info($"Katalog: „{name}“ → {match?.Id ?? "—"} ({shape}), Warteliste-Name „{DeviceCatalog.WithoutOwner(name)}“");
             }
             Log.Info($"Geräteklasse: 4/6 → {DeviceArt.FromClassOfDevice(4, 6)}, 4/1 → {DeviceArt.FromClassOfDevice(4, 1)}, 5/2 → {DeviceArt.FromClassOfDevice(5, 2)}, 5/32 → {DeviceArt.FromClassOfDevice(5, 32)}, 5/16 → {DeviceArt.FromClassOfDevice(5, 16)}");
             var realFile = await Task.Run(() => _icons.FindAsync("zz-selftest", "white"));

@@ -43,21 +43,21 @@ public sealed partial class NotchView : UserControl
             catch { alive = false; }
             Check(alive, "Testseite erreichbar", baseUrl);
             if (!alive) return;
-            var (k, l) = await ProbeAsync(new Uri(baseUrl + "/media/test.mp4"));
-            Check(k.StartsWith("video/", StringComparison.Ordinal), "Direktlink erkannt", k + " / " + l);
-            var ytd = Find("yt-dlp.exe"); var ffg = Find("ffmpeg.exe");
-            Check(ytd != null && ffg != null, "yt-dlp und ffmpeg vorhanden", (ytd ?? "—") + " / " + (ffg ?? "—"));
-            (string Name, string Ext, string[] Size)[] dls =
-            ytd == null || ffg == null ? Array.Empty<(string, string, string[])>() : new[]
+            var (contentType, fileName) = await ProbeAsync(new Uri(baseUrl + "/media/test.mp4"));
+            Check(contentType.StartsWith("video/", StringComparison.Ordinal), "Direktlink erkannt", contentType + " / " + fileName);
+            var ytdlp = Find("yt-dlp.exe"); var ffmpeg = Find("ffmpeg.exe");
+            Check(ytdlp != null && ffmpeg != null, "yt-dlp und ffmpeg vorhanden", (ytdlp ?? "—") + " / " + (ffmpeg ?? "—"));
+            (string Name, string Ext, string[] Format)[] dls =
+            ytdlp == null || ffmpeg == null ? Array.Empty<(string, string, string[])>() : new[]
             {
                 ("Link zu MP3", ".mp3", new[] { "-x", "--audio-format", "mp3", "--audio-quality", "192K" }),
                 ("Link zu MP4", ".mp4", new[] { "-f", "bv*[height<=720][ext=mp4]+ba[ext=m4a]/bv*[height<=720]+ba/b[height<=720]/b",
                                                 "--merge-output-format", "mp4" })
             };
-            foreach (var (title, ext, size) in dls)
+            foreach (var (title, ext, format) in dls)
             {
                 var started = DateTime.Now.AddSeconds(-1);
-                await YtAsync((ytd!, ffg!), new Uri(baseUrl + "/media"), "Notch Testvideo", size);
+                await YtAsync((ytdlp!, ffmpeg!), new Uri(baseUrl + "/media"), "Notch Testvideo", format);
                 var got = new DirectoryInfo(TargetFolder).EnumerateFiles("*" + ext).Where(f => f.LastWriteTime >= started).MaxBy(f => f.LastWriteTime);
                 var detail = got == null ? "keine neue " + ext + "-Datei in " + TargetFolder : $"{got.Name}, {got.Length / 1024} KB";
                 Check(got != null && got.Length > 20000, title, detail);
@@ -299,11 +299,11 @@ public sealed partial class NotchView : UserControl
             Check(ConvertRing.Children.Count == FileConvert.Formats(ConvertKind.Image).Length, "Konvertier-Ring für Bilder aufgebaut", $"{ConvertRing.Children.Count} Ziele");
             HideConvertRing();
             Check(FileConvert.KindOf(new List<string> { "a.png", "b.mp3" }) == ConvertKind.None, "Gemischte Dateien bekommen keinen Ring");
-            var ffg2 = Find("ffmpeg.exe");
+            var ffmpegForConvert = Find("ffmpeg.exe");
             foreach (var (from, to) in new[] { (ocrPng, "jpg"), (ocrPng, "webp") })
             {
                 string? got = null; string error = "";
-                try { got = await FileConvert.ConvertAsync(from, to, ffg2); } catch (Exception e) { error = e.Message; }
+                try { got = await FileConvert.ConvertAsync(from, to, ffmpegForConvert); } catch (Exception e) { error = e.Message; }
                 Check(got != null && new FileInfo(got).Length > 1000, $"Bild → {to.ToUpperInvariant()}", got == null ? error : $"{Path.GetFileName(got)}, {new FileInfo(got).Length / 1024} KB");
             }
             var video = new DirectoryInfo(TargetFolder).EnumerateFiles("*.mp4").MaxBy(f => f.LastWriteTime);
@@ -311,25 +311,25 @@ public sealed partial class NotchView : UserControl
                 foreach (var to in new[] { "mp3", "gif" })
                 {
                     string? got = null; string error = "";
-                    try { got = await FileConvert.ConvertAsync(video.FullName, to, ffg2); } catch (Exception e) { error = e.Message; }
+                    try { got = await FileConvert.ConvertAsync(video.FullName, to, ffmpegForConvert); } catch (Exception e) { error = e.Message; }
                     Check(got != null && new FileInfo(got).Length > 1000, $"Video → {to.ToUpperInvariant()}", got == null ? error : $"{Path.GetFileName(got)}, {new FileInfo(got).Length / 1024} KB");
                 }
             // LocalSend-Protokoll: Gegenstelle auf demselben Rechner öffnen und anbieten
-            var gotClip = _ls.Clip; var gotFp = _ls.Identity.Fingerprint; var baseAddr = $"https://127.0.0.1:{_ls.Port}";
-            var peer = new Device { Fingerprint = gotFp, Ip = "127.0.0.1", Port = _ls.Port, Protocol = "https", Alias = "Test-PC" };
+            var clipSync = _ls.Clip; var ownFingerprint = _ls.Identity.Fingerprint; var baseAddr = $"https://127.0.0.1:{_ls.Port}";
+            var peer = new Device { Fingerprint = ownFingerprint, Ip = "127.0.0.1", Port = _ls.Port, Protocol = "https", Alias = "Test-PC" };
             // Koppeln mit Kopplungscode, signierter Text, echter Bild-Inhalt, Klopftest, Entkoppeln
             string? clipBeforeProbe = null; try { var dvProbe = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent(); if (dvProbe.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text)) clipBeforeProbe = await dvProbe.GetTextAsync(); } catch { }
-            var pairBefore = gotClip.PairRequested;
-            gotClip.PairRequested = (_, code) => Task.FromResult(code == "4821");
-            var paired = await gotClip.PairAsync(peer, "4821");
-            gotClip.PairRequested = pairBefore;
-            Check(paired && gotClip.Peers.Contains(gotFp) && _settings.TrustedDevices.Contains(gotFp), "Zwischenablage: koppeln mit Code");
+            var pairBefore = clipSync.PairRequested;
+            clipSync.PairRequested = (_, code) => Task.FromResult(code == "4821");
+            var paired = await clipSync.PairAsync(peer, "4821");
+            clipSync.PairRequested = pairBefore;
+            Check(paired && clipSync.Peers.Contains(ownFingerprint) && _settings.TrustedDevices.Contains(ownFingerprint), "Zwischenablage: koppeln mit Code");
             var clipMarker = "Notch-Test " + Guid.NewGuid().ToString("N");
-            var textArrived = await gotClip.PostSignedAsync(gotFp, "text", System.Text.Encoding.UTF8.GetBytes(clipMarker), baseAddr);
+            var textArrived = await clipSync.PostSignedAsync(ownFingerprint, "text", System.Text.Encoding.UTF8.GetBytes(clipMarker), baseAddr);
             await Task.Delay(600);
             string? clipAfterPull = null; try { clipAfterPull = await Windows.ApplicationModel.DataTransfer.Clipboard.GetContent().GetTextAsync(); } catch { }
             Check(textArrived && clipAfterPull == clipMarker, "Zwischenablage: Text kommt signiert an und liegt in der Zwischenablage");
-            var imgArrived = await gotClip.PostSignedAsync(gotFp, "image", await File.ReadAllBytesAsync(ocrPng), baseAddr);
+            var imgArrived = await clipSync.PostSignedAsync(ownFingerprint, "image", await File.ReadAllBytesAsync(ocrPng), baseAddr);
             await Task.Delay(900);
             bool imgOnClip = false;
             try { imgOnClip = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent().Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap); }
@@ -337,22 +337,22 @@ public sealed partial class NotchView : UserControl
             Check(imgArrived && imgOnClip, "Zwischenablage: Bild kommt an");
             // Dateien ziehen: der Empfänger fragt die angebotenen Ziele an
             ClipOffer? offered = null;
-            var offerBefore = gotClip.OfferArrived; gotClip.OfferArrived = (_, _, o) => offered = o;
+            var offerBefore = clipSync.OfferArrived; clipSync.OfferArrived = (_, _, o) => offered = o;
             var offerBody = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
                 new ClipOffer("e2e", new List<ClipOfferFile> { new(Path.GetFileName(ocrPng), new FileInfo(ocrPng).Length) }), ClipJson.Default.ClipOffer);
-            await gotClip.PostSignedAsync(gotFp, "offer", offerBody, baseAddr);
+            await clipSync.PostSignedAsync(ownFingerprint, "offer", offerBody, baseAddr);
             await Task.Delay(400);
-            gotClip.OfferArrived = offerBefore;
+            clipSync.OfferArrived = offerBefore;
             Check(offered is { Files.Count: 1 } && offered.Files[0].Name == Path.GetFileName(ocrPng), "Zwischenablage: Dateien werden angeboten", $"{offered?.Files.FirstOrDefault()?.Name ?? "—"}");
             // Klopftest eines fremden Absenders wird abgewiesen
             using (var cli = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }))
             {
-                using var rsp = await cli.PostAsync($"{baseAddr}/api/notch/v1/text?from={gotFp}&time={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}&sig=00",
+                using var rsp = await cli.PostAsync($"{baseAddr}/api/notch/v1/text?from={ownFingerprint}&time={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}&sig=00",
                     new System.Net.Http.StringContent("Fremder Text"));
                 Check(rsp.StatusCode == System.Net.HttpStatusCode.Unauthorized, "Zwischenablage: gefälschte Nachricht abgewiesen", $"HTTP {(int)rsp.StatusCode}");
             }
-            gotClip.Unpair(gotFp);
-            Check(!gotClip.Peers.Contains(gotFp) && !_settings.TrustedDevices.Contains(gotFp), "Zwischenablage: entkoppeln");
+            clipSync.Unpair(ownFingerprint);
+            Check(!clipSync.Peers.Contains(ownFingerprint) && !_settings.TrustedDevices.Contains(ownFingerprint), "Zwischenablage: entkoppeln");
             if (clipBeforeProbe != null) Core.ClipboardWatcher.SetText(clipBeforeProbe); // den eigenen Inhalt zurück, ein Live-Test stört sonst den Nutzer
             if (typingDiag)
             {

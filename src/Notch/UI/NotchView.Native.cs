@@ -121,7 +121,7 @@ public sealed partial class NotchView : UserControl
     private struct MEMORYSTATUSEX
     {
         public uint dwLength;
-        public uint Mem;   // belegter Arbeitsspeicher in Prozent
+        public uint MemoryLoad;   // belegter Arbeitsspeicher in Prozent
         public ulong total;
         public ulong avail;
         public ulong totalPage;

@@ -157,11 +157,11 @@ namespace Notch.UI
             {
                 case NotchState.Compact:
                     // Kompakt: mit Musik mittig, sonst links in der Kapsel.
-                    float z = Cx - CompactW / 2f + 23f;
+                    float leftX = Cx - CompactW / 2f + 23f;
                     if (_fullscreen || Slim) PlaceBlob(Cx, 2f, 0f, immediate, Motion.Snappy);
                     else if (IsMusicCompact)
                         PlaceBlob(Cx, 16f, 0.34f, immediate, Motion.Snappy);
-                    else PlaceBlob(z, 15.5f, 0.34f, immediate, Motion.Collapse);
+                    else PlaceBlob(leftX, 15.5f, 0.34f, immediate, Motion.Collapse);
                     _blob.ShowGlow(false);
                     break;
                 case NotchState.Expanded:
