@@ -20,7 +20,7 @@ using Windows.UI;
 namespace Notch.UI;
 
 /// <summary>
-/// Die Notch. Ein Oberflächenglied. Siehe PRODUCT.md.
+/// Die Notch. Ein Oberflächenglied.
 ///
 /// Skelett, Fenster, Animationen und Verdrahtung – der Transfer, die Vorschau,
 /// die Worte und die Kreise sind in eigenen Dateien, damit jede Regel ihren Platz hat.
